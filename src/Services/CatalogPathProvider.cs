@@ -1,0 +1,59 @@
+namespace TorveNia.Services;
+
+/// <summary>
+/// Resolves where catalog files are read from, preferring the installed copy and falling back to
+/// the bundled one.
+/// </summary>
+internal static class CatalogPathProvider
+{
+    /// <summary>
+    /// This checks single files without checking the installed manifest, so an installed file is
+    /// used even when HasUsableInstalledCatalog would reject the installed catalog.
+    /// </summary>
+    public static string GetCatalogFilePath(string fileName)
+    {
+        var installedPath = Path.Combine(CatalogPackageService.ContentRootPath, fileName);
+        if (File.Exists(installedPath))
+            return installedPath;
+
+        var bundledPath = Path.Combine(GetBundledCatalogRootPath(), fileName);
+        if (File.Exists(bundledPath))
+            return bundledPath;
+
+        throw new FileNotFoundException($"Could not locate catalog file '{fileName}'.");
+    }
+
+    public static string GetCatalogRootPath()
+    {
+        return CatalogPackageService.HasUsableInstalledCatalog()
+            ? CatalogPackageService.ContentRootPath
+            : GetBundledCatalogRootPath();
+    }
+
+    public static string GetLocalCatalogRootPath()
+    {
+        return CatalogPackageService.ContentRootPath;
+    }
+
+    public static string GetBundledCatalogRootPath()
+    {
+        // Walks up from the app directory, so the bundled catalog is also found when running from
+        // a build output folder below the project.
+        var current = new DirectoryInfo(AppContext.BaseDirectory);
+        while (current != null)
+        {
+            var candidate = Path.Combine(current.FullName, "Catalog");
+            if (Directory.Exists(candidate))
+                return candidate;
+
+            // This also checks a fixed nested project layout beneath each ancestor.
+            var workspaceCandidate = Path.Combine(current.FullName, "Melmetra-5N", "WinUI", "TorveNia", "Catalog");
+            if (Directory.Exists(workspaceCandidate))
+                return workspaceCandidate;
+
+            current = current.Parent;
+        }
+
+        throw new DirectoryNotFoundException("Could not locate catalog directory.");
+    }
+}
