@@ -87,7 +87,7 @@ public sealed class DeviceStandIn : IDisposable
         _pty.Dispose();
     }
 
-    private static List<(ushort Pid, byte[] Payload)> FactoryConfiguration() =>
+    internal static List<(ushort Pid, byte[] Payload)> FactoryConfiguration() =>
     [
         (0x0002, Encoding.ASCII.GetBytes("internet")),
         (0x0005, Encoding.ASCII.GetBytes("0000")),
