@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace TorveNia.Services;
@@ -20,6 +21,10 @@ internal static class CatalogPackageService
     private static readonly string CurrentApplicationVersionValue = ResolveApplicationVersion();
 
     public const int SupportedSchemaVersion = 1;
+
+    public const string PackageKindCfg = "cfg";
+
+    public const string PackageKindV2 = "v2";
 
     public static string CacheRootPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -275,6 +280,18 @@ internal static class CatalogPackageService
     }
 
     /// <summary>
+    /// The architectures a package kind covers are the folders right below the kind's folder among
+    /// the listed files; for example "cfg/arm7/device.json" gives "arm7" for PackageKindCfg.
+    /// </summary>
+    public static string[] GetSupportedArchitectures(CatalogManifest manifest, string kind) =>
+        manifest.Files.Keys
+            .Select(key => key.Split('/', '\\'))
+            .Where(parts => parts.Length > 2 && string.Equals(parts[0], kind, StringComparison.OrdinalIgnoreCase))
+            .Select(parts => parts[1])
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+
+    /// <summary>
     /// Manifest keys may use either slash, and both are mapped to the platform separator.
     /// </summary>
     private static string NormalizeRelativePath(string path) =>
@@ -296,6 +313,16 @@ internal static class CatalogPackageService
         public CatalogManifestPackage? Package { get; init; }
 
         public Dictionary<string, CatalogManifestFile> Files { get; init; } = new(StringComparer.Ordinal);
+
+        /// <summary>
+        /// One hash over every listed path and its file hash, so two manifests describing the same
+        /// content compare equal whatever their version text. Null when no file is listed.
+        /// </summary>
+        public string? CombinedHash => Files.Count == 0
+            ? null
+            : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', Files
+                .OrderBy(entry => entry.Key, StringComparer.Ordinal)
+                .Select(entry => $"{entry.Key}:{entry.Value.Sha256.ToLowerInvariant()}"))))).ToLowerInvariant();
     }
 
     internal sealed class CatalogManifestPackage

@@ -26,6 +26,45 @@ internal static class CatalogUpdateService
 
     public const string DefaultBaseUrl = "https://cdn.vendor.example/skautmanager/catalog";
 
+    /// <summary>
+    /// Used when a call names no base URL. Settable so that another server, such as a test's
+    /// stand-in, can take the vendor's place.
+    /// </summary>
+    public static string BaseUrl { get; set; } = DefaultBaseUrl;
+
+    /// <summary>
+    /// The version of the catalog in use, as the settings page shows it; null when it has none.
+    /// </summary>
+    public static string? GetCurrentCatalogVersion()
+    {
+        var version = GetCurrentCatalogManifest().Version;
+        return string.IsNullOrWhiteSpace(version) ? null : version.Trim();
+    }
+
+    /// <summary>
+    /// The installed manifest when that catalog is usable, otherwise the bundled one, the same
+    /// choice CatalogPathProvider makes. With neither readable an empty manifest stands in, so any
+    /// remote catalog counts as an update.
+    /// </summary>
+    public static CatalogPackageService.CatalogManifest GetCurrentCatalogManifest()
+    {
+        var manifest = CatalogPackageService.HasUsableInstalledCatalog()
+            ? CatalogPackageService.TryReadInstalledManifest()
+            : CatalogPackageService.TryReadBundledManifest();
+        return manifest ?? new CatalogPackageService.CatalogManifest();
+    }
+
+    /// <summary>
+    /// Compares content, not version text: an update is needed when the remote files differ from
+    /// the current ones and this application can install them.
+    /// </summary>
+    public static bool IsCatalogUpdateRequired(CatalogPackageService.CatalogManifest current, CatalogPackageService.CatalogManifest? remote)
+    {
+        return remote?.CombinedHash is { } remoteHash
+            && !string.Equals(current.CombinedHash, remoteHash, StringComparison.OrdinalIgnoreCase)
+            && CatalogPackageService.GetCompatibilityIssue(remote) is null;
+    }
+
     public static async Task<CatalogPackageService.CatalogManifest?> FetchRemoteManifestAsync(
         System.Action<string>? log = null,
         string? baseUrl = null,
@@ -102,7 +141,7 @@ internal static class CatalogUpdateService
 
     private static Uri BuildUri(string? baseUrl, string relativePath)
     {
-        var normalizedBase = string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl.Trim();
+        var normalizedBase = string.IsNullOrWhiteSpace(baseUrl) ? BaseUrl : baseUrl.Trim();
         // A trailing slash is needed or the last base segment would be replaced. For example,
         // ".../catalog" + "manifest.json" would resolve to ".../manifest.json".
         if (!normalizedBase.EndsWith("/", StringComparison.Ordinal))

@@ -205,6 +205,9 @@ public sealed class UiTextCatalog
             "Unavailable" => "Nicht verfuegbar",
             "Not checked" => "Nicht geprueft",
             "Product definitions update available" => "Aktualisierung der Produktdefinitionen verfuegbar",
+            "Product definitions update check finished." => "Pruefung auf Aktualisierung der Produktdefinitionen abgeschlossen.",
+            "Application update available" => "Anwendungsaktualisierung verfuegbar",
+            "Application update check finished." => "Pruefung auf Anwendungsaktualisierung abgeschlossen.",
             "Updating product definitions..." => "Produktdefinitionen werden aktualisiert...",
             "The update is in progress. Please wait..." => "Die Aktualisierung laeuft. Bitte warten...",
             "Product definitions were updated successfully." => "Produktdefinitionen wurden erfolgreich aktualisiert.",
@@ -905,6 +908,15 @@ public sealed class UiTextCatalog
 
     public string CatalogUpdateFailed => Choose("Product definitions update failed. See the application log for details.", "Aktualizacja definicji produktów nie powiodła się. Sprawdź log aplikacji.");
 
+    /// <summary>
+    /// The version is appended after the translated header, so German mode still finds the header
+    /// in TranslateToGerman.
+    /// </summary>
+    public string CatalogUpdateAvailableHeaderWithVersion(string version)
+        => $"{Choose("Product definitions update available", "Dostępna aktualizacja definicji produktów")}: {version}";
+
+    public string CatalogUpdateCheckFinished => Choose("Product definitions update check finished.", "Sprawdzanie aktualizacji definicji produktów zakończone.");
+
     public string MainRefresh => Choose("Refresh", "Odśwież");
 
     public string ApplicationUpdateDialogTitle => Choose("Application update", "Aktualizacja programu");
@@ -921,6 +933,14 @@ public sealed class UiTextCatalog
         => Choose($"Opening installer download for application version {version}.", $"Otwieranie pobierania instalatora wersji programu {version}.");
 
     public string ApplicationUpdateDownloadUnavailable => Choose("Application update download URL is unavailable.", "Adres pobierania aktualizacji programu jest niedostepny.");
+
+    /// <summary>
+    /// Built like CatalogUpdateAvailableHeaderWithVersion.
+    /// </summary>
+    public string ApplicationUpdateAvailableHeaderWithVersion(string version)
+        => $"{Choose("Application update available", "Dostępna aktualizacja programu")}: {version}";
+
+    public string ApplicationUpdateCheckFinished => Choose("Application update check finished.", "Sprawdzanie aktualizacji programu zakończone.");
 
     /// <summary>
     /// These batch-mode captions carry their German text directly.
