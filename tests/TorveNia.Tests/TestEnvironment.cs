@@ -1,0 +1,15 @@
+using System.Runtime.CompilerServices;
+
+namespace TorveNia.Tests;
+
+/// <summary>
+/// Points the user's local app data (where the program keeps its installed catalog, app state and
+/// crash logs; on Linux $XDG_DATA_HOME) at a fresh temp folder for the whole test run, before any
+/// test reads it, so no test touches the real one.
+/// </summary>
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void RedirectLocalAppData() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("torvenia-tests-data").FullName);
+}

@@ -1,0 +1,99 @@
+using TorveNia.Services;
+using TorveNia.Stubs;
+
+namespace TorveNia.Tests;
+
+/// <summary>
+/// The services MainViewModel calls for catalog update, application update and access keys,
+/// against the web-services stand-in serving a small catalog folder of the test's own.
+/// </summary>
+public sealed class WebServicesTests : IDisposable
+{
+    private readonly DirectoryInfo _catalog = Directory.CreateTempSubdirectory("torvenia-catalog");
+    private readonly WebServicesStandIn _web;
+
+    public WebServicesTests()
+    {
+        File.WriteAllText(Path.Combine(_catalog.FullName, "device.json"), """[{"label":"Melmetra 6","code":6}]""");
+        Directory.CreateDirectory(Path.Combine(_catalog.FullName, "cfg", "m6"));
+        File.WriteAllText(Path.Combine(_catalog.FullName, "cfg", "m6", "can-configs.json"), "[]");
+        _web = WebServicesStandIn.Start(_catalog.FullName, "1.0.0");
+        CatalogUpdateService.BaseUrl = _web.CatalogUrl;
+        ApplicationUpdateService.BaseUrl = _web.ApplicationUrl;
+        AccessKeyGenerationService.BaseUrl = _web.AccessKeyUrl;
+        DataAccessValidationService.BaseUrl = _web.AccessKeyUrl;
+    }
+
+    public void Dispose()
+    {
+        _web.Dispose();
+        CatalogPackageService.ClearInstalledCatalog();
+        _catalog.Delete(recursive: true);
+    }
+
+    [Fact]
+    public async Task CatalogUpdateIsFoundInstalledAndCleared()
+    {
+        var remote = await CatalogUpdateService.FetchRemoteManifestAsync();
+        Assert.True(CatalogUpdateService.IsCatalogUpdateRequired(CatalogUpdateService.GetCurrentCatalogManifest(), remote));
+
+        await CatalogUpdateService.InstallRemoteCatalogAsync();
+
+        Assert.True(CatalogPackageService.HasUsableInstalledCatalog());
+        Assert.Equal(_web.CatalogVersion, CatalogUpdateService.GetCurrentCatalogVersion());
+        Assert.False(CatalogUpdateService.IsCatalogUpdateRequired(CatalogUpdateService.GetCurrentCatalogManifest(), remote));
+        Assert.Equal("[]", File.ReadAllText(CatalogPathProvider.GetCatalogFilePath(Path.Combine("cfg", "m6", "can-configs.json"))));
+
+        CatalogPackageService.ClearInstalledCatalog();
+        Assert.False(CatalogPackageService.HasUsableInstalledCatalog());
+        Assert.True(CatalogUpdateService.IsCatalogUpdateRequired(CatalogUpdateService.GetCurrentCatalogManifest(), remote));
+    }
+
+    [Fact]
+    public async Task CorruptCatalogPackageIsRefusedByItsHash()
+    {
+        _web.CatalogPackage[_web.CatalogPackage.Length / 2] ^= 0xFF;
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => CatalogUpdateService.InstallRemoteCatalogAsync());
+        Assert.Equal("Catalog package checksum does not match manifest.", error.Message);
+        Assert.False(CatalogPackageService.HasUsableInstalledCatalog());
+    }
+
+    /// <summary>MainViewModel's check offers the remote version when it differs from this one.</summary>
+    [Fact]
+    public async Task ApplicationUpdateIsOfferedForANewerVersionOnly()
+    {
+        var current = new Version(ApplicationUpdateService.CurrentApplicationVersion()).ToString(3);
+        _web.ApplicationVersion = current;
+        Assert.Equal(current, (await ApplicationUpdateService.FetchRemoteManifestAsync()).Version);
+
+        _web.ApplicationVersion = "9.1.0";
+        var newer = await ApplicationUpdateService.FetchRemoteManifestAsync();
+        Assert.Equal("9.1.0", newer.Version);
+        Assert.StartsWith(_web.ApplicationUrl, newer.PackageUrl);
+    }
+
+    [Fact]
+    public async Task GeneratedAccessKeyIsValidAndAWrongOneIsNot()
+    {
+        var log = new List<string>();
+        var key = await AccessKeyGenerationService.GenerateAsync("service", "service", "Fleet", "356307042441013", "MM6-000123", verbosity: 1, log: log.Add);
+        // Asked again by serial number alone, the service hands out the same key.
+        var again = await AccessKeyGenerationService.GenerateAsync("service", "service", "Fleet", "", "MM6-000123", log: log.Add);
+
+        Assert.Equal(key, again);
+        Assert.Equal([UiLanguageService.Instance.Texts.AccessKeyGeneratorSuccessFirstTime, UiLanguageService.Instance.Texts.AccessKeyGeneratorSuccessRepeated], log.Skip(2));
+        Assert.True(await DataAccessValidationService.VerifyAsync("service", "service", "356307042441013", key, log.Add, CancellationToken.None));
+        Assert.False(await DataAccessValidationService.VerifyAsync("service", "service", "356307042441013", "0123456789ABCDEF", log.Add, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task RefusedCredentialsGiveTheHttpStatusAndNoVerdict()
+    {
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => AccessKeyGenerationService.GenerateAsync("service", "wrong", "Fleet", "356307042441013", "", verbosity: 0));
+
+        Assert.Equal(UiLanguageService.Instance.Texts.AccessKeyGeneratorErrorWithCode(401), error.Message);
+        Assert.Null(await DataAccessValidationService.VerifyAsync("service", "wrong", "356307042441013", "0123456789ABCDEF", _ => { }, CancellationToken.None));
+    }
+}
