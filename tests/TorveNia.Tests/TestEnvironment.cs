@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The services under test keep static state (base URLs, the installed catalog), so tests run one
+// at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TorveNia.Tests;
 
 /// <summary>
