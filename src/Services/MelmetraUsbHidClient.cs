@@ -50,11 +50,21 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
         throw new InvalidOperationException("USB HID device not found.");
     }
 
+    /// <summary>
+    /// False also when HID devices can't be enumerated at all, so discovery goes on without USB.
+    /// </summary>
     public static async Task<bool> IsDeviceAvailableAsync(CancellationToken cancellationToken)
     {
-        var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(VendorDefinedUsagePage, RecoveryUsageId))
-            .AsTask(cancellationToken).ConfigureAwait(false);
-        return devices.Count > 0;
+        try
+        {
+            var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(VendorDefinedUsagePage, RecoveryUsageId))
+                .AsTask(cancellationToken).ConfigureAwait(false);
+            return devices.Count > 0;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return false;
+        }
     }
 
     public Task<IReadOnlyList<ProtocolDataBlock>> ReadConfigurationListAsync(CancellationToken cancellationToken, IProgress<double>? progress = null)

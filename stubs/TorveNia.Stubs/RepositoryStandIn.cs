@@ -92,9 +92,9 @@ public sealed class RepositoryStandIn : IDisposable
                     new XElement("config",
                         new XAttribute("device", device),
                         new XAttribute("type", "1"),
-                        new XElement("record", new XAttribute("key", "APN"), new XAttribute("value", "internet")),
-                        new XElement("record", new XAttribute("key", "Server port"), new XAttribute("value", "6000")),
-                        new XElement("record", new XAttribute("key", "Report interval"), new XAttribute("value", "60")),
+                        new XElement("record", new XAttribute("key", "Apn"), new XAttribute("value", "internet")),
+                        new XElement("record", new XAttribute("key", "ServerPort"), new XAttribute("value", "6000")),
+                        new XElement("record", new XAttribute("key", "ReportingInterval"), new XAttribute("value", "60")),
                         new XElement("description", "Fleet defaults: APN internet, port 6000, report every 60 s")))).ToString();
             foreach (var (minor, date) in new[] { (2, "2026-01-20"), (3, "2026-03-01") })
             {
