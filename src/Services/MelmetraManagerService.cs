@@ -449,6 +449,30 @@ public sealed class MelmetraManagerService
         }
     }
 
+    /// <summary>
+    /// One configuration value read from the device, found by its PID and length.
+    /// </summary>
+    public async Task<byte[]> ReadConfigurationEntryValueAsync(
+        (DeviceSummary Device, ConnectionSettings Settings)? source,
+        ushort pid,
+        ushort length,
+        CancellationToken cancellationToken)
+    {
+        var (device, settings) = source ?? throw new InvalidOperationException("No device is selected.");
+        var configuration = await LoadConfigurationAsync(device, settings, cancellationToken).ConfigureAwait(false);
+        return configuration.FirstOrDefault(record => record.Pid == pid && record.Length == length)?.RawData
+            ?? throw new InvalidOperationException($"The device holds no configuration {pid},{length}.");
+    }
+
+    /// <summary>
+    /// The catalog name of a configuration, or its PID when the catalog has none.
+    /// </summary>
+    public string GetConfigurationParameterName(ushort pid, ushort length)
+    {
+        return ConfigurationDefinitions.FirstOrDefault(definition => definition.Pid == pid && definition.Length == length)?.Name
+            ?? $"PID {pid}";
+    }
+
     public async Task<string> GetRemoteParameterAsync(
         DeviceSummary device,
         ConnectionSettings settings,

@@ -496,6 +496,21 @@ public sealed class UiTextCatalog
     public string ConfigurationWarningInvalidAccessKeyValue
         => Choose("The AccessKey value is invalid for this device.", "Wartość AccessKey jest błędna dla tego urządzenia", "Der AccessKey-Wert ist fuer dieses Geraet ungueltig.");
 
+    /// <summary>
+    /// The data access warnings keep {Name} and {Value} (and {Count}) for the caller to fill in.
+    /// </summary>
+    public string WarningDataAccess
+        => Choose("{Name} is {Value}: data access is not enabled.", "{Name} ma wartość {Value}: dostęp do danych nie jest włączony.", "{Name} ist {Value}: der Datenzugriff ist nicht aktiviert.");
+
+    public string WarningDataAccessRemote
+        => Choose("{Name} is {Value}: remote data access is not allowed.", "{Name} ma wartość {Value}: zdalny dostęp do danych nie jest dozwolony.", "{Name} ist {Value}: der Fernzugriff auf Daten ist nicht erlaubt.");
+
+    public string WarningDataAccessCellular
+        => Choose("{Name} is {Value}: cellular data access differs from the default.", "{Name} ma wartość {Value}: dostęp do danych przez sieć komórkową różni się od domyślnego.", "{Name} ist {Value}: der Datenzugriff ueber Mobilfunk weicht vom Standard ab.");
+
+    public string WarningDetailFileAggregate
+        => Choose("{Count} data access settings need attention.", "{Count} ustawień dostępu do danych wymaga uwagi.", "{Count} Datenzugriffseinstellungen erfordern Aufmerksamkeit.");
+
     public string ConfigurationParameterActionsTooltip
         => Choose(
             "Configuration parameter actions\nCtrl+click: delete from device\nShift+click: exclude from write",
@@ -1125,6 +1140,9 @@ public sealed class UiTextCatalog
 
     public string ParametersReadCanceled(string deviceName)
         => Choose($"Parameters read canceled for {deviceName}.", $"Anulowano odczyt parametrów dla {deviceName}.");
+
+    public string ClearingDataOn(string deviceName)
+        => Choose($"Clearing data on {deviceName}...", $"Czyszczenie danych na {deviceName}...");
 
     public string BlackBoxClearedOn(string deviceName)
         => Choose($"BlackBox data cleared on {deviceName}.", $"Dane BlackBox wyczyszczone na {deviceName}.");

@@ -55,6 +55,8 @@ namespace TorveNia.ViewModels
 
         public string DefaultValue { get; init; } = string.Empty;
 
+        public bool IsDefaultValue => string.Equals(Value, DefaultValue, StringComparison.Ordinal);
+
         public ConfigurationValidationDefinition? Validation { get; init; }
 
         public Visibility RowVisibility => IsHidden ? Visibility.Collapsed : Visibility.Visible;

@@ -1,10 +1,33 @@
+using System.Diagnostics.CodeAnalysis;
 using Microsoft.UI.Xaml.Controls;
 
 namespace TorveNia.ViewModels
 {
     public sealed class ConfigurationWarningViewModel
     {
+        public ConfigurationWarningViewModel()
+        {
+        }
+
+        [SetsRequiredMembers]
+        public ConfigurationWarningViewModel(
+            InfoBarSeverity severity,
+            string message,
+            IReadOnlyList<ConfigurationWarningTarget> targets,
+            string fileScopeMessage)
+        {
+            Severity = severity;
+            Message = message;
+            Targets = targets;
+            FileScopeMessage = fileScopeMessage;
+        }
+
         public required string Message { get; init; }
+
+        /// <summary>
+        /// The warning as a whole-file summary, e.g. the number of details it aggregates.
+        /// </summary>
+        public string FileScopeMessage { get; init; } = string.Empty;
 
         public InfoBarSeverity Severity { get; init; } = InfoBarSeverity.Warning;
 

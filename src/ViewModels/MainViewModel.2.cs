@@ -10,7 +10,6 @@ using System.Text.Json;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using TorveNia;
-using TorveNia.Markdown;
 using TorveNia.Models;
 using TorveNia.Services;
 using WindowsSecurity = Windows.Security;

@@ -36,7 +36,7 @@ public sealed partial class MainViewModel : ObservableObject
             await _workspaceService.StopLocalDebugSessionAsync();
         }
 
-        var localRoot = await _workspaceService.DiscoverLocalDevicesAsync(GetConnectionSettings());
+        var localRoot = await _workspaceService.DiscoverLocalDevicesAsync(GetConnectionSettings(), CancellationToken.None);
         // The local root is found by its localized label and connection kinds, so a refresh
         // replaces the existing node in place instead of adding a second local root.
         var localRootIndex = FindDeviceTreeRootIndex(
@@ -386,36 +386,10 @@ public sealed partial class MainViewModel : ObservableObject
             UiLanguageService.Instance.Texts.WritingConfigurationFor(
                 UiLanguageService.Instance.Texts.GetWriteModeDisplayText(SelectedConfigurationWriteMode),
                 SelectedDevice.Name),
-            async token =>
-            {
-                Progress = 0;
-                await _workspaceService.WriteConfigurationListAsync(
-                    SelectedDevice,
-                    ConfigurationEntries.Where(x => x.IsMarkedForDeletion).Select(ToConfigurationRecord).GroupBy(x => (x.Pid, x.Length)).Select(group => group.OrderBy(x => x.CatalogOrder).First()).ToList(),
-                    targetEntries.Select(entry => (ToConfigurationRecord(entry), entry.Value)).ToList(),
-                    GetConnectionSettings(),
-                    token);
-                Progress = 100;
-                foreach (var deleted in ConfigurationEntries.Where(x => x.IsMarkedForDeletion))
-                {
-                    AppendDebug($"Deleted configuration {deleted.Name} on {SelectedDevice.DeviceId}.");
-                }
-
-                foreach (var entry in targetEntries)
-                {
-                    AppendDebug($"Wrote configuration {entry.Name} = {entry.Value} on {SelectedDevice.DeviceId}.");
-                }
-                foreach (var entry in stagedOnlyRemovals)
-                {
-                    AppendDebug($"Discarded local-only staged parameter {entry.Name}.");
-                }
-                // Written entries are committed only after the device call returns, so a failed or
-                // cancelled write leaves them still pending.
-                CommitWrittenConfigurationEntries(targetEntries);
-                StatusText = UiLanguageService.Instance.Texts.ConfigurationWrittenFor(
-                    SelectedDevice.Name,
-                    UiLanguageService.Instance.Texts.GetWriteModeDisplayText(SelectedConfigurationWriteMode));
-            },
+            // The save applies the write mode (Replace also deletes what the device holds beyond the
+            // list) and commits the written entries only after the device call returns, so a failed
+            // or cancelled write leaves them still pending.
+            token => SaveConfigurationChangesAsync(targetEntries, stagedOnlyRemovals, token),
             cancellationToken,
             UiLanguageService.Instance.Texts.ConfigurationWriteCanceled(SelectedDevice.Name));
     }

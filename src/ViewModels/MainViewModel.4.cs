@@ -92,7 +92,7 @@ public sealed partial class MainViewModel : ObservableObject
     private ConfigurationEntryViewModel CreateConfigurationEntry(
         ConfigurationDefinition definition,
         string value,
-        ConfigurationEntryViewModel? existingEntry)
+        ConfigurationEntryViewModel? existingEntry = null)
     {
         return new ConfigurationEntryViewModel
         {

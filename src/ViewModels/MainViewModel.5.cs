@@ -230,7 +230,7 @@ public sealed partial class MainViewModel : ObservableObject
                 }
                 catch (ServerCertificateTrustRequiredException ex)
                 {
-                    if (!await PromptTrustServerCertificateAsync(ex))
+                    if (!await EnsureServerCertificateTrustedAsync(ex))
                     {
                         throw new OperationCanceledException(cancellationToken);
                     }
@@ -787,7 +787,7 @@ public sealed partial class MainViewModel : ObservableObject
         IReadOnlyList<string> familyPrefixes)
     {
         var activeFilterEntries = activeEntries
-            .Where(entry => entry.EditorId == "Filter" &&
+            .Where(entry => ConfigurationDialogService.TryGetEditor(entry.EditorId, out var editor) && editor.Name.Contains("Filter", StringComparison.Ordinal) &&
                             familyPrefixes.Any(prefix => entry.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
             .Select(entry => ParseDuplicateFilterEntry(entry))
             .OfType<DuplicateFilterEntry>()
@@ -822,15 +822,21 @@ public sealed partial class MainViewModel : ObservableObject
             // ConfigureAwait(true) returns to the captured context, normally the UI thread, before
             // ConfigurationWarnings and the indicators are touched.
             var dataAccessWarning = await BuildDataAccessConfigurationWarningAsync(cancellationToken).ConfigureAwait(true);
+            // The AccessKey is then checked with the server; either check may add its warning.
+            var accessKeyWarning = await BuildCurrentDataAccessWarningAsync(cancellationToken).ConfigureAwait(true);
             // Both the token and the version are checked because cancellation can arrive after the
             // remote call has already finished. The version comparison also catches a refresh that
             // started while this one was awaiting.
-            if (dataAccessWarning is null || cancellationToken.IsCancellationRequested || refreshVersion != _configurationWarningsRefreshVersion)
+            if (dataAccessWarning is null && accessKeyWarning is null || cancellationToken.IsCancellationRequested || refreshVersion != _configurationWarningsRefreshVersion)
             {
                 return;
             }
 
-            AddConfigurationWarning(dataAccessWarning);
+            foreach (var warning in new[] { dataAccessWarning, accessKeyWarning }.OfType<ConfigurationWarningViewModel>())
+            {
+                AddConfigurationWarning(warning);
+            }
+
             ApplyConfigurationWarningIndicators();
         }
         catch (OperationCanceledException)

@@ -155,9 +155,9 @@ public sealed partial class MainViewModel : ObservableObject
                     // a warning here, whatever its last byte. The last byte is compared with the
                     // expected flag, e.g. a 2-byte value ending in 0x00 against an expected 0xFF
                     // is reported.
-                    if ((loadedEntry.RawValue.Length == 52
-                            || loadedEntry.RawValue.Length == 2)
-                        && loadedEntry.RawValue[^1] != expectedUpperFlag)
+                    if ((loadedEntry.RawData.Length == 52
+                            || loadedEntry.RawData.Length == 2)
+                        && loadedEntry.RawData[^1] != expectedUpperFlag)
                     {
                         details.Add(spec.Warning
                             .Replace("{Value}", loadedEntry.Value, StringComparison.Ordinal)
@@ -643,7 +643,6 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task LoadStartupSettingsAsync()
     {
         var appState = await TryReadAppStateAsync();
-        EnableApplicationLogOnStartup = appState?.EnableApplicationLogOnStartup ?? false;
         _lastSettingsDialogPath = NormalizeRememberedPath(appState?.LastSettingsDialogPath);
         _lastConfigurationFilePath = NormalizeRememberedPath(appState?.LastConfigurationFilePath);
         _lastDallasFilePath = NormalizeRememberedPath(appState?.LastDallasFilePath);
@@ -671,6 +670,8 @@ public sealed partial class MainViewModel : ObservableObject
                         pair => pair.Value),
                 StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Set once the state above is loaded: the setter saves the app state.
+        EnableApplicationLogOnStartup = appState?.EnableApplicationLogOnStartup ?? false;
         if (EnableApplicationLogOnStartup)
         {
             DebugEnabled = true;
@@ -788,7 +789,25 @@ public sealed partial class MainViewModel : ObservableObject
         ConfigurationEntryViewModel Entry,
         int ParameterId,
         int ParameterIndex,
-        string ResolvedName);
+        string ResolvedName)
+    {
+        public int Pgn => ParameterId;
+        public int Mask => ParameterIndex;
+        public int SortOrder => Entry.PidSortOrder;
+        public string? Family => ResolvedName;
+        public string EntryName => Entry.Name;
+        public ushort Pid => Entry.Pid;
+        public ushort Length => Entry.Length;
+    }
+
+    /// <summary>
+    /// A filter value starts "ParameterId,ParameterIndex,..."; a value that does not, or an unset
+    /// filter (ParameterId 0), defines nothing.
+    /// </summary>
+    private static DuplicateFilterEntry? ParseDuplicateFilterEntry(ConfigurationEntryViewModel entry)
+        => TryParseLeadingConfigurationPair(entry.Value, out var parameterId, out var parameterIndex) && parameterId > 0
+            ? new DuplicateFilterEntry(entry, parameterId, parameterIndex, ConfigurationParameterNameCatalog.ResolveInlineHint(entry.EditorId, entry.Value))
+            : null;
 
     private sealed class AppSettingsFile
     {
@@ -827,11 +846,20 @@ public sealed partial class MainViewModel : ObservableObject
         public bool EnableApplicationLogOnStartup { get; init; }
     }
 
-    public readonly partial record struct ApplicationUpdateCheckResult(
-        bool IsSuccess,
-        bool IsUpdateAvailable,
-        string LatestVersion,
-        string StatusMessage);
+    /// <summary>
+    /// The result's other names; the values are the ones declared in MainViewModel.7.cs.
+    /// </summary>
+    public readonly partial record struct ApplicationUpdateCheckResult
+    {
+        public bool IsSuccess => Success;
+        public bool IsUpdateAvailable => UpdateAvailable;
+        public string LatestVersion => AvailableVersion ?? string.Empty;
+        public string StatusMessage => !Success
+            ? string.Empty
+            : UpdateAvailable
+                ? UiLanguageService.Instance.Texts.ApplicationUpdateAvailableHeaderWithVersion(LatestVersion)
+                : UiLanguageService.Instance.Texts.ApplicationUpdateCheckFinished;
+    }
 
     private void BeginApplicationVersionCheck()
     {

@@ -10,7 +10,6 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Win32;
-using TorveNia.Dialogs;
 using TorveNia.Models;
 using TorveNia.Services;
 using Windows.ApplicationModel.DataTransfer;
@@ -22,7 +21,7 @@ namespace TorveNia.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    public readonly record struct ApplicationUpdateCheckResult(
+    public readonly partial record struct ApplicationUpdateCheckResult(
         bool Success,
         bool UpdateAvailable,
         string? AvailableVersion,

@@ -82,8 +82,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task LoadRemoteDataAfterConnectionDetectionAsync()
     {
-        // Remote lists are only fetched over Wi-Fi; other connection kinds return without loading.
-        if (SelectedDevice is null || SelectedDevice.ConnectionKind != DeviceConnectionKind.Wifi)
+        // Remote lists are only fetched for a remote device; other connection kinds return without
+        // loading.
+        if (SelectedDevice is null || SelectedDevice.ConnectionKind != ConnectionKind.RemoteServer)
         {
             return;
         }

@@ -20,6 +20,7 @@ public sealed class DeviceStandIn : IDisposable
     public const byte ErrorBlockSequence = 5;
     public const byte ErrorNoSuchItem = 6;
 
+    private const string DefaultImei = "356307042441013";
     private const byte Stx = 0x02;
     private const byte Etx = 0x03;
 
@@ -38,17 +39,17 @@ public sealed class DeviceStandIn : IDisposable
 
     public string PortPath => _pty.SlavePath;
 
-    public string Imei { get; set; } = "356307042441013";
+    public string Imei { get; set; } = DefaultImei;
 
     /// <summary>Configuration records in the order the device lists them.</summary>
     public List<(ushort Pid, byte[] Payload)> Configuration { get; private set; }
 
-    /// <summary>Firmware information: PID 1 the version number a*10^6+b*10^3+c, PID 2 the build date, PID 40 the serial number.</summary>
+    /// <summary>Firmware information: PID 1 the version number a*10^6+b*10^3+c, PID 2 the build date, PID 40 the IMEI.</summary>
     public List<(ushort Pid, byte[] Payload)> Firmware { get; } =
     [
         (1, LittleEndian(6002015u)),
         (2, Encoding.ASCII.GetBytes("2026-03-01")),
-        (40, Encoding.ASCII.GetBytes("MM6-000123")),
+        (40, Encoding.ASCII.GetBytes(DefaultImei)),
     ];
 
     /// <summary>Live parameters: supply voltage (mV), GSM signal (0-31), temperature (0.1 C), odometer (m).</summary>

@@ -433,7 +433,7 @@ public sealed class RemoteDevice(
     [
         (1, BitConverter.GetBytes(Version)),
         (2, Encoding.ASCII.GetBytes("2026-02-10")),
-        (40, Encoding.ASCII.GetBytes(serialNumber)),
+        (40, Encoding.ASCII.GetBytes(imei)),
     ];
 
     /// <summary>imei,desc,key,ccid,version,rx,tx,host,port,lastConn,timeout,serial,brand,model,vrn,year,company</summary>

@@ -30,7 +30,7 @@ public sealed class CatalogTests
             Assert.Equal(record.RawData, payload);
         }
 
-        Assert.Equal(["6.2.15", "2026-03-01", "MM6-000123"], firmware.Select(record => record.Version));
+        Assert.Equal(["6.2.15", "2026-03-01", "356307042441013"], firmware.Select(record => record.Version));
         Assert.Equal(["12.450 V", "21 ", "23.5 °C", "1048576 m"], parameters.Select(record => $"{record.Value} {record.Unit}"));
     }
 

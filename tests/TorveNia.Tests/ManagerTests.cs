@@ -73,7 +73,7 @@ public sealed class ManagerTests : IDisposable
         Assert.Equal(6, session.Device.FamilyCode);
         Assert.Equal(6002015u, session.Device.VersionNumber);
         Assert.Equal("internet", session.Configuration.Single(record => record.Name == "Apn").Value);
-        Assert.Equal("MM6-000123", session.Firmware.Single(record => record.Pid == 40).Version);
+        Assert.Equal(_device.Imei, session.Firmware.Single(record => record.Pid == 40).Version);
         Assert.Equal(_device.Parameters.Count, session.Parameters.Count);
     }
 

@@ -1,0 +1,2 @@
+namespace TorveNia.Views;
+public partial class BatchJobPanel { public sealed class BatchJobResult { } }
