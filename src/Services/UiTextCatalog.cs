@@ -238,6 +238,7 @@ public sealed class UiTextCatalog
             "Another operation is already in progress." => "Eine andere Operation laeuft bereits.",
             "Select an advanced operation first." => "Zuerst eine erweiterte Operation auswaehlen.",
             "Can not read this parameter." => "Dieser Parameter kann nicht gelesen werden.",
+            "Can not write this parameter." => "Dieser Parameter kann nicht geschrieben werden.",
             "No firmware row selected." => "Keine Firmware-Zeile ausgewaehlt.",
             "Configuration list cleared." => "Konfigurationsliste geleert.",
             "Application log cleared." => "Anwendungsprotokoll geleert.",
@@ -1032,6 +1033,14 @@ public sealed class UiTextCatalog
     public string SelectAdvancedOperationFirst => Choose("Select an advanced operation first.", "Najpierw wybierz operację zaawansowaną.");
 
     public string CannotReadThisParameter => Choose("Can not read this parameter.", "Nie można odczytać tego parametru.");
+
+    public string CannotWriteThisParameter => Choose("Can not write this parameter.", "Nie można zapisać tego parametru.");
+
+    public string AdvancedInputInvalid(string input, int count)
+        => Choose(
+            $"Invalid input \"{input}\": expected {count} whole number(s) from 0 to 4294967295, separated by commas.",
+            $"Błędne dane \"{input}\": oczekiwana liczba wartości: {count}; liczby całkowite od 0 do 4294967295, oddzielone przecinkami.",
+            $"Ungueltige Eingabe \"{input}\": erwartet {count} ganze Zahl(en) von 0 bis 4294967295, durch Kommas getrennt.");
 
     public string AdvancedOperationNotSupportedForFirmware => Choose("This command is not supported by the current firmware.", "To polecenie nie jest wspierane przez aktualne firmware.");
 

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using Microsoft.UI.Xaml;
 using TorveNia.Models;
 using TorveNia.Services;
 
@@ -69,5 +70,226 @@ public sealed partial class MainViewModel
                 FirmwareFlag = module.FirmwareFlag
             };
         }).ToList();
+    }
+
+    public string FirmwareBackgroundUpgradeWarningTooltipText =>
+        SelectedDevice is null ? string.Empty : GetFirmwareBackgroundUpgradeBlocker();
+
+    public bool FirmwareBackgroundUpgradeWarningVisible => !string.IsNullOrWhiteSpace(FirmwareBackgroundUpgradeWarningTooltipText);
+
+    public Visibility FirmwareBackgroundUpgradeWarningVisibility =>
+        FirmwareBackgroundUpgradeWarningVisible ? Visibility.Visible : Visibility.Collapsed;
+
+    public bool IsFirmwareBackgroundUpgradeAvailable() => GetFirmwareBackgroundUpgradeBlocker().Length == 0;
+
+    public string GetFirmwareBackgroundUpgradeTooltipText()
+    {
+        var blocker = GetFirmwareBackgroundUpgradeBlocker();
+        return blocker.Length == 0 ? UiLanguageService.Instance.Texts.FirmwareBackgroundUpgradeTooltip : blocker;
+    }
+
+    /// <summary>
+    /// Why ExecuteFirmwareBackgroundUpgradeAsync would refuse the selected device (the same checks,
+    /// busy aside), or empty when it can be requested.
+    /// </summary>
+    private string GetFirmwareBackgroundUpgradeBlocker()
+    {
+        if (SelectedDevice is null)
+        {
+            return UiLanguageService.Instance.Texts.SelectDeviceInExplorerFirst;
+        }
+
+        if (SelectedDevice.ConnectionKind != ConnectionKind.RemoteServer)
+        {
+            return UiLanguageService.Instance.Texts.AvailableOnlyInRemoteMode;
+        }
+
+        var operation = AdvancedOperations.FirstOrDefault(
+            static item => string.Equals(item.Name, "Firmware background update", StringComparison.OrdinalIgnoreCase));
+        if (operation is not { SupportsSet: true, Pid: not null })
+        {
+            return "Firmware background update operation is not available.";
+        }
+
+        return GetAdvancedAvailabilityWarning(operation, SelectedDevice);
+    }
+
+    private bool IsAdvancedOperationAvailableForDevice(AdvancedOperationDefinition operation, DeviceSummary device)
+    {
+        return GetAdvancedAvailabilityWarning(operation, device).Length == 0;
+    }
+
+    /// <summary>
+    /// An operation without minimum versions works on every device; otherwise the device's family
+    /// must be listed and its firmware at least that family's minimum. Empty means available.
+    /// </summary>
+    private static string GetAdvancedAvailabilityWarning(AdvancedOperationDefinition operation, DeviceSummary device)
+    {
+        if (operation.MinimumFirmwareVersionsByFamily.Count == 0)
+        {
+            return string.Empty;
+        }
+
+        if (!operation.MinimumFirmwareVersionsByFamily.TryGetValue(device.FamilyCode, out var minimumVersion))
+        {
+            return UiLanguageService.Instance.Texts.AdvancedOperationNotSupportedForFamily;
+        }
+
+        return device.VersionNumber < minimumVersion
+            ? UiLanguageService.Instance.Texts.AdvancedOperationAvailableFromFirmware(DelphiCatalogService.FormatVersion(minimumVersion))
+            : string.Empty;
+    }
+
+    /// <summary>
+    /// Warning for one operation on the selected device; empty with no device selected.
+    /// </summary>
+    private string GetAdvancedAvailabilityWarningTooltip(AdvancedOperationDefinition operation)
+    {
+        return SelectedDevice is null ? string.Empty : GetAdvancedAvailabilityWarning(operation, SelectedDevice);
+    }
+
+    private string GetAdvancedAvailabilityWarningTooltipText()
+    {
+        return SelectedAdvancedOperation is null ? string.Empty : GetAdvancedAvailabilityWarningTooltip(SelectedAdvancedOperation);
+    }
+
+    /// <summary>
+    /// Says why Set or Get can't run for the selection, or gives the default text when it can.
+    /// </summary>
+    private string GetAdvancedOperationTooltip(AdvancedOperationDefinition? operation, bool set, string defaultText)
+    {
+        var texts = UiLanguageService.Instance.Texts;
+        if (operation is null)
+        {
+            return texts.SelectAdvancedOperationFirst;
+        }
+
+        if (set ? !operation.SupportsSet : !operation.SupportsGet || !operation.Pid.HasValue)
+        {
+            return set ? texts.CannotWriteThisParameter : texts.CannotReadThisParameter;
+        }
+
+        if (SelectedDevice is { ConnectionKind: not ConnectionKind.RemoteServer })
+        {
+            return texts.AdvancedRemoteOnlyInfo;
+        }
+
+        var warning = GetAdvancedAvailabilityWarningTooltip(operation);
+        return warning.Length == 0 ? defaultText : warning;
+    }
+
+    /// <summary>
+    /// Operations without a value to send write an empty value list.
+    /// </summary>
+    public Task ExecuteAdvancedSetAsync() => ExecuteAdvancedSetAsync(string.Empty);
+
+    public Task ExecuteAdvancedSetAsync(string input)
+    {
+        return RunAdvancedOnSelectedDeviceAsync(
+            UiLanguageService.Instance.Texts.AdvancedSet,
+            (device, operation, token, progress) => ExecuteAdvancedBatchSetAsync(device, operation, input, token, progress));
+    }
+
+    public Task ExecuteAdvancedGetAsync()
+    {
+        return RunAdvancedOnSelectedDeviceAsync(
+            UiLanguageService.Instance.Texts.AdvancedGet,
+            (device, operation, token, progress) => ExecuteAdvancedBatchGetAsync(device, operation, token, progress));
+    }
+
+    public void ClearAdvancedLog()
+    {
+        AdvancedLog = string.Empty;
+        StatusText = UiLanguageService.Instance.Texts.AdvancedExchangeLogCleared;
+    }
+
+    /// <summary>
+    /// The single-device path runs the batch item's checks, exchange and log under RunBusyAsync.
+    /// The remote check throws inside it, so a refusal is recorded as the busy failure the
+    /// operation banner shows.
+    /// </summary>
+    private async Task RunAdvancedOnSelectedDeviceAsync(
+        string actionLabel,
+        Func<DeviceSummary, AdvancedOperationDefinition, CancellationToken, IProgress<double>, Task> action)
+    {
+        if (SelectedAdvancedOperation is not { } operation)
+        {
+            StatusText = UiLanguageService.Instance.Texts.SelectAdvancedOperationFirst;
+            return;
+        }
+
+        if (SelectedDevice is not { } device)
+        {
+            StatusText = UiLanguageService.Instance.Texts.SelectDeviceInExplorerFirst;
+            return;
+        }
+
+        var progress = new Progress<double>(value => Progress = value);
+        await RunBusyAsync(
+            $"{actionLabel} {operation.Name}",
+            async token =>
+            {
+                if (device.ConnectionKind != ConnectionKind.RemoteServer)
+                {
+                    throw new InvalidOperationException(UiLanguageService.Instance.Texts.AvailableOnlyInRemoteMode);
+                }
+
+                await action(device, operation, token, progress);
+            });
+    }
+
+    private static string BuildAdvancedReadMessage(AdvancedOperationDefinition operation, uint[] values)
+    {
+        // The catalog says how many of the returned values are meaningful; 0 shows them all.
+        var shown = operation.DisplayValueCount > 0 ? values.Take(operation.DisplayValueCount) : values;
+        var label = string.IsNullOrWhiteSpace(operation.DisplayPrefix) ? operation.LogLabel : operation.DisplayPrefix;
+        return $"{label}: {FormatAdvancedValues(shown)}";
+    }
+
+    private static string BuildAdvancedWriteMessage(AdvancedOperationDefinition operation, uint[] values)
+    {
+        return $"{operation.LogLabel}: {UiLanguageService.Instance.Texts.AdvancedSet} {FormatAdvancedValues(values)}";
+    }
+
+    private static string FormatAdvancedValues(IEnumerable<uint> values)
+    {
+        return string.Join(", ", values.Select(static value => value.ToString(CultureInfo.InvariantCulture)));
+    }
+
+    private void AppendAdvancedLog(string line)
+    {
+        AdvancedLog += $"{DateTime.Now:HH:mm:ss}  {line}{Environment.NewLine}";
+    }
+
+    /// <summary>
+    /// Input is the operation's values as unsigned decimal numbers separated by commas, exactly
+    /// InputCount of them; anything else is refused before it reaches the device.
+    /// </summary>
+    private static uint[] ParseAdvancedInputValues(string input, int inputCount)
+    {
+        var parts = string.IsNullOrWhiteSpace(input) ? [] : input.Split(',', StringSplitOptions.TrimEntries);
+        var expectedCount = Math.Max(inputCount, 0);
+        var values = new uint[parts.Length];
+        var valid = parts.Length == expectedCount;
+        for (var index = 0; valid && index < parts.Length; index++)
+        {
+            valid = uint.TryParse(parts[index], NumberStyles.None, CultureInfo.InvariantCulture, out values[index]);
+        }
+
+        if (!valid)
+        {
+            throw new FormatException(UiLanguageService.Instance.Texts.AdvancedInputInvalid(input, expectedCount));
+        }
+
+        return values;
+    }
+
+    /// <summary>
+    /// The device's description names it in the log, as the firmware paths do; its name (the
+    /// IMEI) stands in when there is none.
+    /// </summary>
+    private static string GetAdvancedDeviceLabel(DeviceSummary device)
+    {
+        return string.IsNullOrWhiteSpace(device.Description) ? device.Name : device.Description;
     }
 }
