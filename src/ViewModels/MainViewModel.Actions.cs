@@ -43,10 +43,11 @@ public sealed partial class MainViewModel : ObservableObject
     private static UiTextCatalog TextCatalog => UiLanguageService.Instance.Texts;
 
     /// <summary>
-    /// The selected device with the settings its transport needs; null with no selection.
+    /// The selected remote device with the settings the server needs; null otherwise. A local port
+    /// serves one client at a time, so a local device is not read in the background.
     /// </summary>
     private (DeviceSummary Device, ConnectionSettings Settings)? SelectedDeviceSource
-        => SelectedDevice is null ? null : (SelectedDevice, GetConnectionSettings());
+        => SelectedDevice is { ConnectionKind: ConnectionKind.RemoteServer } device ? (device, GetConnectionSettings()) : null;
 
     public Task RefreshFirmwareAsync(CancellationToken cancellationToken = default)
         => LoadFirmwareEntriesAsync(cancellationToken);

@@ -408,10 +408,11 @@ public sealed partial class MainViewModel : ObservableObject
             // A caller-supplied progress sink replaces the view-model one, so Progress then stays
             // at 0 until the explicit 100 below; only a null sink drives the bar directly.
             IProgress<double> effectiveProgress = progress ?? new Progress<double>(value => Progress = value);
+            // Extension packages are kept under device code 0, where the list above found them.
             await _workspaceService.UploadAdvancedFirmwareFromRepositoryAsync(
                 device,
                 GetConnectionSettings(),
-                GetFirmwareRepositoryDeviceCode(),
+                0,
                 fileName,
                 operation.RepositoryFirmwareType,
                 operation.FirmwarePid,

@@ -104,7 +104,7 @@ public sealed class RepositoryStandIn : IDisposable
         }
 
         // Extension firmware is kept under device code 0.
-        Documents["firmware/0/2/CAN module 1.0.4.xml"] = FirmwarePackage(0, 2, "1.0.4", "2026-02-10");
+        Documents["firmware/0/3/CAN module 1.0.4.xml"] = FirmwarePackage(0, 3, "1.0.4", "2026-02-10");
     }
 
     /// <summary>A package of 600 bytes in 256-byte records; its version and date head the document.</summary>

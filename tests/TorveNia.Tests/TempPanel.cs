@@ -1,2 +1,9 @@
 namespace TorveNia.Views;
-public partial class BatchJobPanel { public sealed class BatchJobResult { } }
+
+// BatchJobPanel.BatchJobResult, which the view models return, until the panel itself comes in.
+public partial class BatchJobPanel
+{
+    public sealed class BatchJobResult
+    {
+    }
+}

@@ -4,8 +4,9 @@ using TorveNia.Stubs;
 namespace TorveNia.Tests;
 
 /// <summary>
-/// The services MainViewModel calls for catalog update, application update and access keys,
-/// against the web-services stand-in serving a small catalog folder of the test's own.
+/// The catalog package check and the access key services, against the web-services stand-in
+/// serving a small catalog folder of the test's own. (Update checks and installs go through
+/// MainViewModel in ViewModelTests.)
 /// </summary>
 public sealed class WebServicesTests : IDisposable
 {
@@ -15,11 +16,8 @@ public sealed class WebServicesTests : IDisposable
     public WebServicesTests()
     {
         File.WriteAllText(Path.Combine(_catalog.FullName, "device.json"), """[{"label":"Melmetra 6","code":6}]""");
-        Directory.CreateDirectory(Path.Combine(_catalog.FullName, "cfg", "m6"));
-        File.WriteAllText(Path.Combine(_catalog.FullName, "cfg", "m6", "can-configs.json"), "[]");
         _web = WebServicesStandIn.Start(_catalog.FullName, "1.0.0");
         CatalogUpdateService.BaseUrl = _web.CatalogUrl;
-        ApplicationUpdateService.BaseUrl = _web.ApplicationUrl;
         AccessKeyGenerationService.BaseUrl = _web.AccessKeyUrl;
         DataAccessValidationService.BaseUrl = _web.AccessKeyUrl;
     }
@@ -32,24 +30,6 @@ public sealed class WebServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task CatalogUpdateIsFoundInstalledAndCleared()
-    {
-        var remote = await CatalogUpdateService.FetchRemoteManifestAsync();
-        Assert.True(CatalogUpdateService.IsCatalogUpdateRequired(CatalogUpdateService.GetCurrentCatalogManifest(), remote));
-
-        await CatalogUpdateService.InstallRemoteCatalogAsync();
-
-        Assert.True(CatalogPackageService.HasUsableInstalledCatalog());
-        Assert.Equal(_web.CatalogVersion, CatalogUpdateService.GetCurrentCatalogVersion());
-        Assert.False(CatalogUpdateService.IsCatalogUpdateRequired(CatalogUpdateService.GetCurrentCatalogManifest(), remote));
-        Assert.Equal("[]", File.ReadAllText(CatalogPathProvider.GetCatalogFilePath(Path.Combine("cfg", "m6", "can-configs.json"))));
-
-        CatalogPackageService.ClearInstalledCatalog();
-        Assert.False(CatalogPackageService.HasUsableInstalledCatalog());
-        Assert.True(CatalogUpdateService.IsCatalogUpdateRequired(CatalogUpdateService.GetCurrentCatalogManifest(), remote));
-    }
-
-    [Fact]
     public async Task CorruptCatalogPackageIsRefusedByItsHash()
     {
         _web.CatalogPackage[_web.CatalogPackage.Length / 2] ^= 0xFF;
@@ -57,20 +37,6 @@ public sealed class WebServicesTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => CatalogUpdateService.InstallRemoteCatalogAsync());
         Assert.Equal("Catalog package checksum does not match manifest.", error.Message);
         Assert.False(CatalogPackageService.HasUsableInstalledCatalog());
-    }
-
-    /// <summary>MainViewModel's check offers the remote version when it differs from this one.</summary>
-    [Fact]
-    public async Task ApplicationUpdateIsOfferedForANewerVersionOnly()
-    {
-        var current = new Version(ApplicationUpdateService.CurrentApplicationVersion()).ToString(3);
-        _web.ApplicationVersion = current;
-        Assert.Equal(current, (await ApplicationUpdateService.FetchRemoteManifestAsync()).Version);
-
-        _web.ApplicationVersion = "9.1.0";
-        var newer = await ApplicationUpdateService.FetchRemoteManifestAsync();
-        Assert.Equal("9.1.0", newer.Version);
-        Assert.StartsWith(_web.ApplicationUrl, newer.PackageUrl);
     }
 
     [Fact]

@@ -1,0 +1,208 @@
+using System.Text.Json;
+using TorveNia.Models;
+using TorveNia.Services;
+using TorveNia.Stubs;
+using TorveNia.ViewModels;
+
+namespace TorveNia.Tests;
+
+/// <summary>
+/// The view model's jobs as the screens start them, with no window (App.CurrentWindow is null),
+/// against the stand-ins. ConfigurationEntryViewModel builds brushes, which need WinRT, so the
+/// configuration list itself can't be filled here.
+/// </summary>
+public sealed class ViewModelTests : IDisposable
+{
+    private static readonly string AppStatePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelmetraManager", "appstate.json");
+
+    private readonly DirectoryInfo _files = Directory.CreateTempSubdirectory("torvenia-viewmodel");
+    private readonly WebServicesStandIn _web;
+
+    /// <summary>The web stand-in serves the shipped catalog with one more device family.</summary>
+    public ViewModelTests()
+    {
+        var catalog = _files.CreateSubdirectory("catalog").FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Catalog")))
+        {
+            File.Copy(file, Path.Combine(catalog, Path.GetFileName(file)));
+        }
+
+        File.WriteAllText(Path.Combine(catalog, "device.json"), File.ReadAllText(Path.Combine(catalog, "device.json")).Replace("]", """, { "label": "Melmetra 12", "code": 12, "image": "" }]"""));
+        _web = WebServicesStandIn.Start(catalog, "1.0.0");
+        CatalogUpdateService.BaseUrl = _web.CatalogUrl;
+        ApplicationUpdateService.BaseUrl = _web.ApplicationUrl;
+    }
+
+    public void Dispose()
+    {
+        _web.Dispose();
+        CatalogPackageService.ClearInstalledCatalog();
+        if (File.Exists(AppStatePath))
+        {
+            File.Delete(AppStatePath);
+        }
+
+        UiLanguageService.Instance.SetLanguage("EN");
+        _files.Delete(recursive: true);
+    }
+
+    [Fact]
+    public async Task SavesSettingsToAFileAndLoadsThemBack()
+    {
+        var path = Path.Combine(_files.FullName, "settings.json");
+        var viewModel = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = "7000", RepositoryUser = "fleet" };
+
+        await viewModel.SaveSettingsAsync(path);
+        viewModel.ServerAddress = "127.0.0.2";
+        viewModel.RepositoryUser = "other";
+        await viewModel.LoadSettingsAsync(path);
+
+        Assert.Equal("127.0.0.1", viewModel.ServerAddress);
+        Assert.Equal("7000", viewModel.ServerPort);
+        Assert.Equal("fleet", viewModel.RepositoryUser);
+    }
+
+    [Fact]
+    public async Task KeepsTheAppStateForTheNextStart()
+    {
+        using var server = RemoteServerStandIn.Start(tls: false);
+        var settingsPath = Path.Combine(_files.FullName, "settings.json");
+        var first = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password };
+        await first.SaveSettingsAsync(settingsPath);
+        first.SelectedLanguage = "PL";
+        first.RememberConfigurationFilePath(Path.Combine(_files.FullName, "fleet.xml"));
+        await Task.Delay(200);
+        // A thumbprint the user trusted earlier, as the trust prompt stores it.
+        var state = JsonSerializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(AppStatePath))!;
+        state["TrustedServerThumbprints"] = new Dictionary<string, string> { ["127.0.0.1"] = "AB12" };
+        File.WriteAllText(AppStatePath, JsonSerializer.Serialize(state));
+
+        var next = new MainViewModel();
+        await next.InitializeAsync();
+        next.RememberDallasFilePath(Path.Combine(_files.FullName, "keys.xml"));
+        await Task.Delay(200);
+        var third = new MainViewModel();
+        await third.InitializeAsync();
+
+        Assert.Equal("PL", third.SelectedLanguage);
+        Assert.Equal(_files.FullName, third.GetLastConfigurationFilePath());
+        Assert.Equal(_files.FullName, third.GetLastDallasFilePath());
+        Assert.Equal("AB12", third.ServerTrustedThumbprint);
+        Assert.Equal(server.Devices.Count, third.DeviceTree[1].Children.Count);
+    }
+
+    [Fact]
+    public async Task InstallsACatalogUpdateThenClearsIt()
+    {
+        var viewModel = new MainViewModel();
+
+        var check = await viewModel.CheckForCatalogUpdateAsync(CancellationToken.None);
+        Assert.True(check.UpdateAvailable);
+        await viewModel.InstallCatalogUpdateAsync();
+        Assert.Equal(_web.CatalogVersion, viewModel.CurrentCatalogVersionText);
+        Assert.False(viewModel.IsCatalogUpdateAvailable);
+        Assert.Contains("Melmetra 12", viewModel.DeviceFamilies);
+
+        await viewModel.ClearInstalledCatalogAsync();
+        Assert.Equal(CatalogPackageService.TryReadBundledManifest()!.Version, viewModel.CurrentCatalogVersionText);
+        Assert.DoesNotContain("Melmetra 12", viewModel.DeviceFamilies);
+    }
+
+    [Fact]
+    public async Task OffersAnApplicationUpdateOnlyForAnotherVersion()
+    {
+        var viewModel = new MainViewModel();
+        _web.ApplicationVersion = new Version(ApplicationUpdateService.CurrentApplicationVersion()).ToString(3);
+        Assert.False((await viewModel.CheckForApplicationUpdateAsync(CancellationToken.None)).UpdateAvailable);
+
+        _web.ApplicationVersion = "9.1.0";
+        var newer = await viewModel.CheckForApplicationUpdateAsync(CancellationToken.None);
+
+        Assert.True(newer.UpdateAvailable);
+        Assert.Equal("9.1.0", newer.AvailableVersion);
+    }
+
+    [Fact]
+    public async Task ReadsFirmwareAndParametersOfALocalDevice()
+    {
+        using var device = DeviceStandIn.Start();
+        var viewModel = new MainViewModel();
+        await viewModel.SelectDeviceAsync(new DeviceSummary
+        {
+            DeviceId = device.PortPath,
+            Name = device.PortPath,
+            Description = "Local serial device",
+            Identifier = "Probe on selection",
+            FirmwareVersion = "Unknown",
+            Endpoint = device.PortPath,
+            LastSeen = string.Empty,
+            Notes = string.Empty,
+            ConnectionKind = ConnectionKind.LocalSerial,
+            FamilyCode = 0
+        });
+
+        await viewModel.RefreshFirmwareAsync();
+        await viewModel.RefreshParametersAsync();
+
+        Assert.Equal("6.2.15", viewModel.FirmwareEntries.Single(entry => entry.Pid == 1).Version);
+        Assert.Equal(6, viewModel.SelectedDevice!.FamilyCode);
+        Assert.Equal(["Supply voltage", "GSM signal", "Temperature", "Odometer"], viewModel.ParameterEntries.Select(entry => entry.DisplayName));
+        Assert.Equal("V", viewModel.ParameterEntries[0].InlineHint);
+        Assert.True(viewModel.TryPrepareLocalFirmwareClear(out var imei, out _));
+        Assert.Equal(device.Imei, imei);
+
+        await viewModel.ClearBlackBoxAsync();
+        Assert.Equal(0, device.BlackBoxRecords);
+    }
+
+    [Fact]
+    public async Task UploadsExtensionFirmwareFromTheRepositoryToARemoteDevice()
+    {
+        using var server = RemoteServerStandIn.Start(tls: false);
+        using var repository = RepositoryStandIn.Start();
+        var viewModel = new MainViewModel
+        {
+            ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password,
+            RepositoryAddress = "127.0.0.1", RepositoryPort = repository.Port.ToString(), RepositoryUser = RepositoryStandIn.User, RepositoryPassword = RepositoryStandIn.Password
+        };
+        await viewModel.RefreshWorkspaceAsync();
+        await viewModel.SelectDeviceAsync(viewModel.DeviceTree[1].Children[0].Device);
+        var canModule = viewModel.GetExtensionFirmwareOperations().Single(operation => operation.Name == "CAN module");
+
+        var packages = await viewModel.GetExtensionRepositoryFirmwareEntriesAsync(canModule);
+        await viewModel.UploadExtensionFirmwareFromRepositoryAsync(canModule, packages[0].Name, CancellationToken.None, null!);
+
+        Assert.True(server.Devices[0].InstalledExtensions.ContainsKey(canModule.FirmwarePid));
+    }
+
+    [Theory]
+    [InlineData("1")]
+    [InlineData("1,2,3")]
+    [InlineData("1,,2")]
+    [InlineData("-1,0")]
+    [InlineData("1.5,0")]
+    [InlineData("4294967296,0")]
+    public async Task RefusesBadAdvancedInputBeforeSending(string input)
+    {
+        var viewModel = new MainViewModel();
+        var outputs = viewModel.AdvancedOperations.Single(operation => operation.Name == "Digital outputs");
+        var remote = new DeviceSummary
+        {
+            DeviceId = "356307042441021",
+            Name = "356307042441021",
+            Description = "Truck 12",
+            Identifier = "IMEI 356307042441021",
+            FirmwareVersion = "6.10.160",
+            Endpoint = "tcp://127.0.0.1:1",
+            LastSeen = string.Empty,
+            Notes = string.Empty,
+            ConnectionKind = ConnectionKind.RemoteServer,
+            FamilyCode = 6,
+            VersionNumber = 6010160
+        };
+
+        await Assert.ThrowsAsync<FormatException>(() => viewModel.ExecuteAdvancedBatchSetAsync(remote, outputs, input, CancellationToken.None, null!));
+        Assert.Empty(viewModel.AdvancedLog);
+    }
+}
