@@ -589,6 +589,8 @@ public sealed class UiTextCatalog
 
     public string ConfigurationHistoryIdentifier => Choose("Identifier", "Identyfikator");
 
+    public string ConfigurationHistoryKindId => "ID";
+
     public string ConfigurationHistorySearch => Choose("Search", "Szukaj");
 
     public string ConfigurationHistoryDownload => Choose("Download", "Pobierz");
