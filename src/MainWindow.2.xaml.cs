@@ -24,7 +24,6 @@ using Windows.Graphics;
 using Windows.System;
 using Windows.UI;
 using Windows.UI.Core;
-using LoggerService = TorveNia.Services.LoggerService;
 using WinRT.Interop;
 
 namespace TorveNia;
@@ -228,7 +227,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         // For a local device that is currently selected, the value comes from the firmware entry
         // whose Pid is 40, when it is not blank; in every other case the identifier is used with
         // any "IMEI " prefix removed.
-        if (device.ConnectionKind is ConnectionKind.LocalSerial or ConnectionKind.LocalTcp)
+        if (device.ConnectionKind is ConnectionKind.LocalSerial or ConnectionKind.LocalUsb)
         {
             var selectedDevice = ViewModel.SelectedDevice;
             if (selectedDevice != null && string.Equals(selectedDevice.DeviceId, device.DeviceId, StringComparison.Ordinal))
@@ -465,7 +464,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         sender.Flyout?.ShowAt(sender);
     }
 
-    private async void SerialPortWatcherTimer_Tick(DispatcherQueueTimer sender, object args)
+    private async void SerialPortWatcherTimer_Tick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
     {
         // The tick is skipped while a refresh is already running or the view model is busy; the
         // signature is then compared on a later tick.

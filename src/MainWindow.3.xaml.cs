@@ -3,9 +3,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using TorveNia.Logic;
 using TorveNia.Models;
-using TorveNia.Modules;
 using TorveNia.Services;
 using System;
 using System.Collections.Generic;
@@ -646,15 +644,15 @@ namespace TorveNia
 
         private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(MainWindowViewModel.SelectedAppTheme))
+            if (e.PropertyName == nameof(ViewModels.MainViewModel.SelectedAppTheme))
             {
                 ApplyRequestedTheme();
             }
-            if (e.PropertyName == nameof(MainWindowViewModel.Progress))
+            if (e.PropertyName == nameof(ViewModels.MainViewModel.Progress))
             {
                 UpdateProgressBarVisibility();
             }
-            if (e.PropertyName == nameof(MainWindowViewModel.DeviceTreeRevision))
+            if (e.PropertyName == nameof(ViewModels.MainViewModel.DeviceTreeRevision))
             {
                 BuildDeviceTree();
             }
@@ -723,7 +721,7 @@ namespace TorveNia
             SetConfigurationOverlayWidth(DefaultConfigurationOverlayWidth);
             ConfigurationEditorHost.Content = _activeConfigurationEditor;
             ConfigurationEditorOverlay.Visibility = Visibility.Visible;
-            PlayConfigurationEditorAnimation(show: true, onCompleted: null);
+            PlayConfigurationEditorAnimation(isOpening: true, onCompleted: null);
 
             return _configurationEditorTaskSource.Task;
         }

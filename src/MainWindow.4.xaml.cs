@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
         CloseExtensionFirmwareUpgrade((selectedOperation, selectedName));
     }
 
-    private void CloseConfigurationEditor(string? result)
+    private void CloseConfigurationEditor(string? result = null)
     {
         if (_activeConfigurationEditor is not null)
         {
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
         });
     }
 
-    private void CloseRepositoryConfiguration(string? result)
+    private void CloseRepositoryConfiguration(string? result = null)
     {
         if (_activeRepositoryConfigurationPanel is not null)
         {
@@ -383,7 +383,7 @@ public sealed partial class MainWindow : Window
         });
     }
 
-    private void CloseExtensionFirmwareUpgrade((AdvancedOperationDefinition Operation, string EntryName)? result)
+    private void CloseExtensionFirmwareUpgrade((AdvancedOperationDefinition Operation, string EntryName)? result = null)
     {
         if (_activeExtensionFirmwareUpgradePanel is not null)
         {

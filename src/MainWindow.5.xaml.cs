@@ -36,6 +36,8 @@ public partial class MainWindow : Window
         FirmwareFilterCondition? Firmware,
         int? FamilyCode)
     {
+        public bool HasFilter => !string.IsNullOrWhiteSpace(Text) || Firmware is not null || FamilyCode is not null;
+
         /// <summary>
         /// One shared instance; its positional properties are init-only, so callers cannot modify
         /// it.

@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using TorveNia.Helpers;
 using TorveNia.Models;
 using TorveNia.ViewModels;
 using Windows.Graphics;
@@ -593,7 +592,7 @@ public sealed partial class MainWindow
         await SelectTreeItemAsync(item);
         // Local devices refresh everything. Remote devices read only the selected tab. Other
         // connection kinds only get selected.
-        if (item.Device.ConnectionKind == ConnectionKind.Local)
+        if (item.Device.ConnectionKind is ConnectionKind.LocalSerial or ConnectionKind.LocalUsb)
         {
             await ViewModel.RefreshAllLocalDataAsync();
             return;

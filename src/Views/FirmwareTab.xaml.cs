@@ -225,13 +225,13 @@ public sealed partial class FirmwareTab : UserControl
         {
             var panel = new ExtensionFirmwareUpgradePanel(ViewModel, ViewModel.GetExtensionFirmwareOperations());
             var selection = await mainWindow.ShowExtensionFirmwareUpgradeAsync(panel);
-            // A null selection or a blank label means the panel was dismissed.
-            if (selection == null || string.IsNullOrWhiteSpace(selection.Value.Label))
+            // A null selection or a blank entry name means the panel was dismissed.
+            if (selection == null || string.IsNullOrWhiteSpace(selection.Value.EntryName))
             {
                 return;
             }
-            await ShowFirmwareUploadDialogAsync(selection.Value.Label, (cancellationToken, progress) =>
-                ViewModel.UploadExtensionFirmwareFromRepositoryAsync(selection.Value.Operation, selection.Value.Label, cancellationToken, progress));
+            await ShowFirmwareUploadDialogAsync(selection.Value.EntryName, (cancellationToken, progress) =>
+                ViewModel.UploadExtensionFirmwareFromRepositoryAsync(selection.Value.Operation, selection.Value.EntryName, cancellationToken, progress));
         }
         catch (Exception ex)
         {
