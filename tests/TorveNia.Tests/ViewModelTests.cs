@@ -176,6 +176,23 @@ public sealed class ViewModelTests : IDisposable
         Assert.True(server.Devices[0].InstalledExtensions.ContainsKey(canModule.FirmwarePid));
     }
 
+    /// <summary>The background update needs firmware 6.2.0 on family 6 (shipped advanced.json).</summary>
+    [Theory]
+    [InlineData(6, 6002000u, true)]
+    [InlineData(6, 6001999u, false)]
+    [InlineData(5, 5009000u, false)]
+    public async Task OffersAnAdvancedOperationByFamilyAndFirmware(int familyCode, uint version, bool available)
+    {
+        // No server answers here: the selection's background read fails at once and is skipped.
+        var viewModel = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = "9" };
+        viewModel.SelectedAdvancedOperation = viewModel.AdvancedOperations.Single(operation => operation.Name == "Firmware background update");
+        await viewModel.SelectDeviceAsync(Remote(familyCode, version));
+
+        Assert.Equal(available, viewModel.CanUseAdvancedSet);
+        Assert.Equal(available, viewModel.IsFirmwareBackgroundUpgradeAvailable());
+        Assert.Equal(available, string.IsNullOrEmpty(viewModel.AdvancedAvailabilityWarningTooltipText));
+    }
+
     [Theory]
     [InlineData("1")]
     [InlineData("1,2,3")]
@@ -187,22 +204,23 @@ public sealed class ViewModelTests : IDisposable
     {
         var viewModel = new MainViewModel();
         var outputs = viewModel.AdvancedOperations.Single(operation => operation.Name == "Digital outputs");
-        var remote = new DeviceSummary
-        {
-            DeviceId = "356307042441021",
-            Name = "356307042441021",
-            Description = "Truck 12",
-            Identifier = "IMEI 356307042441021",
-            FirmwareVersion = "6.10.160",
-            Endpoint = "tcp://127.0.0.1:1",
-            LastSeen = string.Empty,
-            Notes = string.Empty,
-            ConnectionKind = ConnectionKind.RemoteServer,
-            FamilyCode = 6,
-            VersionNumber = 6010160
-        };
 
-        await Assert.ThrowsAsync<FormatException>(() => viewModel.ExecuteAdvancedBatchSetAsync(remote, outputs, input, CancellationToken.None, null!));
+        await Assert.ThrowsAsync<FormatException>(() => viewModel.ExecuteAdvancedBatchSetAsync(Remote(6, 6010160), outputs, input, CancellationToken.None, null!));
         Assert.Empty(viewModel.AdvancedLog);
     }
+
+    private static DeviceSummary Remote(int familyCode, uint version) => new()
+    {
+        DeviceId = "356307042441021",
+        Name = "356307042441021",
+        Description = "Truck 12",
+        Identifier = "IMEI 356307042441021",
+        FirmwareVersion = DelphiCatalogService.FormatVersion(version),
+        Endpoint = "tcp://127.0.0.1:9",
+        LastSeen = string.Empty,
+        Notes = string.Empty,
+        ConnectionKind = ConnectionKind.RemoteServer,
+        FamilyCode = familyCode,
+        VersionNumber = version
+    };
 }
