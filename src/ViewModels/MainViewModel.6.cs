@@ -737,7 +737,23 @@ public sealed partial class MainViewModel : ObservableObject
         AppendDebug($"Settings imported from {filePath}");
     }
 
+    private static readonly SemaphoreSlim AppStateSaveLock = new(1, 1);
+
     private async Task SaveAppStateAsync()
+    {
+        // Saves started without awaiting would overlap and interleave their writes; one at a time.
+        await AppStateSaveLock.WaitAsync();
+        try
+        {
+            await WriteAppStateAsync();
+        }
+        finally
+        {
+            AppStateSaveLock.Release();
+        }
+    }
+
+    private async Task WriteAppStateAsync()
     {
         // CreateDirectory does nothing when the folder exists, so each save may call it.
         Directory.CreateDirectory(AppStateDirectoryPath);

@@ -69,10 +69,10 @@ public sealed class ViewModelTests : IDisposable
         using var server = RemoteServerStandIn.Start(tls: false);
         var settingsPath = Path.Combine(_files.FullName, "settings.json");
         var first = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password };
-        await first.SaveSettingsAsync(settingsPath);
         first.SelectedLanguage = "PL";
         first.RememberConfigurationFilePath(Path.Combine(_files.FullName, "fleet.xml"));
-        await Task.Delay(200);
+        // The two saves above are not awaited; this one runs after them and is awaited.
+        await first.SaveSettingsAsync(settingsPath);
         // A thumbprint the user trusted earlier, as the trust prompt stores it.
         var state = JsonSerializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(AppStatePath))!;
         state["TrustedServerThumbprints"] = new Dictionary<string, string> { ["127.0.0.1"] = "AB12" };
@@ -81,7 +81,7 @@ public sealed class ViewModelTests : IDisposable
         var next = new MainViewModel();
         await next.InitializeAsync();
         next.RememberDallasFilePath(Path.Combine(_files.FullName, "keys.xml"));
-        await Task.Delay(200);
+        await next.SaveSettingsAsync(settingsPath);
         var third = new MainViewModel();
         await third.InitializeAsync();
 
