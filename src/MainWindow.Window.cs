@@ -107,7 +107,6 @@ public sealed partial class MainWindow
     private async void RootGrid_Loaded(object sender, RoutedEventArgs e)
     {
         RootGrid.Loaded -= RootGrid_Loaded;
-        ApplyRequestedTheme();
         await ViewModel.InitializeAsync();
         BuildDeviceTree();
         _lastLocalDeviceSignature = await GetLocalDeviceSignatureAsync();

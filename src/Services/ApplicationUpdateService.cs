@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace TorveNia.Services;
 
@@ -13,8 +12,6 @@ internal static class ApplicationUpdateService
     {
         Timeout = TimeSpan.FromSeconds(30)
     };
-
-    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>
     /// Used when a call names no base URL; settable like CatalogUpdateService.BaseUrl.
@@ -33,18 +30,15 @@ internal static class ApplicationUpdateService
         log?.Invoke($"Application update HTTP response: {(int)response.StatusCode} {response.ReasonPhrase}");
         response.EnsureSuccessStatusCode();
 
-        return await response.Content.ReadFromJsonAsync<ApplicationManifest>(JsonOptions, cancellationToken).ConfigureAwait(false)
+        return await response.Content.ReadFromJsonAsync<ApplicationManifest>(cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidOperationException("Remote application manifest is empty or invalid.");
     }
 
     /// <summary>
-    /// The assembly version in three parts (major.minor.build), the form the update check compares
-    /// with the remote version.
+    /// The application version without its "+commit" or "-suffix", the form the update check
+    /// compares with the remote version.
     /// </summary>
-    public static string CurrentApplicationVersion()
-    {
-        return (typeof(ApplicationUpdateService).Assembly.GetName().Version ?? new Version(1, 0, 0)).ToString(3);
-    }
+    public static string CurrentApplicationVersion() => CatalogPackageService.CurrentApplicationVersion.Split('+', '-')[0].Trim();
 
     /// <summary>
     /// Reads ReleaseNotes/&lt;version&gt;.&lt;language&gt;.md beside the program, one item per

@@ -8,7 +8,7 @@ namespace TorveNia.Services;
 /// Opens the value editor a configuration entry's EditorId names, with the editor definitions and
 /// choice lists from the catalog file editors.json.
 /// </summary>
-public sealed class ConfigurationDialogService
+public sealed class ConfigurationDialogService : IConfigurationValueEditor
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 

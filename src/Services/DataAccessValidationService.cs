@@ -4,7 +4,8 @@ namespace TorveNia.Services;
 
 /// <summary>
 /// Asks the vendor's web service whether a device's AccessKey (configuration PID 0x00B9) is valid
-/// for its IMEI, under the remote-server account.
+/// for its IMEI, under the remote-server account. The service is the one at
+/// AccessKeyGenerationService.BaseUrl.
 /// </summary>
 internal static class DataAccessValidationService
 {
@@ -12,11 +13,6 @@ internal static class DataAccessValidationService
     {
         Timeout = TimeSpan.FromSeconds(30)
     };
-
-    /// <summary>
-    /// Settable like CatalogUpdateService.BaseUrl.
-    /// </summary>
-    public static string BaseUrl { get; set; } = "https://cdn.vendor.example/skautmanager/accesskey";
 
     /// <summary>
     /// True or false is the server's verdict. Null means no verdict: the server refused the request
@@ -30,7 +26,7 @@ internal static class DataAccessValidationService
         Action<string>? log,
         CancellationToken cancellationToken)
     {
-        var uri = new Uri($"{BaseUrl.Trim().TrimEnd('/')}/verify", UriKind.Absolute);
+        var uri = new Uri($"{AccessKeyGenerationService.BaseUrl.Trim().TrimEnd('/')}/verify", UriKind.Absolute);
         log?.Invoke($"AccessKey validation HTTP POST: {uri}");
         using var response = await HttpClient.PostAsJsonAsync(uri, new { user, password, imei, accessKey }, cancellationToken).ConfigureAwait(false);
         log?.Invoke($"AccessKey validation HTTP response: {(int)response.StatusCode} {response.ReasonPhrase}");

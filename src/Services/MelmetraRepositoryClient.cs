@@ -18,7 +18,9 @@ namespace TorveNia.Services;
 /// </summary>
 public sealed class MelmetraRepositoryClient
 {
-    /// <summary>Main firmware; other package types are extension firmware.</summary>
+    /// <summary>
+    /// Main firmware; other package types are extension firmware.
+    /// </summary>
     private const int MainFirmwareType = 1;
 
     private static readonly HttpClient HttpClient = new()
@@ -175,7 +177,9 @@ public sealed class MelmetraRepositoryClient
 
     private static string ConfigurationPath(int deviceCode, string fileName) => $"configurations/{deviceCode}/{Uri.EscapeDataString(fileName)}";
 
-    /// <summary>"a.b.c" packed as a*10^6+b*10^3+c, the form the repository lists versions in.</summary>
+    /// <summary>
+    /// "a.b.c" packed as a*10^6+b*10^3+c, the form the repository lists versions in.
+    /// </summary>
     private static uint? ParseVersionNumber(string? text)
     {
         var parts = (text ?? string.Empty).Split('.', StringSplitOptions.TrimEntries);

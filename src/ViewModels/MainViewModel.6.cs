@@ -32,6 +32,8 @@ public sealed partial class MainViewModel : ObservableObject
 {
     private static readonly TimeSpan DebugLogFlushDelay = TimeSpan.FromMilliseconds(250);
 
+    private static readonly SemaphoreSlim AppStateSaveLock = new(1, 1);
+
     private static readonly JsonSerializerOptions AdvancedCatalogJsonOptions = new()
     {
         PropertyNameCaseInsensitive = true
@@ -737,8 +739,6 @@ public sealed partial class MainViewModel : ObservableObject
         AppendDebug($"Settings imported from {filePath}");
     }
 
-    private static readonly SemaphoreSlim AppStateSaveLock = new(1, 1);
-
     private async Task SaveAppStateAsync()
     {
         // Saves started without awaiting would overlap and interleave their writes; one at a time.
@@ -822,7 +822,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private static DuplicateFilterEntry? ParseDuplicateFilterEntry(ConfigurationEntryViewModel entry)
         => TryParseLeadingConfigurationPair(entry.Value, out var parameterId, out var parameterIndex) && parameterId > 0
-            ? new DuplicateFilterEntry(entry, parameterId, parameterIndex, ConfigurationParameterNameCatalog.ResolveInlineHint(entry.EditorId, entry.Value))
+            ? new DuplicateFilterEntry(entry, parameterId, parameterIndex, entry.InlineHint)
             : null;
 
     private sealed class AppSettingsFile

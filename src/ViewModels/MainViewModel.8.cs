@@ -223,7 +223,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 int architectureLogCount = CatalogPackageService.GetSupportedArchitectures(installedManifest, CatalogPackageService.PackageKindCfg).Length;
                 int v2LogCount = CatalogPackageService.GetSupportedArchitectures(installedManifest, CatalogPackageService.PackageKindV2).Length;
-                AppendDebug($"Installed catalog {installedManifest.Version} with {architectureLogCount} cfg architectures, {v2LogCount} v2 architectures and {installedManifest.Files.Count} directives.");
+                AppendDebug($"Installed catalog {installedManifest.Version} with {architectureLogCount} cfg architectures, {v2LogCount} v2 architectures and {installedManifest.Files.Count} files.");
             }).ConfigureAwait(false);
             return true;
         }

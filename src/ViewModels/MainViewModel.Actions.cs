@@ -222,7 +222,7 @@ public sealed partial class MainViewModel : ObservableObject
             ? activeEntries
             : activeEntries.Where(entry => entry.IsDirty || !entry.ExistsOnDevice).ToList();
 
-        var invalid = activeEntries.Where(entry => !string.IsNullOrWhiteSpace(entry.ValidationError)).Select(entry => entry.Name).ToList();
+        var invalid = activeEntries.Where(entry => entry.HasValidationError).Select(entry => entry.Name).ToList();
         if (invalid.Count > 0)
         {
             StatusText = UiLanguageService.Instance.Texts.ValidationFailedFor(string.Join(", ", invalid));

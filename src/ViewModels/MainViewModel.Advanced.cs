@@ -6,7 +6,7 @@ using TorveNia.Services;
 
 namespace TorveNia.ViewModels;
 
-public sealed partial class MainViewModel
+public sealed partial class MainViewModel : ObservableObject
 {
     /// <summary>
     /// Reads the Advanced operations from the catalog file advanced.json. Descriptions follow the
@@ -179,7 +179,7 @@ public sealed partial class MainViewModel
     }
 
     /// <summary>
-    /// Operations without a value to send write an empty value list.
+    /// The tab calls this for an operation without Set; the batch set refuses it.
     /// </summary>
     public Task ExecuteAdvancedSetAsync() => ExecuteAdvancedSetAsync(string.Empty);
 

@@ -35,7 +35,6 @@ public sealed class RepositoryConfigurationPanel : UserControl
     private readonly Button _secondaryButton;
     private readonly Button _primaryButton;
     private IReadOnlyList<RepositoryConfigurationInfo> _entries;
-    private string? _secondaryButtonToolTip;
     private bool _secondaryButtonAvailabilityEnabled = true;
 
     public event EventHandler? CloseRequested;
@@ -79,12 +78,8 @@ public sealed class RepositoryConfigurationPanel : UserControl
 
     public string SecondaryButtonToolTip
     {
-        get => _secondaryButtonToolTip ?? string.Empty;
-        set
-        {
-            _secondaryButtonToolTip = value;
-            ToolTipService.SetToolTip(_secondaryButton, value);
-        }
+        get => ToolTipService.GetToolTip(_secondaryButton) as string ?? string.Empty;
+        set => ToolTipService.SetToolTip(_secondaryButton, value);
     }
 
     /// <summary>

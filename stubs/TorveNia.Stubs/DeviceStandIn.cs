@@ -63,8 +63,6 @@ public sealed class DeviceStandIn : IDisposable
 
     public int BlackBoxRecords { get; set; } = 1500;
 
-    public int Restarts { get; private set; }
-
     /// <summary>The last firmware image accepted, padded to whole 256-byte records.</summary>
     public byte[]? InstalledFirmware { get; private set; }
 
@@ -219,7 +217,7 @@ public sealed class DeviceStandIn : IDisposable
 
         if (pid == 0xFFFE)
         {
-            Restarts++;
+            // A restart: nothing to keep.
             return Ack(id);
         }
 
@@ -275,18 +273,12 @@ public sealed class DeviceStandIn : IDisposable
 
     private byte[] FirmwareChecksum(byte id, ushort records, ushort crc1, ushort crc2)
     {
-        ushort sum1 = 0;
-        ushort sum2 = 0;
-        foreach (var value in _upload.SelectMany(block => block))
-        {
-            sum1 = (ushort)(sum1 + value);
-            sum2 = (ushort)(sum2 + sum1);
-        }
-
+        var image = _upload.SelectMany(block => block).ToArray();
+        var (sum1, sum2) = RunningSums(image);
         var accepted = records == _upload.Count && records > 0 && sum1 == crc1 && sum2 == crc2;
         if (accepted)
         {
-            InstalledFirmware = _upload.SelectMany(block => block).ToArray();
+            InstalledFirmware = image;
         }
 
         _upload.Clear();
@@ -295,21 +287,41 @@ public sealed class DeviceStandIn : IDisposable
 
     private byte[] DallasChecksum(byte id, ushort records, uint crc32)
     {
-        var data = _upload.SelectMany(block => block).ToArray().AsSpan();
+        var data = WithoutDallasPadding(_upload.SelectMany(block => block).ToArray());
+        var accepted = records == _upload.Count && records > 0 && Crc32.HashToUInt32(data) == crc32;
+        if (accepted)
+        {
+            InstalledDallas = data;
+        }
+
+        _upload.Clear();
+        return accepted ? Ack(id) : Nak(id, ErrorChecksum, records, 0);
+    }
+
+    /// <summary>crc1 += b; crc2 += crc1, both wrapping at 16 bits.</summary>
+    internal static (ushort Sum1, ushort Sum2) RunningSums(byte[] data)
+    {
+        ushort sum1 = 0;
+        ushort sum2 = 0;
+        foreach (var value in data)
+        {
+            sum1 = (ushort)(sum1 + value);
+            sum2 = (ushort)(sum2 + sum1);
+        }
+
+        return (sum1, sum2);
+    }
+
+    /// <summary>A Dallas list is sent padded with 0xFF to whole records; its CRC32 covers the list alone.</summary>
+    internal static byte[] WithoutDallasPadding(byte[] data)
+    {
         var end = data.Length;
         while (end > 0 && data[end - 1] == 0xFF)
         {
             end--;
         }
 
-        var accepted = records == _upload.Count && records > 0 && Crc32.HashToUInt32(data[..end]) == crc32;
-        if (accepted)
-        {
-            InstalledDallas = data[..end].ToArray();
-        }
-
-        _upload.Clear();
-        return accepted ? Ack(id) : Nak(id, ErrorChecksum, records, 0);
+        return data[..end];
     }
 
     private static byte[] Ack(byte id) => Reply(id, 11, null, []);

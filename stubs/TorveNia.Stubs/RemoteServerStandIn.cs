@@ -214,11 +214,7 @@ public sealed class RemoteServerStandIn : IDisposable
                     }
                 }
             }
-            else if (pid == 0xFFFE)
-            {
-                device.Restarts++;
-            }
-            else
+            else if (pid != 0xFFFE) // 0xFFFE is a restart: nothing to keep.
             {
                 var index = device.Configuration.FindIndex(record => record.Pid == pid);
                 if (index >= 0)
@@ -307,40 +303,21 @@ public sealed class RemoteServerStandIn : IDisposable
 
     private static bool SumsMatch(byte[] data, byte[] payload)
     {
-        var (sum1, sum2) = RunningSums(data);
+        var (sum1, sum2) = DeviceStandIn.RunningSums(data);
         return sum1 == BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(2)) &&
                sum2 == BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(4));
     }
 
     private static bool DallasMatches(RemoteDevice device, byte[] data, byte[] payload)
     {
-        var end = data.Length;
-        while (end > 0 && data[end - 1] == 0xFF)
-        {
-            end--;
-        }
-
-        var accepted = Crc32.HashToUInt32(data.AsSpan(0, end)) == BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(2));
+        var list = DeviceStandIn.WithoutDallasPadding(data);
+        var accepted = Crc32.HashToUInt32(list) == BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(2));
         if (accepted)
         {
-            device.InstalledDallas = data[..end];
+            device.InstalledDallas = list;
         }
 
         return accepted;
-    }
-
-    /// <summary>crc1 += b; crc2 += crc1, both wrapping at 16 bits.</summary>
-    private static (ushort Sum1, ushort Sum2) RunningSums(byte[] data)
-    {
-        ushort sum1 = 0;
-        ushort sum2 = 0;
-        foreach (var value in data)
-        {
-            sum1 = (ushort)(sum1 + value);
-            sum2 = (ushort)(sum2 + sum1);
-        }
-
-        return (sum1, sum2);
     }
 
     /// <summary>
@@ -366,7 +343,7 @@ public sealed class RemoteServerStandIn : IDisposable
             if (upload.Count == total)
             {
                 var image = upload.SelectMany(block => block).ToArray();
-                var (sum1, sum2) = RunningSums(image);
+                var (sum1, sum2) = DeviceStandIn.RunningSums(image);
                 taken = count != 1 || crc == (((uint)sum2 << 16) | sum1);
                 if (taken)
                 {
@@ -413,8 +390,6 @@ public sealed class RemoteDevice(
 
     public int Mode { get; set; }
 
-    public int Restarts { get; set; }
-
     /// <summary>The last firmware image accepted, whole 256-byte records.</summary>
     public byte[]? InstalledFirmware { get; set; }
 
@@ -428,7 +403,7 @@ public sealed class RemoteDevice(
 
     internal List<byte[]> ExtensionUpload { get; } = [];
 
-    /// <summary>Status blocks: PID 1 the version number, 2 the build date, 40 the serial number.</summary>
+    /// <summary>Status blocks: PID 1 the version number, 2 the build date, 40 the IMEI.</summary>
     internal List<(ushort Pid, byte[] Payload)> Status() =>
     [
         (1, BitConverter.GetBytes(Version)),

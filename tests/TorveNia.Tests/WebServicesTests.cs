@@ -19,7 +19,6 @@ public sealed class WebServicesTests : IDisposable
         _web = WebServicesStandIn.Start(_catalog.FullName, "1.0.0");
         CatalogUpdateService.BaseUrl = _web.CatalogUrl;
         AccessKeyGenerationService.BaseUrl = _web.AccessKeyUrl;
-        DataAccessValidationService.BaseUrl = _web.AccessKeyUrl;
     }
 
     public void Dispose()
