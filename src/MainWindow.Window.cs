@@ -88,6 +88,8 @@ public sealed partial class MainWindow
         _serialPortWatcherTimer.Tick += SerialPortWatcherTimer_Tick;
 
         ViewModel.PropertyChanged += ViewModel_PropertyChanged;
+        // x:Bind reads Ui once, so the window's texts follow a language switch through Bindings.Update.
+        UiLanguageService.Instance.LanguageChanged += (_, _) => DispatcherQueue.TryEnqueue(Bindings.Update);
         UpdateBottomLogUiAvailability();
         RootGrid.Loaded += RootGrid_Loaded;
     }

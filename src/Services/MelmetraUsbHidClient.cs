@@ -203,15 +203,22 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
             // The frame is cut into output reports of the device's report size.
             var report = _device.CreateOutputReport();
             var chunkSize = (int)report.Data.Length - 2;
-            for (var offset = 0; offset < request.Length; offset += chunkSize)
+            try
             {
-                var data = new byte[report.Data.Length];
-                data[0] = (byte)report.Id;
-                data[1] = (byte)Math.Min(chunkSize, request.Length - offset);
-                Array.Copy(request, offset, data, 2, data[1]);
-                report.Data = data.AsBuffer();
-                await _device.SendOutputReportAsync(report).AsTask(timeoutCts.Token).ConfigureAwait(false);
-                report = _device.CreateOutputReport();
+                for (var offset = 0; offset < request.Length; offset += chunkSize)
+                {
+                    var data = new byte[report.Data.Length];
+                    data[0] = (byte)report.Id;
+                    data[1] = (byte)Math.Min(chunkSize, request.Length - offset);
+                    Array.Copy(request, offset, data, 2, data[1]);
+                    report.Data = data.AsBuffer();
+                    await _device.SendOutputReportAsync(report).AsTask(timeoutCts.Token).ConfigureAwait(false);
+                    report = _device.CreateOutputReport();
+                }
+            }
+            catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                throw new TimeoutException(DeviceNotRespondMessage, ex);
             }
 
             return await tcs.Task.ConfigureAwait(false);

@@ -179,6 +179,7 @@ public sealed partial class BatchJobPanel : UserControl
 
         Content = rootGrid;
         KeyDown += Panel_KeyDown;
+        Unloaded += BatchJobPanel_Unloaded;
     }
 
     private Grid CreateRow(BatchJobItem item)
@@ -306,11 +307,13 @@ public sealed partial class BatchJobPanel : UserControl
         _elapsedTextBlock.Text = UiLanguageService.Instance.Texts.DallasBatchElapsed(_elapsed.Elapsed.ToString(@"hh\:mm\:ss"));
     }
 
-    private void Close()
+    private void Close() => CloseRequested?.Invoke(this, EventArgs.Empty);
+
+    private void BatchJobPanel_Unloaded(object sender, RoutedEventArgs e)
     {
+        // The window can also remove the panel itself (Escape there), so the run stops on unload.
         _cancellationTokenSource?.Cancel();
         _elapsedTimer.Stop();
-        CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
     private void Panel_KeyDown(object sender, KeyRoutedEventArgs e)
