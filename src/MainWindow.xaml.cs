@@ -622,17 +622,17 @@ public sealed partial class MainWindow
             return;
         }
 
-        // Matching is on the literal tab header text. Any other header does nothing. The durations
-        // only set the pace of the simulated progress.
+        // Matching is on the tab header text in the current language. Any other header does nothing.
+        // The durations only set the pace of the simulated progress.
         switch (header)
         {
-            case "Configuration":
+            case var _ when header == Ui.TabConfiguration:
                 await ShowCancelableOperationAsync(Ui.ConfigurationRead, Ui.LoadingConfiguration(), ViewModel.ReadConfigurationAsync, TimeSpan.FromSeconds(36));
                 break;
-            case "Firmware":
+            case var _ when header == Ui.TabFirmware:
                 await ShowCancelableOperationAsync(Ui.FirmwareRead, Ui.LoadingFirmware(), ViewModel.RefreshFirmwareAsync, TimeSpan.FromSeconds(18));
                 break;
-            case "Parameters":
+            case var _ when header == Ui.TabParameters:
                 await ShowCancelableOperationAsync(Ui.ParametersRead, Ui.LoadingParameters(), ViewModel.RefreshParametersAsync, TimeSpan.FromSeconds(18));
                 break;
         }

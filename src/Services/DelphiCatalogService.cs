@@ -143,7 +143,7 @@ public sealed class DelphiCatalogService
             payload = record.Codec switch
             {
                 CodecHex => Convert.FromHexString(text.Replace(" ", string.Empty, StringComparison.Ordinal)),
-                CodecText when value.All(character => character is >= (char)0x20 and <= (char)0x7E) => Encoding.ASCII.GetBytes(value),
+                CodecText when value.All(character => character is >= (char)0x20 and <= (char)0x7E) => Encoding.ASCII.GetBytes(value.PadRight(record.Length, '\0')),
                 CodecText => throw new FormatException("only printable ASCII characters are allowed"),
                 CodecFlags => EncodeFlags(text, record.Length),
                 CodecUInt16List => Tokens(text).SelectMany(token => EncodeInteger(token, CodecUInt16)).ToArray(),

@@ -148,7 +148,17 @@ public sealed partial class MainViewModel : ObservableObject
 
     public async Task LoadSettingsAsync(string filePath)
     {
-        await ApplySettingsFileAsync(filePath, persistAsCurrent: true);
+        try
+        {
+            await ApplySettingsFileAsync(filePath, persistAsCurrent: true);
+        }
+        catch (Exception ex)
+        {
+            // Not JSON, "null" or another shape: the settings stay as they are.
+            StatusText = ex.Message;
+            return;
+        }
+
         StatusText = UiLanguageService.Instance.Texts.SettingsLoadedFrom(Path.GetFileName(filePath));
     }
 

@@ -767,8 +767,15 @@ public sealed partial class ConfigurationTab : UserControl
 			if (file is not null)
 			{
 				ViewModel?.RememberConfigurationFilePath(file.Path);
-				var overwrittenParameters = await ViewModel!.ImportConfigurationAsync(file.Path);
-				await ShowMergeImportSummaryAsync(overwrittenParameters);
+				try
+				{
+					var overwrittenParameters = await ViewModel!.ImportConfigurationAsync(file.Path);
+					await ShowMergeImportSummaryAsync(overwrittenParameters);
+				}
+				catch (Exception ex)
+				{
+					ViewModel!.StatusText = ex.Message;
+				}
 			}
 		}
 

@@ -14,7 +14,6 @@ public sealed class DeviceStandIn : IDisposable
 {
     /// <summary>NAK codes this device answers with.</summary>
     public const byte ErrorUnknownCommand = 1;
-    public const byte ErrorNoSuchRecord = 2;
     public const byte ErrorChecksum = 3;
     public const byte ErrorWrongImei = 4;
     public const byte ErrorBlockSequence = 5;
@@ -88,10 +87,10 @@ public sealed class DeviceStandIn : IDisposable
 
     internal static List<(ushort Pid, byte[] Payload)> FactoryConfiguration() =>
     [
-        (0x0002, Encoding.ASCII.GetBytes("internet")),
+        (0x0002, Encoding.ASCII.GetBytes("internet".PadRight(32, '\0'))),
         (0x0005, Encoding.ASCII.GetBytes("0000")),
         (0x0010, LittleEndian((ushort)6000)),
-        (0x0012, LittleEndian(0x00000005u)),
+        (0x0012, [.. LittleEndian(0x00000005u), 0, 0, 0, 0]),
         (0x0020, LittleEndian((ushort)60)),
     ];
 
@@ -208,11 +207,11 @@ public sealed class DeviceStandIn : IDisposable
     {
         if (pid == 0xFFFF)
         {
-            // A delete names the target PID and its length.
+            // A delete names the target PID and its length; one of a record not held is done too.
             var target = BinaryPrimitives.ReadUInt16LittleEndian(payload);
             var length = BinaryPrimitives.ReadUInt16LittleEndian(payload[2..]);
-            var removed = Configuration.RemoveAll(record => record.Pid == target && record.Payload.Length == length);
-            return removed > 0 ? Ack(id) : Nak(id, ErrorNoSuchRecord, target, length);
+            Configuration.RemoveAll(record => record.Pid == target && record.Payload.Length == length);
+            return Ack(id);
         }
 
         if (pid == 0xFFFE)

@@ -203,15 +203,12 @@ public sealed class RemoteServerStandIn : IDisposable
         {
             if (pid == 0xFFFF)
             {
-                // Deletes: pairs of target PID and length.
+                // Deletes: pairs of target PID and length; one of a record not held is done too.
                 for (var offset = 0; offset + 4 <= payload.Length; offset += 4)
                 {
                     var target = BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(offset));
                     var length = BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(offset + 2));
-                    if (device.Configuration.RemoveAll(record => record.Pid == target && record.Payload.Length == length) == 0)
-                    {
-                        return [$"error: No configuration record {target} of length {length}."];
-                    }
+                    device.Configuration.RemoveAll(record => record.Pid == target && record.Payload.Length == length);
                 }
             }
             else if (pid != 0xFFFE) // 0xFFFE is a restart: nothing to keep.

@@ -53,9 +53,9 @@ public sealed class WebServicesStandIn : IDisposable
     /// <summary>The application version app/manifest.json offers.</summary>
     public string ApplicationVersion { get; set; }
 
-    public string User { get; set; } = "service";
+    public string User { get; set; } = "operator";
 
-    public string Password { get; set; } = "service";
+    public string Password { get; set; } = "melmetra";
 
     /// <summary>Port 0 takes a free one.</summary>
     public static WebServicesStandIn Start(string catalogFolder, string applicationVersion, int port = 0)

@@ -123,7 +123,7 @@ public sealed class ManagerTests : IDisposable
         await _manager.ClearLocalBlackBoxAsync(_local, _settings, _device.Imei, CancellationToken.None);
         Assert.Equal(0, _device.BlackBoxRecords);
         await _manager.ClearLocalSettingsAsync(_local, _settings, _device.Imei, CancellationToken.None);
-        Assert.Equal("internet", Encoding.ASCII.GetString(_device.Configuration[0].Payload));
+        Assert.Equal("internet".PadRight(32, '\0'), Encoding.ASCII.GetString(_device.Configuration[0].Payload));
     }
 
     [Fact]
@@ -137,7 +137,7 @@ public sealed class ManagerTests : IDisposable
         var apn = configuration.Single(record => record.Name == "Apn");
         await _manager.WriteConfigurationListAsync(remote, [pin], [(apn, "fleet.apn")], _settings, CancellationToken.None);
         Assert.DoesNotContain(field.Configuration, record => record.Pid == 5);
-        Assert.Equal("fleet.apn", Encoding.ASCII.GetString(field.Configuration.Single(record => record.Pid == 2).Payload));
+        Assert.Equal("fleet.apn".PadRight(32, '\0'), Encoding.ASCII.GetString(field.Configuration.Single(record => record.Pid == 2).Payload));
 
         var firmware = await _manager.LoadFirmwareAsync(remote, _settings, CancellationToken.None);
         Assert.Equal("6.10.160", firmware.Single(record => record.Pid == 1).Version);

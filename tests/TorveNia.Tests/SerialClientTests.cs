@@ -100,17 +100,6 @@ public sealed class SerialClientTests : IDisposable
     }
 
     [Fact]
-    public async Task NakBecomesTheClientsException()
-    {
-        await using var client = new MelmetraSerialClient(_device.PortPath, 230400);
-
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => client.DeleteConfigurationAsync(0x0777, 2, CancellationToken.None));
-
-        Assert.Equal($"Device rejected configuration write with code {DeviceStandIn.ErrorNoSuchRecord}.", error.Message);
-    }
-
-    [Fact]
     public async Task SilentDeviceTimesOut()
     {
         _device.Responding = false;

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using TorveNia.Models;
 using TorveNia.Services;
@@ -8,8 +9,8 @@ namespace TorveNia.Tests;
 
 /// <summary>
 /// The view model's jobs as the screens start them, with no window (App.CurrentWindow is null),
-/// against the stand-ins. ConfigurationEntryViewModel builds brushes, which need WinRT, so the
-/// configuration list itself can't be filled here.
+/// against the stand-ins. ConfigurationEntryViewModel builds its brushes, which need WinRT, only
+/// when a brush property is first read, so the configuration list is filled here as long as none is.
 /// </summary>
 public sealed class ViewModelTests : IDisposable
 {
@@ -61,6 +62,12 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal("127.0.0.1", viewModel.ServerAddress);
         Assert.Equal("7000", viewModel.ServerPort);
         Assert.Equal("fleet", viewModel.RepositoryUser);
+
+        // A file of another shape is refused with its reason and changes nothing.
+        File.WriteAllText(path, """{"ServerPort":6000}""");
+        await viewModel.LoadSettingsAsync(path);
+        Assert.Contains("$.ServerPort", viewModel.StatusText);
+        Assert.Equal("7000", viewModel.ServerPort);
     }
 
     [Fact]
@@ -128,19 +135,7 @@ public sealed class ViewModelTests : IDisposable
     {
         using var device = DeviceStandIn.Start();
         var viewModel = new MainViewModel();
-        await viewModel.SelectDeviceAsync(new DeviceSummary
-        {
-            DeviceId = device.PortPath,
-            Name = device.PortPath,
-            Description = "Local serial device",
-            Identifier = "Probe on selection",
-            FirmwareVersion = "Unknown",
-            Endpoint = device.PortPath,
-            LastSeen = string.Empty,
-            Notes = string.Empty,
-            ConnectionKind = ConnectionKind.LocalSerial,
-            FamilyCode = 0
-        });
+        await viewModel.SelectDeviceAsync(Local(device));
 
         await viewModel.RefreshFirmwareAsync();
         await viewModel.RefreshParametersAsync();
@@ -154,6 +149,37 @@ public sealed class ViewModelTests : IDisposable
 
         await viewModel.ClearBlackBoxAsync();
         Assert.Equal(0, device.BlackBoxRecords);
+    }
+
+    [Fact]
+    public async Task EditsExportsAndMergesTheConfigurationAtTheCatalogsRecordLengths()
+    {
+        using var device = DeviceStandIn.Start();
+        var viewModel = new MainViewModel();
+        await viewModel.SelectDeviceAsync(Local(device));
+        await viewModel.ReadConfigurationAsync();
+
+        // Apn is on the device at the catalog's length, so it is not offered again.
+        var options = viewModel.GetConfigurationAddOptions();
+        var apn = options.Single(option => option.Definition.Name == "Apn");
+        Assert.False(apn.IsAvailable);
+        Assert.False(viewModel.AddConfiguration(apn, "fleet"));
+        Assert.Equal(UiLanguageService.Instance.Texts.AlreadyPresentInConfiguration("Apn"), viewModel.StatusText);
+        Assert.True(viewModel.AddConfiguration(options.Single(option => option.Definition.Name == "DistanceThreshold"), "500"));
+        viewModel.ConfigurationEntries.Single(entry => entry.Name == "Apn").Value = "fleet";
+        var file = Path.Combine(_files.FullName, "fleet.xml");
+        await viewModel.ExportConfigurationAsync(file);
+
+        await viewModel.ReadConfigurationAsync();
+        viewModel.SetConfigurationImportMode("Merge");
+        await viewModel.ImportConfigurationAsync(file);
+        viewModel.ConfigurationEntries.Single(entry => entry.Name == "Options").ToggleDeletionMark();
+        await viewModel.WriteConfigurationAsync();
+
+        Assert.Equal(UiLanguageService.Instance.Texts.ConfigurationWrittenFor(device.PortPath, "Merge"), viewModel.StatusText);
+        Assert.Equal("fleet".PadRight(32, '\0'), Encoding.ASCII.GetString(device.Configuration.Single(record => record.Pid == 2).Payload));
+        Assert.DoesNotContain(device.Configuration, record => record.Pid == 18);
+        Assert.Contains(device.Configuration, record => record.Pid == 33);
     }
 
     [Fact]
@@ -174,6 +200,33 @@ public sealed class ViewModelTests : IDisposable
         await viewModel.UploadExtensionFirmwareFromRepositoryAsync(canModule, packages[0].Name, CancellationToken.None, null!);
 
         Assert.True(server.Devices[0].InstalledExtensions.ContainsKey(canModule.FirmwarePid));
+    }
+
+    /// <summary>
+    /// The window reads a remote device's open tab by its header, Ui.TabConfiguration, which follows
+    /// the language (MainWindow.ReadSelectedRemoteTabAsync, checked by uicheck).
+    /// </summary>
+    [Fact]
+    public async Task SwitchesLanguageAndReadsARemoteDevicesConfigurationInIt()
+    {
+        using var server = RemoteServerStandIn.Start(tls: false);
+        var viewModel = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password };
+        var english = viewModel.ConfigurationWriteButtonText;
+        var changed = new List<string?>();
+        viewModel.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        viewModel.SelectedLanguage = "PL";
+        Assert.NotEqual(english, viewModel.ConfigurationWriteButtonText);
+        Assert.Contains(nameof(MainViewModel.ConfigurationWriteButtonText), changed);
+        Assert.Equal("Konfiguracja", UiLanguageService.Instance.Texts.TabConfiguration);
+        // The language's save of the app state, started without awaiting, runs before this one.
+        await viewModel.SaveSettingsAsync(Path.Combine(_files.FullName, "settings.json"));
+        await viewModel.RefreshWorkspaceAsync();
+        await viewModel.SelectDeviceAsync(viewModel.DeviceTree[1].Children[0].Device);
+        await viewModel.ReadConfigurationAsync();
+
+        Assert.Equal(UiLanguageService.Instance.Texts.ConfigurationLoadedFor(server.Devices[0].Imei), viewModel.StatusText);
+        Assert.Equal(5, viewModel.ConfigurationEntries.Count);
     }
 
     /// <summary>The background update needs firmware 6.2.0 on family 6 (shipped advanced.json).</summary>
@@ -208,6 +261,20 @@ public sealed class ViewModelTests : IDisposable
         await Assert.ThrowsAsync<FormatException>(() => viewModel.ExecuteAdvancedBatchSetAsync(Remote(6, 6010160), outputs, input, CancellationToken.None, null!));
         Assert.Empty(viewModel.AdvancedLog);
     }
+
+    private static DeviceSummary Local(DeviceStandIn device) => new()
+    {
+        DeviceId = device.PortPath,
+        Name = device.PortPath,
+        Description = "Local serial device",
+        Identifier = "Probe on selection",
+        FirmwareVersion = "Unknown",
+        Endpoint = device.PortPath,
+        LastSeen = string.Empty,
+        Notes = string.Empty,
+        ConnectionKind = ConnectionKind.LocalSerial,
+        FamilyCode = 0
+    };
 
     private static DeviceSummary Remote(int familyCode, uint version) => new()
     {
