@@ -19,15 +19,9 @@ namespace TorveNia.ViewModels
             Severity = severity;
             Message = message;
             Targets = targets;
-            FileScopeMessage = fileScopeMessage;
         }
 
         public required string Message { get; init; }
-
-        /// <summary>
-        /// The warning as a whole-file summary, e.g. the number of details it aggregates.
-        /// </summary>
-        public string FileScopeMessage { get; init; } = string.Empty;
 
         public InfoBarSeverity Severity { get; init; } = InfoBarSeverity.Warning;
 

@@ -201,16 +201,19 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void RaiseSelectionDependentProperties()
     {
-        foreach (var name in new[]
-        {
-            nameof(CanUploadDallas), nameof(CanReadConfiguration), nameof(CanDisconnectRemoteDevice), nameof(CanWriteConfiguration),
-            nameof(CanRestartConfiguration), nameof(CanReadFirmware), nameof(CanUpgradeFirmware), nameof(CanUpgradeExtensionFirmware),
-            nameof(CanReadParameters), nameof(CanToggleDeviceDebug), nameof(CanChangeConfigurationMode), nameof(CanUseAdvancedSet),
-            nameof(CanUseAdvancedGet)
-        })
-        {
-            OnPropertyChanged(name);
-        }
+        OnPropertyChanged(nameof(CanUploadDallas));
+        OnPropertyChanged(nameof(CanReadConfiguration));
+        OnPropertyChanged(nameof(CanDisconnectRemoteDevice));
+        OnPropertyChanged(nameof(CanWriteConfiguration));
+        OnPropertyChanged(nameof(CanRestartConfiguration));
+        OnPropertyChanged(nameof(CanReadFirmware));
+        OnPropertyChanged(nameof(CanUpgradeFirmware));
+        OnPropertyChanged(nameof(CanUpgradeExtensionFirmware));
+        OnPropertyChanged(nameof(CanReadParameters));
+        OnPropertyChanged(nameof(CanToggleDeviceDebug));
+        OnPropertyChanged(nameof(CanChangeConfigurationMode));
+        OnPropertyChanged(nameof(CanUseAdvancedSet));
+        OnPropertyChanged(nameof(CanUseAdvancedGet));
     }
 
     /// <summary>

@@ -50,8 +50,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         (string Name, int RepositoryFirmwareType, ushort FirmwarePid, byte FirmwareFlag)[] modules =
         [
-            ("CAN module", 3, 12, 1),
-            ("Modem", 4, 11, 2)
+            ("CAN module", 3, 12, 1)
         ];
 
         return modules.Select(module =>

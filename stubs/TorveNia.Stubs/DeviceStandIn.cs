@@ -38,7 +38,7 @@ public sealed class DeviceStandIn : IDisposable
 
     public string PortPath => _pty.SlavePath;
 
-    public string Imei { get; set; } = DefaultImei;
+    public string Imei { get; } = DefaultImei;
 
     /// <summary>Configuration records in the order the device lists them.</summary>
     public List<(ushort Pid, byte[] Payload)> Configuration { get; private set; }

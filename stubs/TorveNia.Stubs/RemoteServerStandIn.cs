@@ -32,9 +32,9 @@ public sealed class RemoteServerStandIn : IDisposable
         _certificate = certificate;
     }
 
-    public string User { get; set; } = "operator";
+    public string User { get; } = "operator";
 
-    public string Password { get; set; } = "melmetra";
+    public string Password { get; } = "melmetra";
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 

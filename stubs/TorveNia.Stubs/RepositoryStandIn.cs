@@ -13,9 +13,7 @@ namespace TorveNia.Stubs;
 /// code: list, read, write, delete), firmware packages (firmware XML per device code and package
 /// type: list, read) and configuration history (entries found by IMEI, device id or serial number,
 /// each with its configuration as "pid,len,HEX" lines). Everything is kept in memory, seeded with a
-/// few entries per device code; with a data folder, the XML files under it are served too
-/// (configurations/{device}/{name}, firmware/{device}/{type}/{name}) and configuration changes are
-/// written back to it.
+/// few entries per device code.
 /// </summary>
 public sealed class RepositoryStandIn : IDisposable
 {
@@ -26,50 +24,60 @@ public sealed class RepositoryStandIn : IDisposable
 
     private readonly HttpListener _listener = new() { AuthenticationSchemes = AuthenticationSchemes.Basic };
     private readonly object _sync = new();
-    private readonly string? _dataFolder;
 
-    private RepositoryStandIn(int port, string? dataFolder)
+    private RepositoryStandIn(int port)
     {
         Port = port;
-        _dataFolder = dataFolder;
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
     }
 
     public int Port { get; }
 
     /// <summary>Configuration and firmware XML by resource path, e.g. "configurations/6/Bus.xml".</summary>
-    public Dictionary<string, string> Documents { get; } = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> Documents { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public List<HistoryEntry> History { get; } = [];
+    private List<HistoryEntry> History { get; } = [];
 
     /// <summary>One configuration read from (action 0) or written to (action 1) a device.</summary>
-    public sealed record HistoryEntry(int Id, string Imei, int DeviceId, string SerialNumber, int ActionCode, DateTimeOffset TimestampUtc, string Configuration);
+    private sealed record HistoryEntry(int Id, string Imei, int DeviceId, string SerialNumber, int ActionCode, DateTimeOffset TimestampUtc, string Configuration);
 
     /// <summary>Port 0 picks a free port.</summary>
-    public static RepositoryStandIn Start(int port = 0, string? dataFolder = null)
+    public static RepositoryStandIn Start(int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-
-        var repository = new RepositoryStandIn(port, dataFolder);
+        var repository = new RepositoryStandIn(port == 0 ? FreePort() : port);
         repository.Seed();
-        if (dataFolder is not null)
-        {
-            Directory.CreateDirectory(dataFolder);
-            foreach (var file in Directory.EnumerateFiles(dataFolder, "*.xml", SearchOption.AllDirectories))
-            {
-                repository.Documents[Path.GetRelativePath(dataFolder, file).Replace('\\', '/')] = File.ReadAllText(file);
-            }
-        }
-
         repository._listener.Start();
-        _ = repository.ServeAsync();
+        _ = ServeAsync(repository._listener, repository.Handle);
         return repository;
+    }
+
+    /// <summary>A free port on 127.0.0.1, for this and the web-services stand-in.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>Hands each request to handle, one at a time, until the listener is closed.</summary>
+    internal static async Task ServeAsync(HttpListener listener, Action<HttpListenerContext> handle)
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await listener.GetContextAsync();
+            }
+            catch (Exception) when (!listener.IsListening)
+            {
+                return;
+            }
+
+            handle(context);
+        }
     }
 
     public void Dispose() => _listener.Close();
@@ -121,24 +129,6 @@ public sealed class RepositoryStandIn : IDisposable
                     new XAttribute("device", device),
                     new XAttribute("type", type),
                     image.Chunk(256).Select(record => new XElement("record", Convert.ToHexString(record)))))).ToString();
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-
-            Handle(context);
-        }
     }
 
     private void Handle(HttpListenerContext context)
@@ -194,28 +184,11 @@ public sealed class RepositoryStandIn : IDisposable
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 {
                     // Parsed first, so only a well-formed document is kept.
-                    var text = XDocument.Parse(reader.ReadToEnd()).ToString();
-                    Documents[key] = text;
-                    if (_dataFolder is not null)
-                    {
-                        Directory.CreateDirectory(Path.Combine(_dataFolder, parts[0], parts[1]));
-                        File.WriteAllText(Path.Combine(_dataFolder, parts[0], parts[1], Path.GetFileName(parts[2])), text);
-                    }
-
+                    Documents[key] = XDocument.Parse(reader.ReadToEnd()).ToString();
                     return (HttpStatusCode.OK, $"Stored {key}.");
                 }
             case ("DELETE", ["configurations", _, _]):
-                if (!Documents.Remove(key))
-                {
-                    return (HttpStatusCode.NotFound, $"No entry {key}.");
-                }
-
-                if (_dataFolder is not null)
-                {
-                    File.Delete(Path.Combine(_dataFolder, parts[0], parts[1], Path.GetFileName(parts[2])));
-                }
-
-                return (HttpStatusCode.OK, $"Deleted {key}.");
+                return Documents.Remove(key) ? (HttpStatusCode.OK, $"Deleted {key}.") : (HttpStatusCode.NotFound, $"No entry {key}.");
             default:
                 return (HttpStatusCode.NotFound, $"No resource {request.HttpMethod} {request.Url.AbsolutePath}.");
         }

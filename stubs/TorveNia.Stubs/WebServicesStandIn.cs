@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -48,62 +47,41 @@ public sealed class WebServicesStandIn : IDisposable
     /// <summary>The zip as served; a test may spoil a byte of it.</summary>
     public byte[] CatalogPackage { get; }
 
-    public string CatalogManifestJson { get; }
+    private string CatalogManifestJson { get; }
 
     /// <summary>The application version app/manifest.json offers.</summary>
     public string ApplicationVersion { get; set; }
 
-    public string User { get; set; } = "operator";
+    public string User { get; } = "operator";
 
-    public string Password { get; set; } = "melmetra";
+    public string Password { get; } = "melmetra";
 
     /// <summary>Port 0 takes a free one.</summary>
     public static WebServicesStandIn Start(string catalogFolder, string applicationVersion, int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-
-        var standIn = new WebServicesStandIn(port, catalogFolder, applicationVersion);
+        var standIn = new WebServicesStandIn(port == 0 ? RepositoryStandIn.FreePort() : port, catalogFolder, applicationVersion);
         standIn._listener.Start();
-        _ = standIn.ServeAsync();
+        _ = RepositoryStandIn.ServeAsync(standIn._listener, standIn.Handle);
         return standIn;
     }
 
     public void Dispose() => _listener.Close();
 
-    private async Task ServeAsync()
+    private void Handle(HttpListenerContext context)
     {
-        while (_listener.IsListening)
+        using var response = context.Response;
+        var request = context.Request.HttpMethod == "POST" ? JsonNode.Parse(context.Request.InputStream) : null;
+        var (status, body) = context.Request.Url!.AbsolutePath switch
         {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-
-            using var response = context.Response;
-            var request = context.Request.HttpMethod == "POST" ? JsonNode.Parse(context.Request.InputStream) : null;
-            var (status, body) = context.Request.Url!.AbsolutePath switch
-            {
-                "/catalog/manifest.json" => (200, Encoding.UTF8.GetBytes(CatalogManifestJson)),
-                "/catalog/catalog.zip" => (200, CatalogPackage),
-                "/app/manifest.json" => (200, Json(new { version = ApplicationVersion, packageUrl = $"{Url}app/TorveNia-{ApplicationVersion}-win-x64.zip" })),
-                "/accesskey/generate" when request is not null => Generate(request),
-                "/accesskey/verify" when request is not null => Verify(request),
-                _ => (404, Encoding.UTF8.GetBytes("not found")),
-            };
-            response.StatusCode = status;
-            await response.OutputStream.WriteAsync(body);
-        }
+            "/catalog/manifest.json" => (200, Encoding.UTF8.GetBytes(CatalogManifestJson)),
+            "/catalog/catalog.zip" => (200, CatalogPackage),
+            "/app/manifest.json" => (200, Json(new { version = ApplicationVersion, packageUrl = $"{Url}app/TorveNia-{ApplicationVersion}-win-x64.zip" })),
+            "/accesskey/generate" when request is not null => Generate(request),
+            "/accesskey/verify" when request is not null => Verify(request),
+            _ => (404, Encoding.UTF8.GetBytes("not found")),
+        };
+        response.StatusCode = status;
+        response.OutputStream.Write(body);
     }
 
     private (int, byte[]) Generate(JsonNode request)

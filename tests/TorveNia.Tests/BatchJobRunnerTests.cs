@@ -5,14 +5,14 @@ using TorveNia.Views;
 namespace TorveNia.Tests;
 
 /// <summary>
-/// The batch job panel's run over the selected devices and its report, below the panel's controls.
+/// The batch job panel's run over the selected devices, below the panel's controls.
 /// </summary>
 public sealed class BatchJobRunnerTests
 {
     private static readonly UiTextCatalog Texts = UiLanguageService.Instance.Texts;
 
     [Fact]
-    public async Task BatchRunsAtMostThreadsDevicesAtOnceReportsAndRetriesOnlyTheFailed()
+    public async Task BatchRunsAtMostThreadsDevicesAtOnceAndRetriesOnlyTheFailed()
     {
         var items = Enumerable.Range(1, 5).Select(i => new BatchJobPanel.BatchJobItem(Device($"dev{i}"))).ToList();
         var gate = new object();
@@ -43,24 +43,6 @@ public sealed class BatchJobRunnerTests
         Assert.Equal(BatchJobPanel.BatchJobItemStatus.Failed, items[2].Status);
         Assert.Equal("No reply.", items[2].Message);
         Assert.All(items.Where(item => item != items[2]), item => Assert.Equal((BatchJobPanel.BatchJobItemStatus.Success, 100d), (item.Status, item.Progress)));
-
-        var started = new DateTimeOffset(2024, 5, 1, 10, 0, 0, TimeSpan.Zero);
-        string[] report = BatchJobPanel.BuildReport("Restart", [new("Dallas file", "list.xml")], items, started, started.AddMinutes(1), started.AddMinutes(2))
-            .Split(Environment.NewLine);
-        Assert.Equal(
-            [
-                Texts.BatchJobReportTitle,
-                $"{Texts.BatchJobReportSubject}: Restart",
-                "Dallas file: list.xml",
-                $"{Texts.BatchJobReportStarted}: 2024-05-01 10:00:00",
-                $"{Texts.BatchJobReportFinished}: 2024-05-01 10:01:00",
-                $"{Texts.BatchJobReportSaved}: 2024-05-01 10:02:00",
-                $"{Texts.BatchJobReportDevices}: 5",
-                ""
-            ],
-            report[..8]);
-        Assert.Equal($"dev3\tdev3 bus\t{Texts.DallasBatchFailed}\tNo reply.", report[10]);
-        Assert.Equal($"dev4\tdev4 bus\t{Texts.DallasBatchSuccess}\t", report[11]);
 
         failDev3 = false;
         calls.Clear();

@@ -64,34 +64,6 @@ public sealed class ManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task LoadsALocalSessionDecodedThroughTheCatalog()
-    {
-        var session = await _manager.LoadDeviceSessionAsync(Summary(_device.PortPath, ConnectionKind.LocalSerial, 0), _settings, CancellationToken.None);
-
-        Assert.Equal($"IMEI {_device.Imei}", session.Device.Identifier);
-        Assert.Equal("6.2.15", session.Device.FirmwareVersion);
-        Assert.Equal(6, session.Device.FamilyCode);
-        Assert.Equal(6002015u, session.Device.VersionNumber);
-        Assert.Equal("internet", session.Configuration.Single(record => record.Name == "Apn").Value);
-        Assert.Equal(_device.Imei, session.Firmware.Single(record => record.Pid == 40).Version);
-        Assert.Equal(_device.Parameters.Count, session.Parameters.Count);
-    }
-
-    [Fact]
-    public async Task WritesAConfigurationListToALocalDevice()
-    {
-        var configuration = await _manager.LoadConfigurationAsync(_local, _settings, CancellationToken.None);
-        var pin = configuration.Single(record => record.Name == "Pin");
-        var interval = configuration.Single(record => record.Name == "ReportingInterval");
-
-        await _manager.WriteConfigurationListAsync(_local, [pin], [(interval, "120")], _settings, CancellationToken.None);
-
-        var after = await _manager.LoadConfigurationAsync(_local, _settings, CancellationToken.None);
-        Assert.DoesNotContain(after, record => record.Name == "Pin");
-        Assert.Equal("120", after.Single(record => record.Name == "ReportingInterval").Value);
-    }
-
-    [Fact]
     public async Task UpgradesLocalFirmwareFromHexAndXmlFiles()
     {
         var image = Enumerable.Range(0, 8192 + 700).Select(index => (byte)(index * 13)).ToArray();
@@ -110,7 +82,7 @@ public sealed class ManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task UploadsDallasAndClearsTheLocalDevice()
+    public async Task UploadsDallasToTheLocalDevice()
     {
         var keys = "01A2B3C4D5E6F708;0102030405060708;";
         var dallas = Path.Combine(_files.FullName, "dallas.xml");
@@ -118,12 +90,6 @@ public sealed class ManagerTests : IDisposable
 
         await _manager.UploadDallasAsync(_local, _settings, dallas, CancellationToken.None);
         Assert.Equal(keys, Encoding.ASCII.GetString(_device.InstalledDallas!));
-
-        await _manager.WriteConfigurationAsync(_local, (await _manager.LoadConfigurationAsync(_local, _settings, CancellationToken.None))[0], "fleet", _settings, CancellationToken.None);
-        await _manager.ClearLocalBlackBoxAsync(_local, _settings, _device.Imei, CancellationToken.None);
-        Assert.Equal(0, _device.BlackBoxRecords);
-        await _manager.ClearLocalSettingsAsync(_local, _settings, _device.Imei, CancellationToken.None);
-        Assert.Equal("internet".PadRight(32, '\0'), Encoding.ASCII.GetString(_device.Configuration[0].Payload));
     }
 
     [Fact]
@@ -168,7 +134,7 @@ public sealed class ManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task RefusesABadHexChecksumADallasFileWithoutCrcAndTheWrongTransport()
+    public async Task RefusesABadHexChecksumADallasCrcAndTheWrongTransport()
     {
         var hex = Path.Combine(_files.FullName, "bad.hex");
         File.WriteAllText(hex, HexRecord(0, 0, [1, 2, 3])[..^2] + "00\n");
@@ -179,6 +145,10 @@ public sealed class ManagerTests : IDisposable
         File.WriteAllText(dallas, """<dallas><data type="2"><text>0102</text></data></dallas>""");
         error = await Assert.ThrowsAsync<InvalidOperationException>(() => _manager.UploadDallasAsync(_local, _settings, dallas, CancellationToken.None));
         Assert.Equal("The selected XML file does not contain valid Dallas CRC.", error.Message);
+        // A CRC that doesn't match: the device's NAK becomes the exception.
+        File.WriteAllText(dallas, """<dallas><data type="2" crcc="12345"><text>0102</text></data></dallas>""");
+        error = await Assert.ThrowsAsync<InvalidOperationException>(() => _manager.UploadDallasAsync(_local, _settings, dallas, CancellationToken.None));
+        Assert.Equal($"Device rejected Dallas checksum with code {DeviceStandIn.ErrorChecksum}.", error.Message);
 
         var remote = Summary(_server.Devices[0].Imei, ConnectionKind.RemoteServer, 6);
         error = await Assert.ThrowsAsync<InvalidOperationException>(() => _manager.ClearLocalBlackBoxAsync(remote, _settings, _device.Imei, CancellationToken.None));

@@ -1,4 +1,3 @@
-using System.Text;
 using TorveNia.Models;
 using TorveNia.Services;
 using TorveNia.Stubs;
@@ -9,35 +8,6 @@ namespace TorveNia.Tests;
 public sealed class RemoteClientTests
 {
     private readonly MelmetraRemoteClient _client = new();
-
-    [Fact]
-    public async Task ListsDevicesThenWritesAConfigurationReadBack()
-    {
-        using var server = RemoteServerStandIn.Start(tls: false);
-        var settings = Settings(server);
-        var seen = new List<string>();
-        var log = new List<string>();
-
-        var list = await _client.ExecuteAsync(settings, ["list"], CancellationToken.None, seen.Add, log.Add);
-        var items = list.Where(line => line.StartsWith("item: ", StringComparison.Ordinal)).ToList();
-        Assert.Equal(server.Devices.Count, items.Count);
-        Assert.All(items, item => Assert.True(item.Split(',').Length >= 11));
-        Assert.Equal(list, seen);
-        Assert.Contains("REMOTE > login operator", log);
-        Assert.DoesNotContain(log, line => line.Contains(server.Password, StringComparison.Ordinal));
-
-        var imei = items[0][6..].Split(',')[0];
-        await _client.ExecuteAsync(
-            settings,
-            [$"writecfg {imei},1", $"item: 2,5,{Convert.ToHexString(Encoding.ASCII.GetBytes("fleet"))}"],
-            CancellationToken.None,
-            null,
-            null);
-        var configuration = await _client.ExecuteAsync(settings, [$"readcfg {imei}"], CancellationToken.None, null, null);
-
-        Assert.Equal($"configuration: {server.Devices[0].Configuration.Count}", configuration[0]);
-        Assert.Contains($"item: 2,5,{Convert.ToHexString(Encoding.ASCII.GetBytes("fleet"))}", configuration);
-    }
 
     [Fact]
     public async Task WrongPasswordIsRefused()

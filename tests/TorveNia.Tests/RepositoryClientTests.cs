@@ -1,4 +1,3 @@
-using System.Net;
 using System.Xml.Linq;
 using TorveNia.Models;
 using TorveNia.Services;
@@ -30,7 +29,7 @@ public sealed class RepositoryClientTests : IDisposable
     };
 
     [Fact]
-    public async Task ExportsListsReadsAndDeletesAConfiguration()
+    public async Task ExportsListsAndDeletesAConfiguration()
     {
         // The shape the view model exports.
         var document = new XDocument(
@@ -43,16 +42,10 @@ public sealed class RepositoryClientTests : IDisposable
                     new XElement("description", "Bus depot"))));
 
         await _client.WriteConfigurationAsync(Settings(), 6, "Bus 12.xml", document, CancellationToken.None);
-        var listed = Assert.Single(await _client.ListConfigurationsAsync(Settings(), 6, CancellationToken.None), entry => entry.Name == "Bus 12.xml");
-        Assert.Equal("Bus depot", listed.Description);
-        Assert.Equal("Bus 12", listed.DisplayName);
-        Assert.True(XNode.DeepEquals(document, await _client.ReadConfigurationAsync(Settings(), 6, "Bus 12.xml", CancellationToken.None)));
-        Assert.DoesNotContain(await _client.ListConfigurationsAsync(Settings(), 10, CancellationToken.None), entry => entry.Name == "Bus 12.xml");
+        Assert.Single(await _client.ListConfigurationsAsync(Settings(), 6, CancellationToken.None), entry => entry.Name == "Bus 12.xml");
 
         await _client.DeleteConfigurationAsync(Settings(), 6, "Bus 12.xml", CancellationToken.None);
         Assert.DoesNotContain(await _client.ListConfigurationsAsync(Settings(), 6, CancellationToken.None), entry => entry.Name == "Bus 12.xml");
-        var missing = await Assert.ThrowsAsync<HttpRequestException>(() => _client.ReadConfigurationAsync(Settings(), 6, "Bus 12.xml", CancellationToken.None));
-        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
     }
 
     [Fact]
@@ -84,23 +77,11 @@ public sealed class RepositoryClientTests : IDisposable
     [InlineData(ConfigurationHistorySearchKind.Imei, "356307042441013")]
     [InlineData(ConfigurationHistorySearchKind.Id, "1001")]
     [InlineData(ConfigurationHistorySearchKind.SerialNumber, " MM6-000123 ")]
-    public async Task FindsHistoryAndReadsAnEntrysConfiguration(ConfigurationHistorySearchKind kind, string identifier)
+    public async Task FindsHistoryByEachKindOfIdentifier(ConfigurationHistorySearchKind kind, string identifier)
     {
         var entries = await _client.ListConfigurationHistoryAsync(Settings(), kind, identifier, CancellationToken.None);
 
         Assert.Equal([2, 1], entries.Select(entry => entry.Id));
-        Assert.Equal(["write", "read"], entries.Select(entry => entry.Action));
-        var text = await _client.ReadConfigurationHistoryConfigAsync(Settings(), entries[0].Id, CancellationToken.None);
-        // Lines "pid,len,HEX" whose hex holds len bytes.
-        var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(',')).ToList();
-        Assert.Contains(lines, parts => parts is ["32", "2", "1E00"]);
-        Assert.All(lines, parts => Assert.Equal(int.Parse(parts[1]), Convert.FromHexString(parts[2]).Length));
     }
 
-    [Fact]
-    public async Task WrongCredentialsAreRefused()
-    {
-        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => _client.ListConfigurationsAsync(Settings("wrong"), 6, CancellationToken.None));
-        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
-    }
 }

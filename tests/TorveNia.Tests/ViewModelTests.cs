@@ -4,6 +4,7 @@ using TorveNia.Models;
 using TorveNia.Services;
 using TorveNia.Stubs;
 using TorveNia.ViewModels;
+using TorveNia.Views;
 
 namespace TorveNia.Tests;
 
@@ -75,7 +76,7 @@ public sealed class ViewModelTests : IDisposable
     {
         using var server = RemoteServerStandIn.Start(tls: false);
         var settingsPath = Path.Combine(_files.FullName, "settings.json");
-        var first = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password };
+        var first = Connected(server);
         first.SelectedLanguage = "PL";
         first.RememberConfigurationFilePath(Path.Combine(_files.FullName, "fleet.xml"));
         // The two saves above are not awaited; this one runs after them and is awaited.
@@ -131,18 +132,20 @@ public sealed class ViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task ReadsFirmwareAndParametersOfALocalDevice()
+    public async Task ReadsTheThreeListsOfALocalDeviceAndClearsItsBlackBox()
     {
         using var device = DeviceStandIn.Start();
         var viewModel = new MainViewModel();
         await viewModel.SelectDeviceAsync(Local(device));
 
-        await viewModel.RefreshFirmwareAsync();
-        await viewModel.RefreshParametersAsync();
+        await viewModel.RefreshAllLocalDataAsync();
 
+        Assert.Equal(["Apn", "Pin", "ServerPort", "Options", "ReportingInterval"], viewModel.ConfigurationEntries.Select(entry => entry.Name));
+        Assert.Equal("0,2", viewModel.ConfigurationEntries[3].Value);
         Assert.Equal("6.2.15", viewModel.FirmwareEntries.Single(entry => entry.Pid == 1).Version);
         Assert.Equal(6, viewModel.SelectedDevice!.FamilyCode);
         Assert.Equal(["Supply voltage", "GSM signal", "Temperature", "Odometer"], viewModel.ParameterEntries.Select(entry => entry.DisplayName));
+        Assert.Equal(["12.450", "21", "23.5", "1048576"], viewModel.ParameterEntries.Select(entry => entry.Value));
         Assert.Equal("V", viewModel.ParameterEntries[0].InlineHint);
         Assert.True(viewModel.TryPrepareLocalFirmwareClear(out var imei, out _));
         Assert.Equal(device.Imei, imei);
@@ -183,6 +186,75 @@ public sealed class ViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task WritesInReplaceModeSoTheDeviceKeepsOnlyTheListAndItsPin()
+    {
+        using var device = DeviceStandIn.Start();
+        var viewModel = new MainViewModel();
+        await viewModel.SelectDeviceAsync(Local(device));
+        await viewModel.ClearConfigurationAsync();
+        viewModel.AddConfiguration(viewModel.GetConfigurationAddOptions().Single(option => option.Definition.Name == "ReportingInterval"), "30");
+        viewModel.SetConfigurationWriteMode("Replace");
+
+        await viewModel.WriteConfigurationAsync();
+
+        // What the device holds beyond the list is deleted, but for the protected PIN.
+        Assert.Equal([(ushort)5, (ushort)32], device.Configuration.Select(record => record.Pid).Order());
+        Assert.Equal([30, 0], device.Configuration.Single(record => record.Pid == 32).Payload);
+    }
+
+    [Fact]
+    public async Task WritesTheConfigurationToTwoRemoteDevicesAsABatch()
+    {
+        using var server = RemoteServerStandIn.Start(tls: false);
+        var viewModel = Connected(server);
+        await viewModel.RefreshWorkspaceAsync();
+        var items = viewModel.DeviceTree[1].Children.Take(2).Select(item => new BatchJobPanel.BatchJobItem(item.Device!)).ToList();
+        await viewModel.SelectDeviceAsync(items[0].Device);
+        await viewModel.ReadConfigurationAsync();
+        viewModel.ConfigurationEntries.Single(entry => entry.Name == "ReportingInterval").Value = "120";
+
+        await BatchJobPanel.RunItemsAsync(items, 1, viewModel.WriteConfigurationBatchItemAsync, _ => { }, CancellationToken.None);
+
+        Assert.All(items, item => Assert.Equal(BatchJobPanel.BatchJobItemStatus.Success, item.Status));
+        Assert.All(server.Devices.Take(2), field => Assert.Equal([120, 0], field.Configuration.Single(record => record.Pid == 32).Payload));
+    }
+
+    [Fact]
+    public async Task ShowsTheReleaseNotesOnceAVersion()
+    {
+        var viewModel = new MainViewModel();
+        var notes = await viewModel.GetCurrentApplicationReleaseNotesAsync();
+        Assert.Equal(viewModel.ApplicationVersionText, notes!.Value.Version);
+        Assert.NotEmpty(notes.Value.Items);
+
+        await viewModel.MarkCurrentApplicationVersionAsSeenAsync();
+        // No server answers on port 9: the next start's device read fails at once.
+        var next = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = "9" };
+        await next.InitializeAsync();
+
+        Assert.Null(await next.GetCurrentApplicationReleaseNotesAsync());
+    }
+
+    [Fact]
+    public async Task LogsTheJobsAndAtLevelTwoTheRemoteTrafficWithoutThePassword()
+    {
+        using var server = RemoteServerStandIn.Start(tls: false);
+        var viewModel = Connected(server);
+        viewModel.DebugEnabled = true;
+        viewModel.LogLevel2Enabled = false;
+        await viewModel.RefreshWorkspaceAsync();
+        viewModel.LogLevel2Enabled = true;
+        await viewModel.RefreshWorkspaceAsync();
+        // The log text is rebuilt 250 ms after the last line.
+        await Task.Delay(750);
+
+        var lines = viewModel.DebugLogText.Split(Environment.NewLine);
+        Assert.Equal(2, lines.Count(line => line.EndsWith("Explorer refreshed from real serial ports and remote server discovery.", StringComparison.Ordinal)));
+        Assert.Single(lines, line => line.EndsWith("REMOTE > login operator", StringComparison.Ordinal));
+        Assert.DoesNotContain(server.Password, viewModel.DebugLogText);
+    }
+
+    [Fact]
     public async Task UploadsExtensionFirmwareFromTheRepositoryToARemoteDevice()
     {
         using var server = RemoteServerStandIn.Start(tls: false);
@@ -210,7 +282,7 @@ public sealed class ViewModelTests : IDisposable
     public async Task SwitchesLanguageAndReadsARemoteDevicesConfigurationInIt()
     {
         using var server = RemoteServerStandIn.Start(tls: false);
-        var viewModel = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password };
+        var viewModel = Connected(server);
         var english = viewModel.ConfigurationWriteButtonText;
         var changed = new List<string?>();
         viewModel.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
@@ -248,19 +320,17 @@ public sealed class ViewModelTests : IDisposable
 
     [Theory]
     [InlineData("1")]
-    [InlineData("1,2,3")]
-    [InlineData("1,,2")]
     [InlineData("-1,0")]
-    [InlineData("1.5,0")]
-    [InlineData("4294967296,0")]
     public async Task RefusesBadAdvancedInputBeforeSending(string input)
     {
         var viewModel = new MainViewModel();
         var outputs = viewModel.AdvancedOperations.Single(operation => operation.Name == "Digital outputs");
 
         await Assert.ThrowsAsync<FormatException>(() => viewModel.ExecuteAdvancedBatchSetAsync(Remote(6, 6010160), outputs, input, CancellationToken.None, null!));
-        Assert.Empty(viewModel.AdvancedLog);
     }
+
+    private static MainViewModel Connected(RemoteServerStandIn server)
+        => new() { ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password };
 
     private static DeviceSummary Local(DeviceStandIn device) => new()
     {

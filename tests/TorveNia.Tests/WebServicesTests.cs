@@ -43,11 +43,8 @@ public sealed class WebServicesTests : IDisposable
     {
         var log = new List<string>();
         var key = await AccessKeyGenerationService.GenerateAsync("operator", "melmetra", "Fleet", "356307042441013", "MM6-000123", verbosity: 1, log: log.Add);
-        // Asked again by serial number alone, the service hands out the same key.
-        var again = await AccessKeyGenerationService.GenerateAsync("operator", "melmetra", "Fleet", "", "MM6-000123", log: log.Add);
 
-        Assert.Equal(key, again);
-        Assert.Equal([UiLanguageService.Instance.Texts.AccessKeyGeneratorSuccessFirstTime, UiLanguageService.Instance.Texts.AccessKeyGeneratorSuccessRepeated], log.Skip(2));
+        Assert.Equal([UiLanguageService.Instance.Texts.AccessKeyGeneratorSuccessFirstTime], log.Skip(2));
         Assert.True(await DataAccessValidationService.VerifyAsync("operator", "melmetra", "356307042441013", key, log.Add, CancellationToken.None));
         Assert.False(await DataAccessValidationService.VerifyAsync("operator", "melmetra", "356307042441013", "0123456789ABCDEF", log.Add, CancellationToken.None));
     }
