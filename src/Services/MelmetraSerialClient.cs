@@ -6,7 +6,7 @@ namespace TorveNia.Services;
 
 public sealed class MelmetraSerialClient : IAsyncDisposable
 {
-    private const string DeviceNotRespondMessage = "Device not respond.";
+    internal const string DeviceNotRespondMessage = "Device not respond.";
     private static readonly TimeSpan ReaderShutdownTimeout = TimeSpan.FromSeconds(1);
 
     private readonly SerialPort _serialPort;
@@ -184,21 +184,7 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
 
         for (var index = 0; index < records; index++)
         {
-            // The tail of the last record is padded with 0xFF, and the padding is included in both
-            // sums, so the device must checksum the full padded records too.
-            Array.Fill<byte>(block, 0xFF);
-            var offset = index * 256;
-            var copyLength = Math.Min(256, firmware.Length - offset);
-            Array.Copy(firmware, offset, block, 0, copyLength);
-
-            foreach (var value in block)
-            {
-                // Two running 16-bit sums over every byte sent, wrapping on overflow; crc2
-                // accumulates crc1 after each byte, so byte order changes it.
-                crc1 = (ushort)(crc1 + value);
-                crc2 = (ushort)(crc2 + crc1);
-            }
-
+            FillFirmwareRecord(firmware, index, block, ref crc1, ref crc2);
             var writeResponse = await SendAndWaitAsync(
                 MelmetraProtocolCodec.BuildWriteFirmware(NextMessageId(), index, block),
                 static parsed => parsed.Kind is MelmetraFrameKind.Ack or MelmetraFrameKind.Nak,
@@ -553,6 +539,28 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Copies 256-byte record <paramref name="index"/> of the image into <paramref name="block"/>
+    /// and adds it to the two running sums; the USB HID client uploads with the same records.
+    /// </summary>
+    internal static void FillFirmwareRecord(byte[] firmware, int index, byte[] block, ref ushort crc1, ref ushort crc2)
+    {
+        // The tail of the last record is padded with 0xFF, and the padding is included in both
+        // sums, so the device must checksum the full padded records too.
+        Array.Fill<byte>(block, 0xFF);
+        var offset = index * 256;
+        var copyLength = Math.Min(256, firmware.Length - offset);
+        Array.Copy(firmware, offset, block, 0, copyLength);
+
+        foreach (var value in block)
+        {
+            // Two running 16-bit sums over every byte sent, wrapping on overflow; crc2
+            // accumulates crc1 after each byte, so byte order changes it.
+            crc1 = (ushort)(crc1 + value);
+            crc2 = (ushort)(crc2 + crc1);
+        }
+    }
+
     private void PublishDebug(byte[] payload)
     {
         if (_debugLine is null || payload.Length == 0)
@@ -560,6 +568,15 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
             return;
         }
 
+        foreach (var line in GetDebugLines(payload))
+        {
+            _debugLine(line);
+        }
+    }
+
+    /// <summary>The lines of a debug text payload, as both device clients publish them.</summary>
+    internal static string[] GetDebugLines(byte[] payload)
+    {
         // Keep printable ASCII and line breaks.
         var builder = new StringBuilder(payload.Length);
         foreach (var value in payload)
@@ -579,10 +596,6 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
 
         // Empty and whitespace-only lines are removed, so blank debug output produces no
         // callbacks.
-        var lines = builder.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (var line in lines)
-        {
-            _debugLine(line);
-        }
+        return builder.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 }

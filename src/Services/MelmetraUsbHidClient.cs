@@ -13,7 +13,6 @@ namespace TorveNia.Services;
 /// </summary>
 public sealed class MelmetraUsbHidClient : IAsyncDisposable
 {
-    private const string DeviceNotRespondMessage = "Device not respond.";
     private const ushort VendorDefinedUsagePage = 0xFF00;
     private const ushort RecoveryUsageId = 0x0001;
 
@@ -36,9 +35,7 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
 
     public static async Task<MelmetraUsbHidClient> ConnectAsync(Action<string>? debugLine, CancellationToken cancellationToken)
     {
-        var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(VendorDefinedUsagePage, RecoveryUsageId))
-            .AsTask(cancellationToken).ConfigureAwait(false);
-        foreach (var information in devices)
+        foreach (var information in await FindDevicesAsync(cancellationToken).ConfigureAwait(false))
         {
             var device = await HidDevice.FromIdAsync(information.Id, FileAccessMode.ReadWrite).AsTask(cancellationToken).ConfigureAwait(false);
             if (device is not null)
@@ -57,15 +54,16 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
     {
         try
         {
-            var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(VendorDefinedUsagePage, RecoveryUsageId))
-                .AsTask(cancellationToken).ConfigureAwait(false);
-            return devices.Count > 0;
+            return (await FindDevicesAsync(cancellationToken).ConfigureAwait(false)).Count > 0;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return false;
         }
     }
+
+    private static Task<DeviceInformationCollection> FindDevicesAsync(CancellationToken cancellationToken)
+        => DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(VendorDefinedUsagePage, RecoveryUsageId)).AsTask(cancellationToken);
 
     public Task<IReadOnlyList<ProtocolDataBlock>> ReadConfigurationListAsync(CancellationToken cancellationToken, IProgress<double>? progress = null)
         => ReadListAsync(MelmetraProtocolCodec.BuildReadConfig, MelmetraFrameKind.Configuration, cancellationToken, progress);
@@ -96,15 +94,7 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
         var block = new byte[256];
         for (var index = 0; index < records; index++)
         {
-            // Padded with 0xFF and summed exactly as the serial upload does.
-            Array.Fill<byte>(block, 0xFF);
-            Array.Copy(firmware, index * 256, block, 0, Math.Min(256, firmware.Length - (index * 256)));
-            foreach (var value in block)
-            {
-                crc1 = (ushort)(crc1 + value);
-                crc2 = (ushort)(crc2 + crc1);
-            }
-
+            MelmetraSerialClient.FillFirmwareRecord(firmware, index, block, ref crc1, ref crc2);
             await SendExpectingAckAsync(MelmetraProtocolCodec.BuildWriteFirmware(NextMessageId(), index, block), $"firmware block {index + 1}", cancellationToken).ConfigureAwait(false);
             progress?.Report(((index + 1) * 100.0) / (records + 1));
         }
@@ -196,7 +186,7 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
                 }
                 else
                 {
-                    tcs.TrySetException(new TimeoutException(DeviceNotRespondMessage));
+                    tcs.TrySetException(new TimeoutException(MelmetraSerialClient.DeviceNotRespondMessage));
                 }
             });
 
@@ -218,7 +208,7 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
             }
             catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
             {
-                throw new TimeoutException(DeviceNotRespondMessage, ex);
+                throw new TimeoutException(MelmetraSerialClient.DeviceNotRespondMessage, ex);
             }
 
             return await tcs.Task.ConfigureAwait(false);
@@ -277,9 +267,7 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
     {
         if (frame.Kind == MelmetraFrameKind.DebugText)
         {
-            // Printable ASCII lines, as the serial client publishes them.
-            var text = new string(frame.Payload.Where(value => value is 9 or 10 || value is >= 32 and <= 126).Select(value => (char)value).ToArray());
-            foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var line in MelmetraSerialClient.GetDebugLines(frame.Payload))
             {
                 _debugLine?.Invoke(line);
             }

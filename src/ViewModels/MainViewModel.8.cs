@@ -210,7 +210,7 @@ public sealed partial class MainViewModel : ObservableObject
                 IsCatalogUpdateRunning = true;
                 StatusText = UiLanguageService.Instance.Texts.CatalogUpdating;
                 // This URL is only logged. InstallRemoteCatalogAsync is given no URL here.
-                string baseUrl = "https://cdn.vendor.example/skautmanager/catalog".TrimEnd('/');
+                string baseUrl = CatalogUpdateService.BaseUrl.TrimEnd('/');
                 AppendDebug($"Starting catalog update from {baseUrl}");
             }).ConfigureAwait(false);
 

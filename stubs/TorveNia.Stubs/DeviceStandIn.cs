@@ -19,7 +19,7 @@ public sealed class DeviceStandIn : IDisposable
     public const byte ErrorBlockSequence = 5;
     public const byte ErrorNoSuchItem = 6;
 
-    private const string DefaultImei = "356307042441013";
+    internal const string DefaultImei = "356307042441013";
     private const byte Stx = 0x02;
     private const byte Etx = 0x03;
 

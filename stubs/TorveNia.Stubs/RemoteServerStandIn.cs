@@ -273,7 +273,7 @@ public sealed class RemoteServerStandIn : IDisposable
                 var data = upload.SelectMany(block => block).ToArray();
                 var records = BinaryPrimitives.ReadUInt16LittleEndian(payload);
                 upload.Clear();
-                if (records != data.Length / 256 || records == 0 || !(id == 0xFFFF ? SumsMatch(data, payload) : DallasMatches(device, data, payload)))
+                if (records != data.Length / 256 || records == 0 || !(id == 0xFFFF ? SumsMatch(data, payload) : DallasMatches(data, payload)))
                 {
                     return ["error: Firmware checksum mismatch."];
                 }
@@ -281,6 +281,10 @@ public sealed class RemoteServerStandIn : IDisposable
                 if (id == 0xFFFF)
                 {
                     device.InstalledFirmware = data;
+                }
+                else
+                {
+                    device.InstalledDallas = DeviceStandIn.WithoutDallasPadding(data);
                 }
             }
             else if (id < 1 || id > upload.Count + 1 || payload.Length != 256)
@@ -305,17 +309,8 @@ public sealed class RemoteServerStandIn : IDisposable
                sum2 == BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(4));
     }
 
-    private static bool DallasMatches(RemoteDevice device, byte[] data, byte[] payload)
-    {
-        var list = DeviceStandIn.WithoutDallasPadding(data);
-        var accepted = Crc32.HashToUInt32(list) == BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(2));
-        if (accepted)
-        {
-            device.InstalledDallas = list;
-        }
-
-        return accepted;
-    }
+    private static bool DallasMatches(byte[] data, byte[] payload)
+        => Crc32.HashToUInt32(DeviceStandIn.WithoutDallasPadding(data)) == BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(2));
 
     /// <summary>
     /// An extension firmware upload: "bindata imei,n,index,crc,total,flag" with n blocks of 256

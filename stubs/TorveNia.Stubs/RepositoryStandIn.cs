@@ -86,8 +86,9 @@ public sealed class RepositoryStandIn : IDisposable
     {
         // The configuration of the device stand-in's factory state, and the same with another
         // report interval, as the device's read and the later write.
-        const string imei = "356307042441013";
-        const string factory = "2,32,696E7465726E6574000000000000000000000000000000000000000000000000\n5,4,30303030\n16,2,7017\n18,8,0500000000000000\n";
+        const string imei = DeviceStandIn.DefaultImei;
+        var factory = string.Concat(DeviceStandIn.FactoryConfiguration().Where(record => record.Pid != 32)
+            .Select(record => $"{record.Pid},{record.Payload.Length},{Convert.ToHexString(record.Payload)}\n"));
         History.Add(new(1, imei, 1001, "MM6-000123", 0, new DateTimeOffset(2026, 3, 2, 8, 15, 0, TimeSpan.Zero), factory + "32,2,3C00\n"));
         History.Add(new(2, imei, 1001, "MM6-000123", 1, new DateTimeOffset(2026, 3, 5, 14, 40, 0, TimeSpan.Zero), factory + "32,2,1E00\n"));
         History.Add(new(3, "356307042441021", 1002, "MM10-000045", 0, new DateTimeOffset(2026, 3, 6, 9, 0, 0, TimeSpan.Zero), factory + "32,2,3C00\n"));

@@ -43,5 +43,4 @@ public sealed class CatalogTests
         Assert.False(_catalog.TryEncodeConfiguration(record, value, out _, out var error));
         Assert.Contains(reason, error);
     }
-
 }

@@ -83,5 +83,4 @@ public sealed class RepositoryClientTests : IDisposable
 
         Assert.Equal([2, 1], entries.Select(entry => entry.Id));
     }
-
 }

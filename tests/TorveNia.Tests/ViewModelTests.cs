@@ -259,11 +259,11 @@ public sealed class ViewModelTests : IDisposable
     {
         using var server = RemoteServerStandIn.Start(tls: false);
         using var repository = RepositoryStandIn.Start();
-        var viewModel = new MainViewModel
-        {
-            ServerAddress = "127.0.0.1", ServerPort = server.Port.ToString(), ServerUser = server.User, ServerPassword = server.Password,
-            RepositoryAddress = "127.0.0.1", RepositoryPort = repository.Port.ToString(), RepositoryUser = RepositoryStandIn.User, RepositoryPassword = RepositoryStandIn.Password
-        };
+        var viewModel = Connected(server);
+        viewModel.RepositoryAddress = "127.0.0.1";
+        viewModel.RepositoryPort = repository.Port.ToString();
+        viewModel.RepositoryUser = RepositoryStandIn.User;
+        viewModel.RepositoryPassword = RepositoryStandIn.Password;
         await viewModel.RefreshWorkspaceAsync();
         await viewModel.SelectDeviceAsync(viewModel.DeviceTree[1].Children[0].Device);
         var canModule = viewModel.GetExtensionFirmwareOperations().Single(operation => operation.Name == "CAN module");

@@ -42,20 +42,20 @@ public sealed class WebServicesTests : IDisposable
     public async Task GeneratedAccessKeyIsValidAndAWrongOneIsNot()
     {
         var log = new List<string>();
-        var key = await AccessKeyGenerationService.GenerateAsync("operator", "melmetra", "Fleet", "356307042441013", "MM6-000123", verbosity: 1, log: log.Add);
+        var key = await AccessKeyGenerationService.GenerateAsync(_web.User, _web.Password, "Fleet", "356307042441013", "MM6-000123", verbosity: 1, log: log.Add);
 
         Assert.Equal([UiLanguageService.Instance.Texts.AccessKeyGeneratorSuccessFirstTime], log.Skip(2));
-        Assert.True(await DataAccessValidationService.VerifyAsync("operator", "melmetra", "356307042441013", key, log.Add, CancellationToken.None));
-        Assert.False(await DataAccessValidationService.VerifyAsync("operator", "melmetra", "356307042441013", "0123456789ABCDEF", log.Add, CancellationToken.None));
+        Assert.True(await DataAccessValidationService.VerifyAsync(_web.User, _web.Password, "356307042441013", key, log.Add, CancellationToken.None));
+        Assert.False(await DataAccessValidationService.VerifyAsync(_web.User, _web.Password, "356307042441013", "0123456789ABCDEF", log.Add, CancellationToken.None));
     }
 
     [Fact]
     public async Task RefusedCredentialsGiveTheHttpStatusAndNoVerdict()
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => AccessKeyGenerationService.GenerateAsync("operator", "wrong", "Fleet", "356307042441013", "", verbosity: 0));
+            () => AccessKeyGenerationService.GenerateAsync(_web.User, "wrong", "Fleet", "356307042441013", "", verbosity: 0));
 
         Assert.Equal(UiLanguageService.Instance.Texts.AccessKeyGeneratorErrorWithCode(401), error.Message);
-        Assert.Null(await DataAccessValidationService.VerifyAsync("operator", "wrong", "356307042441013", "0123456789ABCDEF", _ => { }, CancellationToken.None));
+        Assert.Null(await DataAccessValidationService.VerifyAsync(_web.User, "wrong", "356307042441013", "0123456789ABCDEF", _ => { }, CancellationToken.None));
     }
 }
