@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 // The services under test keep static state (base URLs, the installed catalog), so tests run one
@@ -16,4 +17,15 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void RedirectLocalAppData() =>
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("torvenia-tests-data").FullName);
+
+    // Off Windows, CsWinRT's module half-builds at the first WinRT activation and its finalizer then
+    // ends the test host. An inert module in its place lets activations fail with nothing to finalize.
+    [ModuleInitializer]
+    internal static void InstallInertWinRTModule()
+    {
+        var moduleType = typeof(WinRT.IObjectReference).Assembly.GetType("WinRT.WinRTModule", throwOnError: true)!;
+        var module = RuntimeHelpers.GetUninitializedObject(moduleType);
+        GC.SuppressFinalize(module);
+        moduleType.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, module);
+    }
 }
