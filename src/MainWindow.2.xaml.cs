@@ -262,7 +262,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
 
         var content = button.Content;
         FontIcon? icon = content as FontIcon;
-        if (icon != null)
+        // A click while the check mark still shows leaves it to the first click's restore.
+        if (icon != null && icon.Glyph != "\uE73E")
         {
             var originalGlyph = icon.Glyph;
             var originalForeground = icon.Foreground;

@@ -54,6 +54,13 @@ public sealed partial class MainWindow
             return;
         }
 
+        // A run in progress owns the banner and its token, so a second start while it runs is
+        // ignored; the view model, busy with the first, would skip its action anyway.
+        if (_operationBannerIsRunning)
+        {
+            return;
+        }
+
         _operationBannerCloseTaskSource = new TaskCompletionSource<bool>();
         _operationBannerCancellationTokenSource = new CancellationTokenSource();
         _operationBannerIsRunning = true;
@@ -75,6 +82,7 @@ public sealed partial class MainWindow
         OperationBannerProgressTextBlock.Visibility = Visibility.Visible;
         OperationBannerProgressTextBlock.Text = "0%";
         OperationBannerActionButton.Content = Ui.Cancel;
+        OperationBannerActionButton.Visibility = Visibility.Visible;
         OperationBannerHost.Visibility = Visibility.Visible;
         // The banner is made visible before the fade-in starts; the animation sets opacity to 0
         // first, so it does not flash.
@@ -659,18 +667,18 @@ public sealed partial class MainWindow
         switch (e.Key)
         {
             case Windows.System.VirtualKey.Down:
-                await MoveTreeSelectionFromFilterAsync(1);
-                // Arrow and Enter keys are consumed so that the text box does not also act on
-                // them.
+                // Arrow and Enter keys are consumed before the await, while the event is still
+                // routing, so that the text box does not also act on them.
                 e.Handled = true;
+                await MoveTreeSelectionFromFilterAsync(1);
                 break;
             case Windows.System.VirtualKey.Up:
-                await MoveTreeSelectionFromFilterAsync(-1);
                 e.Handled = true;
+                await MoveTreeSelectionFromFilterAsync(-1);
                 break;
             case Windows.System.VirtualKey.Enter:
-                await ExecuteTreeItemActionAsync(GetSelectedTreeItem());
                 e.Handled = true;
+                await ExecuteTreeItemActionAsync(GetSelectedTreeItem());
                 break;
         }
     }

@@ -13,7 +13,7 @@ public sealed class ConfigurationHistoryEntry
     /// Stored in UTC and shown in local time; the fixed pattern keeps the layout the same in every
     /// culture.
     /// </summary>
-    public string LocalTimestamp => TimestampUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.CurrentCulture);
+    public string LocalTimestamp => TimestampUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Codes other than 0 and 1 are shown as their raw number, not rejected.

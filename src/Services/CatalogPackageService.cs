@@ -260,7 +260,8 @@ internal static class CatalogPackageService
 
         if (Version.TryParse(normalized, out var parsed))
         {
-            version = parsed;
+            // Missing components count as 0, so "1.2.0" and "1.2.0.0" compare equal.
+            version = new Version(parsed.Major, parsed.Minor, Math.Max(parsed.Build, 0), Math.Max(parsed.Revision, 0));
             return true;
         }
 

@@ -7,13 +7,13 @@ namespace TorveNia.Services;
 internal static class CatalogPathProvider
 {
     /// <summary>
-    /// This checks single files without checking the installed manifest, so an installed file is
-    /// used even when HasUsableInstalledCatalog would reject the installed catalog.
+    /// An installed file is used only when HasUsableInstalledCatalog accepts the installed catalog,
+    /// as in GetCatalogRootPath.
     /// </summary>
     public static string GetCatalogFilePath(string fileName)
     {
         var installedPath = Path.Combine(CatalogPackageService.ContentRootPath, fileName);
-        if (File.Exists(installedPath))
+        if (CatalogPackageService.HasUsableInstalledCatalog() && File.Exists(installedPath))
             return installedPath;
 
         var bundledPath = Path.Combine(GetBundledCatalogRootPath(), fileName);

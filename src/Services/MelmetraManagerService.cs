@@ -2123,15 +2123,14 @@ public sealed class MelmetraManagerService
         Func<MelmetraSerialClient, Task> action,
         CancellationToken cancellationToken)
     {
-        // An open debug client on the same port and baud rate holds the serial port, so it is
-        // closed for the duration of the action and reopened afterwards.
+        // An open debug client on the same port holds the serial port, whatever its baud rate, so
+        // it is closed for the duration of the action and reopened afterwards.
         var restartDebugSession = false;
         await _serialDebugSessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             restartDebugSession = _localDebugClient is not null &&
-                                  string.Equals(_localDebugPortName, device.DeviceId, StringComparison.OrdinalIgnoreCase) &&
-                                  _localDebugBaudRate == settings.BaudRate;
+                                  string.Equals(_localDebugPortName, device.DeviceId, StringComparison.OrdinalIgnoreCase);
             if (restartDebugSession)
             {
                 await StopLocalDebugSessionCoreAsync().ConfigureAwait(false);

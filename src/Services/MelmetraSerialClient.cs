@@ -332,10 +332,10 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
 
         var items = new List<ProtocolDataBlock>(count);
 
-        for (ushort index = 1; index <= count; index++)
+        for (var index = 1; index <= count; index++)
         {
             var response = await SendAndWaitAsync(
-                itemRequestFactory(NextMessageId(), index),
+                itemRequestFactory(NextMessageId(), (ushort)index),
                 parsed => parsed.Kind == MelmetraFrameKind.Nak || parsed.Kind == expectedKind,
                 TimeSpan.FromSeconds(4),
                 cancellationToken);

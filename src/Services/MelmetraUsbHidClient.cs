@@ -138,10 +138,10 @@ public sealed class MelmetraUsbHidClient : IAsyncDisposable
         var items = new List<ProtocolDataBlock>();
         var count = 0;
         // Index 0 is the header whose first two payload bytes give the item count.
-        for (ushort index = 0; index <= count; index++)
+        for (var index = 0; index <= count; index++)
         {
             var response = await SendAndWaitAsync(
-                requestFactory(NextMessageId(), index),
+                requestFactory(NextMessageId(), (ushort)index),
                 parsed => parsed.Kind == MelmetraFrameKind.Nak || parsed.Kind == expectedKind,
                 cancellationToken).ConfigureAwait(false);
             if (response.Kind == MelmetraFrameKind.Nak)

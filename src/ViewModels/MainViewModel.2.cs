@@ -591,7 +591,7 @@ public sealed partial class MainViewModel : ObservableObject
             // discovery probes the ports.
             if (previouslySelectedConnectionKind is ConnectionKind.LocalSerial or ConnectionKind.LocalUsb)
             {
-                await _workspaceService.StopLocalDebugSessionAsync(cancellationToken).ConfigureAwait(false);
+                await _workspaceService.StopLocalDebugSessionAsync(cancellationToken);
             }
 
             var snapshot = await _workspaceService.DiscoverWorkspaceAsync(

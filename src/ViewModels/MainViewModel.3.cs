@@ -521,9 +521,9 @@ public sealed partial class MainViewModel : ObservableObject
     public async Task ExportConfigurationAsync(string filePath)
     {
         var document = BuildConfigurationXmlDocument();
-        // When a bare file name has no directory part the current directory is used, so
-        // CreateDirectory still gets a valid path.
-        Directory.CreateDirectory(Path.GetDirectoryName(filePath) ?? ".");
+        // A bare file name has no directory part, so its full path gives the current directory to
+        // CreateDirectory.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath)) ?? ".");
         await File.WriteAllTextAsync(filePath, document.ToString());
         StatusText = UiLanguageService.Instance.Texts.ConfigurationExportedTo(Path.GetFileName(filePath));
         AppendDebug($"Configuration exported to {filePath}");

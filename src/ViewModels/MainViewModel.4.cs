@@ -100,6 +100,7 @@ public sealed partial class MainViewModel : ObservableObject
             Value = value,
             OriginalValue = existingEntry?.OriginalValue ?? string.Empty,
             Notes = definition.Notes,
+            DocumentationUrl = definition.DocumentationUrl,
             DefaultValue = definition.DefaultValue,
             Pid = definition.Pid,
             Length = definition.Length,

@@ -586,25 +586,26 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         IsBusy = true;
-        StatusText = UiLanguageService.Instance.Texts.UploadingFirmwareBackgroundUpgradeToDevice(firmwareLabel, SelectedDevice.Name);
+        // The device is taken once, so a selection change during the request neither redirects
+        // the messages nor leaves them without a device.
+        var device = SelectedDevice;
+        StatusText = UiLanguageService.Instance.Texts.UploadingFirmwareBackgroundUpgradeToDevice(firmwareLabel, device.Name);
         try
         {
             await _workspaceService.SetRemoteParameterAsync(
-                SelectedDevice,
+                device,
                 GetConnectionSettings(),
                 operation.Pid.Value,
                 new[] { versionNumber },
                 cancellationToken);
-            AppendAdvancedLog($"{SelectedDevice.Description} {BuildAdvancedWriteMessage(operation, new[] { versionNumber })}");
-            StatusText = UiLanguageService.Instance.Texts.FirmwareBackgroundUpgradeRequested(firmwareLabel, SelectedDevice.Name);
-            // SelectedDevice is read again after the await, so if the selection changes during the
-            // request these messages name the newly selected device.
-            AppendDebug($"Background firmware upgrade requested for {SelectedDevice.DeviceId}: {firmwareLabel} ({versionNumber.ToString(CultureInfo.InvariantCulture)}).");
+            AppendAdvancedLog($"{device.Description} {BuildAdvancedWriteMessage(operation, new[] { versionNumber })}");
+            StatusText = UiLanguageService.Instance.Texts.FirmwareBackgroundUpgradeRequested(firmwareLabel, device.Name);
+            AppendDebug($"Background firmware upgrade requested for {device.DeviceId}: {firmwareLabel} ({versionNumber.ToString(CultureInfo.InvariantCulture)}).");
         }
         catch (OperationCanceledException)
         {
-            StatusText = UiLanguageService.Instance.Texts.FirmwareBackgroundUpgradeCanceled(SelectedDevice.Name);
-            AppendDebug($"Background firmware upgrade canceled for {SelectedDevice.DeviceId}.");
+            StatusText = UiLanguageService.Instance.Texts.FirmwareBackgroundUpgradeCanceled(device.Name);
+            AppendDebug($"Background firmware upgrade canceled for {device.DeviceId}.");
             throw;
         }
         finally

@@ -162,12 +162,14 @@ public sealed partial class ConfigurationAddDialog : UserControl
         }
 
         // The target is the preferred option if it still matches, then the last valid selection,
-        // then the first match. An empty match list clears the selection and the value.
-        ConfigurationAddOptionViewModel? selectionTarget = preferredSelection is not null && matches.Contains(preferredSelection)
+        // then the first match, each only while still available. No available match clears the
+        // selection and the value.
+        IReadOnlyList<ConfigurationAddOptionViewModel> availableMatches = matches.Where(option => option.IsAvailable).ToList();
+        ConfigurationAddOptionViewModel? selectionTarget = preferredSelection is not null && availableMatches.Contains(preferredSelection)
             ? preferredSelection
-            : _lastValidSelection is not null && matches.Contains(_lastValidSelection)
+            : _lastValidSelection is not null && availableMatches.Contains(_lastValidSelection)
                 ? _lastValidSelection
-                : matches.FirstOrDefault();
+                : availableMatches.FirstOrDefault();
 
         if (selectionTarget is not null)
         {

@@ -86,9 +86,16 @@ public sealed partial class DiagnosticsTab : UserControl
             return;
         }
 
-        ViewModel.RememberDeviceDebugFilePath(file.Path);
-        await File.WriteAllTextAsync(file.Path, ViewModel.DeviceDebugText ?? string.Empty);
-        ViewModel.StatusText = "Device debug log saved.";
+        try
+        {
+            ViewModel.RememberDeviceDebugFilePath(file.Path);
+            await File.WriteAllTextAsync(file.Path, ViewModel.DeviceDebugText ?? string.Empty);
+            ViewModel.StatusText = "Device debug log saved.";
+        }
+        catch (Exception ex)
+        {
+            ViewModel.StatusText = ex.Message;
+        }
     }
 
     private void DeviceDebugTextBlock_SizeChanged(object sender, SizeChangedEventArgs e)

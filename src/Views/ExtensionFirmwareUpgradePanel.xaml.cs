@@ -304,9 +304,13 @@ public sealed class ExtensionFirmwareUpgradePanel : UserControl
         try
         {
             // If the extension changes during the await, the status for the earlier extension
-            // still lands in the box; the clear in OperationComboBox_SelectionChanged happened
-            // before this result arrived.
-            _statusTextBox.Text = await _viewModel.GetExtensionFirmwareStatusAsync(SelectedOperation);
+            // is dropped, so the box the selection change cleared stays clear.
+            var operation = SelectedOperation;
+            var status = await _viewModel.GetExtensionFirmwareStatusAsync(operation);
+            if (ReferenceEquals(operation, SelectedOperation))
+            {
+                _statusTextBox.Text = status;
+            }
         }
         catch (Exception ex)
         {

@@ -436,7 +436,8 @@ public sealed partial class FirmwareTab : UserControl
         // Flush keeps the copied text on the clipboard after the app exits.
         Clipboard.Flush();
 
-        if (button.Content is FontIcon icon)
+        // A click while the check mark still shows leaves it to the first click's restore.
+        if (button.Content is FontIcon icon && icon.Glyph != "\uE73E")
         {
             var originalGlyph = icon.Glyph;
             var originalForeground = icon.Foreground;

@@ -151,12 +151,19 @@ namespace TorveNia.Views
                 return;
             }
 
-            // The path is recorded before the write, so it is kept even if the write throws; the
-            // status text changes only after a successful write.
-            ViewModel.RememberApplicationLogFilePath(file.Path);
-            // A null log produces an empty file.
-            await File.WriteAllTextAsync(file.Path, ViewModel.DebugLogText ?? string.Empty);
-            ViewModel.StatusText = "Application log saved.";
+            // The path is recorded before the write, so it is kept even if the write throws; a
+            // failed write shows its reason as the status text.
+            try
+            {
+                ViewModel.RememberApplicationLogFilePath(file.Path);
+                // A null log produces an empty file.
+                await File.WriteAllTextAsync(file.Path, ViewModel.DebugLogText ?? string.Empty);
+                ViewModel.StatusText = "Application log saved.";
+            }
+            catch (Exception ex)
+            {
+                ViewModel.StatusText = ex.Message;
+            }
         }
 
         private void ApplicationLogTextBlock_SizeChanged(object sender, SizeChangedEventArgs e)

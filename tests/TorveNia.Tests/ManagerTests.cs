@@ -23,20 +23,7 @@ public sealed class ManagerTests : IDisposable
 
     public ManagerTests()
     {
-        _settings = new ConnectionSettings
-        {
-            ServerAddress = "127.0.0.1",
-            ServerPort = _server.Port,
-            ServerConnectionType = ConnectionSettings.ConnectionTypePlainText,
-            ServerTrustedThumbprint = string.Empty,
-            ServerUser = _server.User,
-            ServerPassword = _server.Password,
-            RepositoryAddress = "127.0.0.1",
-            RepositoryPort = _repository.Port,
-            RepositoryUser = RepositoryStandIn.User,
-            RepositoryPassword = RepositoryStandIn.Password,
-            BaudRate = 230400
-        };
+        _settings = Settings(230400);
         _local = Summary(_device.PortPath, ConnectionKind.LocalSerial, familyCode: 6);
     }
 
@@ -88,8 +75,11 @@ public sealed class ManagerTests : IDisposable
         var dallas = Path.Combine(_files.FullName, "dallas.xml");
         File.WriteAllText(dallas, $"""<dallas><data type="2" crcc="{Crc32.HashToUInt32(Encoding.ASCII.GetBytes(keys))}"><text>{keys}</text></data></dallas>""");
 
+        // The device debug session listens on the port at another baud rate; the upload closes it for its run.
+        await _manager.StartLocalDebugSessionAsync(_local, Settings(115200));
         await _manager.UploadDallasAsync(_local, _settings, dallas, CancellationToken.None);
         Assert.Equal(keys, Encoding.ASCII.GetString(_device.InstalledDallas!));
+        await _manager.StopLocalDebugSessionAsync();
     }
 
     [Fact]
@@ -157,6 +147,21 @@ public sealed class ManagerTests : IDisposable
         Assert.Equal("Advanced remote parameters are only available for server sessions.", error.Message);
         Assert.Null(_device.InstalledFirmware);
     }
+
+    private ConnectionSettings Settings(int baudRate) => new()
+    {
+        ServerAddress = "127.0.0.1",
+        ServerPort = _server.Port,
+        ServerConnectionType = ConnectionSettings.ConnectionTypePlainText,
+        ServerTrustedThumbprint = string.Empty,
+        ServerUser = _server.User,
+        ServerPassword = _server.Password,
+        RepositoryAddress = "127.0.0.1",
+        RepositoryPort = _repository.Port,
+        RepositoryUser = RepositoryStandIn.User,
+        RepositoryPassword = RepositoryStandIn.Password,
+        BaudRate = baudRate
+    };
 
     private static DeviceSummary Summary(string deviceId, ConnectionKind kind, int familyCode) => new()
     {

@@ -112,6 +112,11 @@ public sealed class ViewModelTests : IDisposable
         Assert.False(viewModel.IsCatalogUpdateAvailable);
         Assert.Contains("Melmetra 12", viewModel.DeviceFamilies);
 
+        // An install with a listed file missing is not used, for any of its files.
+        File.Delete(Path.Combine(CatalogPackageService.ContentRootPath, "editors.json"));
+        viewModel.ReloadCatalogRuntime();
+        Assert.DoesNotContain("Melmetra 12", viewModel.DeviceFamilies);
+
         await viewModel.ClearInstalledCatalogAsync();
         Assert.Equal(CatalogPackageService.TryReadBundledManifest()!.Version, viewModel.CurrentCatalogVersionText);
         Assert.DoesNotContain("Melmetra 12", viewModel.DeviceFamilies);
@@ -155,6 +160,25 @@ public sealed class ViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task RefreshesTheWorkspaceOnTheUiThreadWhileALocalDeviceListens()
+    {
+        using var device = DeviceStandIn.Start();
+        using var uiThread = new SingleThreadContext();
+        var threads = new List<Thread>();
+        await uiThread.Run(async () =>
+        {
+            var viewModel = new MainViewModel { ServerAddress = "127.0.0.1", ServerPort = "9", DeviceDebugEnabled = true };
+            await viewModel.SelectDeviceAsync(Local(device));
+            viewModel.DeviceTree.CollectionChanged += (_, _) => threads.Add(Thread.CurrentThread);
+
+            await viewModel.RefreshWorkspaceAsync();
+        });
+
+        Assert.NotEmpty(threads);
+        Assert.All(threads, thread => Assert.Same(uiThread.Thread, thread));
+    }
+
+    [Fact]
     public async Task EditsExportsAndMergesTheConfigurationAtTheCatalogsRecordLengths()
     {
         using var device = DeviceStandIn.Start();
@@ -171,7 +195,11 @@ public sealed class ViewModelTests : IDisposable
         Assert.True(viewModel.AddConfiguration(options.Single(option => option.Definition.Name == "DistanceThreshold"), "500"));
         viewModel.ConfigurationEntries.Single(entry => entry.Name == "Apn").Value = "fleet";
         var file = Path.Combine(_files.FullName, "fleet.xml");
-        await viewModel.ExportConfigurationAsync(file);
+        // A bare file name is written to the current folder.
+        var currentDirectory = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = _files.FullName;
+        await viewModel.ExportConfigurationAsync(Path.GetFileName(file));
+        Environment.CurrentDirectory = currentDirectory;
 
         await viewModel.ReadConfigurationAsync();
         viewModel.SetConfigurationImportMode("Merge");
@@ -360,4 +388,47 @@ public sealed class ViewModelTests : IDisposable
         FamilyCode = familyCode,
         VersionNumber = version
     };
+
+    /// <summary>A UI thread's context: continuations posted to it run on its one thread.</summary>
+    private sealed class SingleThreadContext : SynchronizationContext, IDisposable
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+
+        public SingleThreadContext()
+        {
+            Thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+                {
+                    callback(state);
+                }
+            }) { IsBackground = true };
+            Thread.Start();
+        }
+
+        public Thread Thread { get; }
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public Task Run(Func<Task> action)
+        {
+            var completion = new TaskCompletionSource();
+            Post(async _ =>
+            {
+                try
+                {
+                    await action();
+                    completion.SetResult();
+                }
+                catch (Exception exception)
+                {
+                    completion.SetException(exception);
+                }
+            }, null);
+            return completion.Task;
+        }
+
+        public void Dispose() => _queue.CompleteAdding();
+    }
 }
