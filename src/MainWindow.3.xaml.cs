@@ -89,8 +89,7 @@ namespace TorveNia
                     DeviceTreeViewMulti.SelectedNodes.Remove(node);
                 }
             }
-            else if ((DeviceTreeViewSingle.SelectedItem is TreeViewNode selectedNode ? selectedNode.Content : DeviceTreeViewSingle.SelectedItem) is DeviceTreeItem { Device: { } d }
-                && targets.Contains((d.DeviceId, d.ConnectionKind)))
+            else if (GetSelectedDevices().FirstOrDefault() is { } d && targets.Contains((d.DeviceId, d.ConnectionKind)))
             {
                 DeviceTreeViewSingle.SelectedNode = null;
             }

@@ -75,7 +75,8 @@ public sealed class ManagerTests : IDisposable
         var dallas = Path.Combine(_files.FullName, "dallas.xml");
         File.WriteAllText(dallas, $"""<dallas><data type="2" crcc="{Crc32.HashToUInt32(Encoding.ASCII.GetBytes(keys))}"><text>{keys}</text></data></dallas>""");
 
-        // The device debug session listens on the port at another baud rate; the upload closes it for its run.
+        // The device debug session listens on the port at another baud rate; the upload closes it
+        // for its run.
         await _manager.StartLocalDebugSessionAsync(_local, Settings(115200));
         await _manager.UploadDallasAsync(_local, _settings, dallas, CancellationToken.None);
         Assert.Equal(keys, Encoding.ASCII.GetString(_device.InstalledDallas!));
