@@ -863,7 +863,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The result's other names; the values are the ones declared in MainViewModel.7.cs.
+    /// The result's other names; the values are the ones declared in MainViewModel.Types.cs.
     /// </summary>
     public readonly partial record struct ApplicationUpdateCheckResult
     {
