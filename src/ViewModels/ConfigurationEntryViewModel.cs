@@ -1,6 +1,5 @@
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using TorveNia.Models;
 using TorveNia.Services;

@@ -5,15 +5,9 @@ using TorveNia.Views;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
-using Microsoft.UI.Xaml;
 
 namespace TorveNia.ViewModels;
 

@@ -1,14 +1,4 @@
-using System.Formats.Asn1;
-using System.IO.Ports;
-using System.Runtime.ExceptionServices;
-using Microsoft.UI;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Xaml;
-using Microsoft.Win32;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.Windows.AppNotifications;
-using Microsoft.Windows.AppNotifications.Builder;
 using TorveNia.Models;
 using TorveNia.Services;
 

@@ -1,15 +1,10 @@
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
 using TorveNia.Models;
 using TorveNia.Services;
-using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography.X509Certificates;
-using Windows.Storage.Pickers;
 
 namespace TorveNia.ViewModels;
 

@@ -1,30 +1,11 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Net.Http;
-using System.Diagnostics;
 using System.Buffers;
-using Microsoft.UI;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Composition;
-using Microsoft.UI.Text;
-using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Navigation;
 using TorveNia.Models;
 using TorveNia.Services;
-using Microsoft.Web.WebView2.Core;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using Windows.Devices.Enumeration;
-using Windows.Devices.HumanInterfaceDevice;
-using Windows.Storage.Pickers;
-using Windows.Storage.Streams;
-using Windows.System;
-using Windows.UI;
-using Windows.UI.ViewManagement;
-using WinRT.Interop;
 
 namespace TorveNia.ViewModels;
 

@@ -1,19 +1,8 @@
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Compression;
-using System.IO.Ports;
 using System.Net.Http;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using TorveNia;
 using TorveNia.Models;
 using TorveNia.Services;
-using WindowsSecurity = Windows.Security;
-using Windows.UI;
 
 namespace TorveNia.ViewModels;
 

@@ -1,21 +1,6 @@
 using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Frozen;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Ports;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text.Json;
-using Microsoft.Win32;
-using TorveNia.Models;
-using TorveNia.Services;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using Windows.System;
-using Windows.UI;
 
 namespace TorveNia.ViewModels;
 

@@ -1,15 +1,10 @@
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using TorveNia.Models;
 using TorveNia.Services;
 using System;
-using System.Collections.Concurrent;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.Storage.Pickers;
 
 namespace TorveNia.ViewModels;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;

@@ -1,12 +1,9 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
 using TorveNia.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Windows.Foundation;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 
