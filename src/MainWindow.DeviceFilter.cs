@@ -2,20 +2,15 @@ using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
 using TorveNia.Models;
 using TorveNia.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Threading.Tasks;
-using Windows.System;
 using WinRT.Interop;
 namespace TorveNia
 {
@@ -292,9 +287,9 @@ namespace TorveNia
             return string.Empty;
         }
 
-        private static bool MatchesAny(string filter, params string?[] values)
+        private static bool MatchesAny(string filterText, params string?[] values)
         {
-            return values.Any(value => !string.IsNullOrWhiteSpace(value) && value.Contains(filter, StringComparison.OrdinalIgnoreCase));
+            return values.Any(value => !string.IsNullOrWhiteSpace(value) && value.Contains(filterText, StringComparison.OrdinalIgnoreCase));
         }
 
         private static DeviceFilterCriteria ParseDeviceFilterCriteria(string filterText)
@@ -437,15 +432,15 @@ namespace TorveNia
             return true;
         }
 
-        private static bool MatchesFirmwareVersion(uint firmwareVersion, FirmwareFilterCondition filter)
+        private static bool MatchesFirmwareVersion(uint firmwareVersion, FirmwareFilterCondition condition)
         {
-            return filter.Operator switch
+            return condition.Operator switch
             {
-                "<" => firmwareVersion < filter.Value,
-                "<=" => firmwareVersion <= filter.Value,
-                "=" => firmwareVersion == filter.Value,
-                ">" => firmwareVersion > filter.Value,
-                ">=" => firmwareVersion >= filter.Value,
+                "<" => firmwareVersion < condition.Value,
+                "<=" => firmwareVersion <= condition.Value,
+                "=" => firmwareVersion == condition.Value,
+                ">" => firmwareVersion > condition.Value,
+                ">=" => firmwareVersion >= condition.Value,
                 _ => true
             };
         }
@@ -598,12 +593,9 @@ namespace TorveNia
 
         private void ApplyMinimumWindowSize()
         {
-            unchecked
-            {
-                // Subclass id 1 identifies this subclass. The delegate is held in a field, which
-                // keeps it alive for as long as the native side calls it.
-                _ = SetWindowSubclass(WindowNative.GetWindowHandle(this), _windowSubclassProc, (UIntPtr)1, UIntPtr.Zero);
-            }
+            // Subclass id 1 identifies this subclass. The delegate is held in a field, which
+            // keeps it alive for as long as the native side calls it.
+            _ = SetWindowSubclass(WindowNative.GetWindowHandle(this), _windowSubclassProc, (UIntPtr)1, UIntPtr.Zero);
         }
 
         private IntPtr WindowSubclassProc(
@@ -639,7 +631,7 @@ namespace TorveNia
         private static int ScaleForDpi(int value, uint dpi)
         {
             // Scaling is relative to 96 DPI: at 144 DPI a value of 600 becomes 900.
-            return (int)Math.Round(value * dpi / 96.0);
+            return (int)Math.Round(value * dpi / (double)DpiDefault);
         }
 
         private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)

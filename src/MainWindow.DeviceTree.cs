@@ -1,30 +1,16 @@
 using System.Globalization;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Runtime.ExceptionServices;
-using System.Text.Json;
-using System.Timers;
-using System.Windows.Input;
-using Microsoft.UI;
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
-using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Media.Imaging;
 using TorveNia.Models;
-using TorveNia.ViewModels;
 using Windows.ApplicationModel.DataTransfer;
-using UiTextBox = Microsoft.UI.Xaml.Controls.TextBox;
-using Windows.Graphics;
 using Windows.System;
 using Windows.UI;
 using Windows.UI.Core;
-using WinRT.Interop;
 
 namespace TorveNia;
 
@@ -205,15 +191,15 @@ public sealed partial class MainWindow : Window, IComponentConnector
 
         if (flyout.Content is StackPanel flyoutStack)
         {
-            var flyoutImage = flyoutStack.Children.OfType<Microsoft.UI.Xaml.Controls.Image>().FirstOrDefault();
+            var flyoutImage = flyoutStack.Children.OfType<Image>().FirstOrDefault();
             if (flyoutImage != null)
             {
                 // The family image is picked from the button Tag, which may be an int or a numeric
                 // string; anything else falls back to 0.
-                var tagValue = (button.Tag is int tagInt)
-                    ? tagInt
-                    : int.TryParse(button.Tag as string, out var tagInteger) ? tagInteger : 0;
-                var imageSource = ViewModel.CreateFamilyImageSource(tagValue);
+                var familyCode = (button.Tag is int tagFamilyCode)
+                    ? tagFamilyCode
+                    : int.TryParse(button.Tag as string, out var parsedFamilyCode) ? parsedFamilyCode : 0;
+                var imageSource = ViewModel.CreateFamilyImageSource(familyCode);
                 flyoutImage.Source = imageSource;
                 // The image is collapsed when no source is produced for that family value, so no
                 // empty frame appears.
@@ -232,10 +218,10 @@ public sealed partial class MainWindow : Window, IComponentConnector
             var selectedDevice = ViewModel.SelectedDevice;
             if (selectedDevice != null && string.Equals(selectedDevice.DeviceId, device.DeviceId, StringComparison.Ordinal))
             {
-                var serialFromFirmware = ViewModel.FirmwareEntries.FirstOrDefault(entry => entry.Pid == 40)?.Version?.Trim();
-                if (!string.IsNullOrWhiteSpace(serialFromFirmware))
+                var imeiFromFirmware = ViewModel.FirmwareEntries.FirstOrDefault(entry => entry.Pid == 40)?.Version?.Trim();
+                if (!string.IsNullOrWhiteSpace(imeiFromFirmware))
                 {
-                    return serialFromFirmware;
+                    return imeiFromFirmware;
                 }
             }
         }
@@ -248,7 +234,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         if (sender is not Button button ||
             button.Tag is not string textBlockName ||
             button.Parent is not FrameworkElement parent ||
-            parent.FindName(textBlockName) is not Microsoft.UI.Xaml.Controls.TextBlock valueTextBlock)
+            parent.FindName(textBlockName) is not TextBlock valueTextBlock)
         {
             return;
         }
@@ -260,15 +246,14 @@ public sealed partial class MainWindow : Window, IComponentConnector
         // Flush keeps the text on the clipboard after the application exits.
         Clipboard.Flush();
 
-        var content = button.Content;
-        FontIcon? icon = content as FontIcon;
+        var icon = button.Content as FontIcon;
         // A click while the check mark still shows leaves it to the first click's restore.
         if (icon != null && icon.Glyph != "\uE73E")
         {
             var originalGlyph = icon.Glyph;
             var originalForeground = icon.Foreground;
             icon.Glyph = "\uE73E";
-            icon.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 22, 163, 74));
+            icon.Foreground = new SolidColorBrush(Color.FromArgb(255, 22, 163, 74));
             // The icon shows a confirmation for two seconds and then restores its saved glyph and
             // brush; the handler is async void, so exceptions here are not seen by any caller.
             await Task.Delay(TimeSpan.FromSeconds(2));
@@ -279,7 +264,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
 
     private static void UpdateFlyoutText(FrameworkElement root, string textName, string value)
     {
-        if (root.FindName(textName) is Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+        if (root.FindName(textName) is TextBlock textBlock)
         {
             textBlock.Text = value ?? string.Empty;
         }
@@ -292,17 +277,17 @@ public sealed partial class MainWindow : Window, IComponentConnector
             row.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        if (root.FindName(textName) is Microsoft.UI.Xaml.Controls.TextBlock textBlock)
+        if (root.FindName(textName) is TextBlock textBlock)
         {
             textBlock.Text = value;
         }
 
         // Copy buttons in a row are hidden when its value is blank, so an empty string cannot be
         // copied.
-        if (root.FindName(rowName) is Microsoft.UI.Xaml.Controls.Grid rowGrid)
+        if (root.FindName(rowName) is Grid rowGrid)
         {
             var hasValue = !string.IsNullOrWhiteSpace(value);
-            foreach (var button in rowGrid.Children.OfType<Microsoft.UI.Xaml.Controls.Button>())
+            foreach (var button in rowGrid.Children.OfType<Button>())
             {
                 button.Visibility = hasValue ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -494,8 +479,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // The refresh and rebuild can change what the signature reads, so it is taken again
             // afterwards; otherwise the next tick would see a difference caused by the refresh
             // itself and trigger another refresh.
-            var rebuiltSignature = await GetLocalDeviceSignatureAsync();
-            _lastLocalDeviceSignature = rebuiltSignature;
+            _lastLocalDeviceSignature = await GetLocalDeviceSignatureAsync();
         }
         finally
         {

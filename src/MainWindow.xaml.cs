@@ -1,29 +1,17 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.UI.Dispatching;
-using Microsoft.UI.Input;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Media.Imaging;
 using TorveNia.Models;
-using TorveNia.ViewModels;
-using Windows.Graphics;
-using Windows.ApplicationModel.DataTransfer;
 using Windows.UI;
 using Windows.System;
-using WinRT.Interop;
-using WinUiTextBox = Microsoft.UI.Xaml.Controls.TextBox;
 
 namespace TorveNia;
 
@@ -120,7 +108,7 @@ public sealed partial class MainWindow
                 OperationBannerResultIcon.Visibility = Visibility.Visible;
                 OperationBannerDeviceImageHost.Visibility = Visibility.Collapsed;
                 OperationBannerStatusTextBlock.Text = Ui.DallasBatchFailed;
-                OperationBannerResultIcon.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 196, 43, 28));
+                OperationBannerResultIcon.Foreground = new SolidColorBrush(Color.FromArgb(255, 196, 43, 28));
                 OperationBannerDetailTextBlock.Text = ViewModel.LastBusyFailureMessage ?? Ui.RemoteServerResponseTimeout;
                 OperationBannerDetailTextBlock.Visibility = Visibility.Visible;
                 OperationBannerProgressBar.Visibility = Visibility.Collapsed;
@@ -134,7 +122,7 @@ public sealed partial class MainWindow
             {
                 OperationBannerResultIcon.Visibility = Visibility.Visible;
                 OperationBannerDeviceImageHost.Visibility = Visibility.Collapsed;
-                OperationBannerResultIcon.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 16, 124, 16));
+                OperationBannerResultIcon.Foreground = new SolidColorBrush(Color.FromArgb(255, 16, 124, 16));
                 OperationBannerStatusTextBlock.Text = Ui.DallasBatchSuccess;
                 OperationBannerDetailTextBlock.Text = string.Empty;
                 OperationBannerDetailTextBlock.Visibility = Visibility.Collapsed;
@@ -524,8 +512,7 @@ public sealed partial class MainWindow
         // Theme brushes are looked up by key. If a key is missing, only the opacity changes and
         // the background stays as it was.
         string resourceKey = isHighlighted ? "AccentFillColorDefaultBrush" : "CardStrokeColorDefaultBrush";
-        object? matchingResource;
-        if (Application.Current.Resources.TryGetValue(resourceKey, out matchingResource)
+        if (Application.Current.Resources.TryGetValue(resourceKey, out var matchingResource)
             && matchingResource is Brush brush)
         {
             splitterLine.Background = brush;
@@ -646,7 +633,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private void DeviceFilterTextBox_TextChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
+    private void DeviceFilterTextBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         // Stopping and restarting the timer means the tree is rebuilt only once typing pauses for
         // the timer's interval.
@@ -662,21 +649,21 @@ public sealed partial class MainWindow
         BuildDeviceTree();
     }
 
-    private async void DeviceFilterTextBox_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    private async void DeviceFilterTextBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
         switch (e.Key)
         {
-            case Windows.System.VirtualKey.Down:
+            case VirtualKey.Down:
                 // Arrow and Enter keys are consumed before the await, while the event is still
                 // routing, so that the text box does not also act on them.
                 e.Handled = true;
                 await MoveTreeSelectionFromFilterAsync(1);
                 break;
-            case Windows.System.VirtualKey.Up:
+            case VirtualKey.Up:
                 e.Handled = true;
                 await MoveTreeSelectionFromFilterAsync(-1);
                 break;
-            case Windows.System.VirtualKey.Enter:
+            case VirtualKey.Enter:
                 e.Handled = true;
                 await ExecuteTreeItemActionAsync(GetSelectedTreeItem());
                 break;
