@@ -84,12 +84,12 @@ namespace TorveNia.Views
 
                     // The lambda captures one operation and one input, so every device in the
                     // batch receives the same value.
-                    var batchInput = new BatchJobPanel(
+                    var batchPanel = new BatchJobPanel(
                         mainWindow,
                         $"{Ui.AdvancedSet} {operation.Name}",
                         devices,
                         (device, token, progress) => ViewModel.ExecuteAdvancedBatchSetAsync(device, operation, input, token, progress));
-                    await mainWindow.ShowBatchJobAsync(batchInput);
+                    await mainWindow.ShowBatchJobAsync(batchPanel);
                     return;
                 }
 
@@ -221,7 +221,7 @@ namespace TorveNia.Views
 
             // With mixed families, the version lookup is skipped and the input keeps its
             // remembered or zero default.
-            if (TryGetMixedBatchFamilyWarningDevice(out var mixedFamilyDevice))
+            if (TryGetMixedBatchFamilyWarningDevice(out var firstBatchDevice))
             {
                 SetAdvancedSetHint(hintPanel, "\uE7BA", Colors.DarkOrange, MixedFamilyWarningText);
                 return;
@@ -229,7 +229,7 @@ namespace TorveNia.Views
 
             // In multi-select this is the first distinct remote device, all of one family here;
             // otherwise it is the single selected device.
-            var device = mixedFamilyDevice ?? ViewModel.SelectedDevice;
+            var device = firstBatchDevice ?? ViewModel.SelectedDevice;
             if (device is null)
                 return;
 
@@ -368,12 +368,12 @@ namespace TorveNia.Views
                     return;
                 }
 
-                var batchInput = new BatchJobPanel(
+                var batchPanel = new BatchJobPanel(
                     mainWindow,
                     $"{Ui.AdvancedGet} {operation.Name}",
                     devices,
                     (device, token, progress) => ViewModel.ExecuteAdvancedBatchGetAsync(device, operation, token, progress));
-                await mainWindow.ShowBatchJobAsync(batchInput);
+                await mainWindow.ShowBatchJobAsync(batchPanel);
                 return;
             }
 

@@ -49,7 +49,7 @@ public sealed partial class ConfigurationAddDialog : UserControl
         {
             SelectOption(suggestedOption, scrollIntoView: false);
         }
-        UpdatePrimaryButtonState();
+        UpdateAddButtonState();
     }
 
     private void ConfigurationAddDialog_Unloaded(object sender, RoutedEventArgs e)
@@ -128,13 +128,13 @@ public sealed partial class ConfigurationAddDialog : UserControl
             Bindings.Update();
         }
 
-        UpdatePrimaryButtonState();
+        UpdateAddButtonState();
     }
 
     private void OptionsListView_DoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
         => AddSelectedOption();
 
-    private void UpdatePrimaryButtonState()
+    private void UpdateAddButtonState()
     {
         if (AddButton is not null)
         {
@@ -181,7 +181,7 @@ public sealed partial class ConfigurationAddDialog : UserControl
         OptionsListView.SelectedItem = null;
         ValueText = string.Empty;
         Bindings.Update();
-        UpdatePrimaryButtonState();
+        UpdateAddButtonState();
     }
 
     private void AddSelectedOption()
@@ -227,7 +227,7 @@ public sealed partial class ConfigurationAddDialog : UserControl
         ValueText = option?.DefaultValue ?? string.Empty;
         Bindings.Update();
 
-        UpdatePrimaryButtonState();
+        UpdateAddButtonState();
 
         if (scrollIntoView && option is not null && FilteredOptions.Contains(option))
         {

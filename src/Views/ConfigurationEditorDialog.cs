@@ -35,7 +35,7 @@ public sealed class ConfigurationEditorDialog : UserControl
     private readonly HyperlinkButton _documentationLinkButton;
     private readonly Button _applyButton;
     private readonly Button _cancelButton;
-    private bool _statusClick;
+    private bool _showMotorolaLayout;
     private static readonly System.Text.Json.JsonSerializerOptions CanConfigJsonOptions = new()
     {
         PropertyNameCaseInsensitive = true
@@ -150,7 +150,7 @@ public sealed class ConfigurationEditorDialog : UserControl
                 return;
             }
 
-            _statusClick = !_statusClick;
+            _showMotorolaLayout = !_showMotorolaLayout;
             UpdateStatusText();
         };
 
@@ -498,21 +498,21 @@ public sealed class ConfigurationEditorDialog : UserControl
             {
                 // In a check-box row, the label column takes the row width minus 52 px reserved
                 // for the box, with a floor of 120. The box column stays Auto.
-                var editorWidth = Math.Max(MinimumCheckBoxLabelWidth, rowWidth - CheckBoxColumnReservedWidth);
-                row.ColumnDefinitions[0].Width = new GridLength(editorWidth);
+                var labelWidth = Math.Max(MinimumCheckBoxLabelWidth, rowWidth - CheckBoxColumnReservedWidth);
+                row.ColumnDefinitions[0].Width = new GridLength(labelWidth);
                 row.ColumnDefinitions[1].Width = GridLength.Auto;
                 continue;
             }
 
-            // The form label column is twice the editor's Width, with a floor of 120. It is capped
-            // so the other column keeps at least 120 wide. The first column, which holds the
-            // label, gets the remainder and the second column gets labelWidth.
-            var labelWidth = Math.Max(MinimumFormLabelWidth, _editor.Width * 2);
-            labelWidth = Math.Min(labelWidth, Math.Max(MinimumFormLabelWidth, rowWidth - MinimumFormEditorWidth));
-            var editorWidthForForm = Math.Max(MinimumFormEditorWidth, rowWidth - labelWidth);
+            // The form editor column is twice the editor's Width, with a floor of 120. It is capped
+            // so the label column keeps at least 120 wide. The first column, which holds the
+            // label, gets the remainder and the second column gets formEditorWidth.
+            var formEditorWidth = Math.Max(MinimumFormEditorWidth, _editor.Width * 2);
+            formEditorWidth = Math.Min(formEditorWidth, Math.Max(MinimumFormEditorWidth, rowWidth - MinimumFormLabelWidth));
+            var formLabelWidth = Math.Max(MinimumFormLabelWidth, rowWidth - formEditorWidth);
 
-            row.ColumnDefinitions[0].Width = new GridLength(editorWidthForForm);
-            row.ColumnDefinitions[1].Width = new GridLength(labelWidth);
+            row.ColumnDefinitions[0].Width = new GridLength(formLabelWidth);
+            row.ColumnDefinitions[1].Width = new GridLength(formEditorWidth);
         }
     }
 
@@ -814,8 +814,8 @@ public sealed class ConfigurationEditorDialog : UserControl
     {
         var startBit = GetIntValue("ResultStartBit");
         var resultBits = GetIntValue("ResultBits");
-        return (_statusClick ? "M: " : "I: ")
-            + PrintFrame(startBit, resultBits, _statusClick ? 1 : 0);
+        return (_showMotorolaLayout ? "M: " : "I: ")
+            + PrintFrame(startBit, resultBits, _showMotorolaLayout ? 1 : 0);
     }
 
     private string BuildCanFilterExStatusText()

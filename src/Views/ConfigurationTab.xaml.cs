@@ -153,12 +153,12 @@ public sealed partial class ConfigurationTab : UserControl
 					return;
 				}
 
-				var dialog = new BatchJobPanel(
+				var batchPanel = new BatchJobPanel(
 					batchRestartWindow,
 					Ui.ConfigurationRestart,
 					selectedDevices,
 					(device, cancellationToken, progress) => ViewModel.RestartDeviceBatchItemAsync(device, cancellationToken, progress));
-				await batchRestartWindow.ShowBatchJobAsync(dialog);
+				await batchRestartWindow.ShowBatchJobAsync(batchPanel);
 				return;
 			}
 
@@ -197,12 +197,12 @@ public sealed partial class ConfigurationTab : UserControl
 					return;
 				}
 
-				var dialog = new BatchJobPanel(
+				var batchPanel = new BatchJobPanel(
 					batchWindow,
 					Ui.ConfigurationDisconnect,
 					selectedDevices,
 					(device, cancellationToken, progress) => ViewModel.DisconnectRemoteDeviceBatchItemAsync(device, cancellationToken, progress));
-				await batchWindow.ShowBatchJobAsync(dialog);
+				await batchWindow.ShowBatchJobAsync(batchPanel);
 				return;
 			}
 
@@ -262,7 +262,7 @@ public sealed partial class ConfigurationTab : UserControl
 						return;
 					}
 
-					var dialog = new BatchJobPanel(
+					var batchPanel = new BatchJobPanel(
 						batchWriteWindow,
 						Ui.ConfigurationWrite + " (" + Ui.Merge + ")",
 						selectedDevices,
@@ -270,7 +270,7 @@ public sealed partial class ConfigurationTab : UserControl
 						[new BatchJobPanel.BatchJobReportLine(
 							Ui.BatchJobConfiguration,
 							string.IsNullOrWhiteSpace(ViewModel.ConfigurationSourceName) ? Ui.BatchJobNewConfiguration : ViewModel.ConfigurationSourceName)]);
-					await batchWriteWindow.ShowBatchJobAsync(dialog);
+					await batchWriteWindow.ShowBatchJobAsync(batchPanel);
 					return;
 				}
 
@@ -325,12 +325,12 @@ public sealed partial class ConfigurationTab : UserControl
 				return;
 			}
 
-			var selectedDevices = App.CurrentWindow as MainWindow;
+			var mainWindow = App.CurrentWindow as MainWindow;
 			// Batch mode needs multi-select on and at least one remote server device selected.
 			// With multi-select on but no remote device, the normal single-device dialog with the
 			// IMEI box is used.
-			var batchDevices = (selectedDevices?.IsDeviceTreeMultiSelectEnabled ?? false)
-				? GetDistinctSelectedDevices(selectedDevices).Where(device => device.ConnectionKind == ConnectionKind.RemoteServer).ToList()
+			var batchDevices = (mainWindow?.IsDeviceTreeMultiSelectEnabled ?? false)
+				? GetDistinctSelectedDevices(mainWindow).Where(device => device.ConnectionKind == ConnectionKind.RemoteServer).ToList()
 				: new List<DeviceSummary>();
 			var isBatchMode = batchDevices.Count > 0;
 
@@ -445,15 +445,15 @@ public sealed partial class ConfigurationTab : UserControl
 
 			// NoSleep is the fallback when neither TCP nor UDP is checked.
 			var mode = tcpRadio.IsChecked == true ? "TCP" : udpRadio.IsChecked == true ? "UDP" : "NoSleep";
-			if (isBatchMode && selectedDevices is not null)
+			if (isBatchMode && mainWindow is not null)
 			{
 				var batchPanel = new BatchJobPanel(
-					selectedDevices,
+					mainWindow,
 					Ui.ConfigurationMode + " (" + mode + ")",
 					batchDevices,
 					(device, cancellationToken, progress) => ViewModel.SetConfigurationTransportModeBatchItemAsync(device, mode, cancellationToken, progress),
 					[new BatchJobPanel.BatchJobReportLine(Ui.ConfigurationMode, mode)]);
-				await selectedDevices.ShowBatchJobAsync(batchPanel);
+				await mainWindow.ShowBatchJobAsync(batchPanel);
 				return;
 			}
 
@@ -467,39 +467,39 @@ public sealed partial class ConfigurationTab : UserControl
 					// The row's entry is looked for in order: the x:Bind CommandParameter on a
 					// flyout item, then Tag, then DataContext.
 					if (sender is MenuFlyoutItem item
-						&& item.CommandParameter is ConfigurationEntryViewModel tagEntry)
+						&& item.CommandParameter is ConfigurationEntryViewModel parameterEntry)
 					{
-						tagEntry.ToggleDeletionMark();
+						parameterEntry.ToggleDeletionMark();
 						return;
 					}
 
 				if (sender is FrameworkElement inlineButton
-					&& inlineButton.Tag is ConfigurationEntryViewModel buttonEntry)
+					&& inlineButton.Tag is ConfigurationEntryViewModel taggedEntry)
 				{
-					buttonEntry.ToggleDeletionMark();
+					taggedEntry.ToggleDeletionMark();
 					return;
 				}
 
-				if (sender is FrameworkElement menuItem
-					&& menuItem.DataContext is ConfigurationEntryViewModel menuEntry)
+				if (sender is FrameworkElement element
+					&& element.DataContext is ConfigurationEntryViewModel contextEntry)
 				{
-					menuEntry.ToggleDeletionMark();
+					contextEntry.ToggleDeletionMark();
 				}
 			}
 
 		private void ExcludeFromWriteMenuItem_Click(object sender, RoutedEventArgs e)
 		{
 			if (sender is MenuFlyoutItem item
-				&& item.CommandParameter is ConfigurationEntryViewModel tagEntry)
+				&& item.CommandParameter is ConfigurationEntryViewModel parameterEntry)
 			{
-				ViewModel?.ExcludeConfigurationEntryFromWrite(tagEntry);
+				ViewModel?.ExcludeConfigurationEntryFromWrite(parameterEntry);
 				return;
 			}
 
-			if (sender is FrameworkElement menuItem
-				&& menuItem.Tag is ConfigurationEntryViewModel buttonEntry)
+			if (sender is FrameworkElement element
+				&& element.Tag is ConfigurationEntryViewModel taggedEntry)
 			{
-				ViewModel?.ExcludeConfigurationEntryFromWrite(buttonEntry);
+				ViewModel?.ExcludeConfigurationEntryFromWrite(taggedEntry);
 			}
 		}
 
@@ -791,12 +791,12 @@ public sealed partial class ConfigurationTab : UserControl
 			{
 				try
 				{
-					var repositoryNames = await ViewModel.GetRepositoryConfigurationEntriesAsync();
+					var repositoryEntries = await ViewModel.GetRepositoryConfigurationEntriesAsync();
 					var familyNames = ViewModel.DeviceFamilies.ToList();
 					var dialogPanel = new RepositoryConfigurationPanel(
 						Ui.ConfigurationExport,
 						Ui.ConfigurationExport,
-						repositoryNames,
+						repositoryEntries,
 						true,
 						ViewModel.GetSuggestedConfigurationExportFileName(),
 						string.Empty,

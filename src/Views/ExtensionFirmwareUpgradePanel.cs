@@ -130,12 +130,12 @@ public sealed class ExtensionFirmwareUpgradePanel : UserControl
         Grid.SetColumn(_statusTextBox, 1);
         firmwareActionRow.Children.Add(_statusTextBox);
 
-        Grid shortContentGrid = new()
+        Grid contentGrid = new()
         {
             ColumnSpacing = 16
         };
-        shortContentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
-        shortContentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        contentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        contentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         Grid listColumn = new()
         {
@@ -165,9 +165,9 @@ public sealed class ExtensionFirmwareUpgradePanel : UserControl
         descriptionColumn.Children.Add(_descriptionScrollViewer);
         Grid.SetRow(_descriptionScrollViewer, 1);
 
-        shortContentGrid.Children.Add(listColumn);
+        contentGrid.Children.Add(listColumn);
         Grid.SetColumn(descriptionColumn, 1);
-        shortContentGrid.Children.Add(descriptionColumn);
+        contentGrid.Children.Add(descriptionColumn);
 
         Button closeButton = new()
         {
@@ -215,8 +215,8 @@ public sealed class ExtensionFirmwareUpgradePanel : UserControl
         Grid.SetRow(_operationComboBox, 1);
         rootGrid.Children.Add(firmwareActionRow);
         Grid.SetRow(firmwareActionRow, 2);
-        rootGrid.Children.Add(shortContentGrid);
-        Grid.SetRow(shortContentGrid, 4);
+        rootGrid.Children.Add(contentGrid);
+        Grid.SetRow(contentGrid, 4);
         rootGrid.Children.Add(actionPanel);
         Grid.SetRow(actionPanel, 5);
 

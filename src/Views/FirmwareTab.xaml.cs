@@ -341,12 +341,12 @@ public sealed partial class FirmwareTab : UserControl
             // Only remote devices go into the batch. Duplicates by (DeviceId, ConnectionKind) keep
             // their first occurrence. Since every kept device is RemoteServer, this dedups by
             // DeviceId alone: three selected entries, two sharing an id, give two jobs.
-            var contexts = selectedDevices
+            var remoteDevices = selectedDevices
                 .Where(device => device.ConnectionKind == ConnectionKind.RemoteServer)
                 .GroupBy(device => (device.DeviceId, device.ConnectionKind))
                 .Select(group => group.First())
                 .ToList();
-            if (contexts.Count == 0)
+            if (remoteDevices.Count == 0)
             {
                 ViewModel.StatusText = "Select one or more remote devices in Device explorer first.";
                 return;
@@ -355,7 +355,7 @@ public sealed partial class FirmwareTab : UserControl
             var panel = new BatchJobPanel(
                 mainWindow,
                 Ui.DallasBatchTitle,
-                contexts,
+                remoteDevices,
                 async (device, cancellationToken, progress) =>
                 {
                     await ViewModel.UploadDallasBatchItemAsync(device, file.Path, cancellationToken, progress);
@@ -487,10 +487,10 @@ public sealed partial class FirmwareTab : UserControl
         {
             return typed;
         }
-        var count = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
+        var count = VisualTreeHelper.GetChildrenCount(root);
         for (var i = 0; i < count; i++)
         {
-            var result = FindDescendant<T>(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i));
+            var result = FindDescendant<T>(VisualTreeHelper.GetChild(root, i));
             if (result != null)
             {
                 return result;
@@ -611,8 +611,7 @@ public sealed partial class FirmwareTab : UserControl
         dialog.Content = panel;
         App.ApplyCurrentTheme(dialog);
 
-        var result = await dialog.ShowAsync();
-        return result == ContentDialogResult.Primary;
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
 
     /// <summary>
@@ -782,7 +781,7 @@ public sealed partial class FirmwareTab : UserControl
         Grid.SetColumn(progressText, 1);
         App.ApplyCurrentTheme(dialog);
 
-        using var cancellationTokenSource = new System.Threading.CancellationTokenSource();
+        using var cancellationTokenSource = new CancellationTokenSource();
         var isRunning = true;
         Exception? failure = null;
 
@@ -908,7 +907,7 @@ public sealed partial class FirmwareTab : UserControl
     /// </summary>
     private async Task ShowFirmwareUploadDialogAsync(
         string firmwareLabel,
-        Func<System.Threading.CancellationToken, IProgress<double>, Task> uploadAction)
+        Func<CancellationToken, IProgress<double>, Task> uploadAction)
     {
         if (ViewModel?.SelectedDevice is null)
         {
@@ -1019,7 +1018,7 @@ public sealed partial class FirmwareTab : UserControl
         Grid.SetColumn(progressText, 1);
         App.ApplyCurrentTheme(dialog);
 
-        using var cancellationTokenSource = new System.Threading.CancellationTokenSource();
+        using var cancellationTokenSource = new CancellationTokenSource();
         var isRunning = true;
         Exception? failure = null;
 
@@ -1213,7 +1212,7 @@ public sealed partial class FirmwareTab : UserControl
         };
         App.ApplyCurrentTheme(dialog);
 
-        using var cancellationTokenSource = new System.Threading.CancellationTokenSource();
+        using var cancellationTokenSource = new CancellationTokenSource();
         var isRunning = true;
         Exception? failure = null;
 

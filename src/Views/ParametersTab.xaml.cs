@@ -1,51 +1,57 @@
 #nullable enable
 
 using System;
+using System.ComponentModel;
 using System.Linq;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using TorveNia.Services;
+using TorveNia.ViewModels;
 
 namespace TorveNia.Views
 {
-    public sealed partial class ParametersTab : global::Microsoft.UI.Xaml.Controls.UserControl
+    public sealed partial class ParametersTab : UserControl
     {
         /// <summary>
         /// The backing store for the ViewModel dependency property.
         /// </summary>
-        public static readonly global::Microsoft.UI.Xaml.DependencyProperty ViewModelProperty = global::Microsoft.UI.Xaml.DependencyProperty.Register(
+        public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(
             "ViewModel",
-            typeof(global::TorveNia.ViewModels.MainViewModel),
-            typeof(global::TorveNia.Views.ParametersTab),
-            new global::Microsoft.UI.Xaml.PropertyMetadata(default(global::TorveNia.ViewModels.MainViewModel), new global::Microsoft.UI.Xaml.PropertyChangedCallback(OnViewModelChanged)));
+            typeof(MainViewModel),
+            typeof(ParametersTab),
+            new PropertyMetadata(default(MainViewModel), new PropertyChangedCallback(OnViewModelChanged)));
 
-        private global::TorveNia.ViewModels.MainViewModel? _subscribedViewModel;
+        private MainViewModel? _subscribedViewModel;
 
-        public global::TorveNia.ViewModels.MainViewModel ViewModel
+        public MainViewModel ViewModel
         {
             get
             {
-                return (global::TorveNia.ViewModels.MainViewModel)this.GetValue(ViewModelProperty);
+                return (MainViewModel)GetValue(ViewModelProperty);
             }
             set
             {
-                this.SetValue(ViewModelProperty, value);
+                SetValue(ViewModelProperty, value);
             }
         }
 
-        public global::TorveNia.Services.UiTextCatalog Ui
+        public UiTextCatalog Ui
         {
             get
             {
-                return global::TorveNia.Services.UiLanguageService.Instance.Texts;
+                return UiLanguageService.Instance.Texts;
             }
         }
 
         public ParametersTab()
         {
-            this.InitializeComponent();
-            this.Loaded += ParametersTab_Loaded;
-            global::TorveNia.Services.UiLanguageService.Instance.LanguageChanged += UiLanguageService_LanguageChanged;
+            InitializeComponent();
+            Loaded += ParametersTab_Loaded;
+            UiLanguageService.Instance.LanguageChanged += UiLanguageService_LanguageChanged;
         }
 
-        private void ParametersTab_Loaded(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void ParametersTab_Loaded(object sender, RoutedEventArgs e)
         {
             Bindings.Update();
         }
@@ -55,14 +61,14 @@ namespace TorveNia.Views
             DispatcherQueue.TryEnqueue(() => Bindings.Update());
         }
 
-        private async void RefreshButton_Click(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private async void RefreshButton_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel is null)
             {
                 return;
             }
 
-            var scrollViewer = FindDescendant<global::Microsoft.UI.Xaml.Controls.ScrollViewer>(ParametersListView);
+            var scrollViewer = FindDescendant<ScrollViewer>(ParametersListView);
             double? verticalOffset = scrollViewer?.VerticalOffset;
             if (App.CurrentWindow is MainWindow window && ViewModel.SelectedDevice is not null)
             {
@@ -85,13 +91,13 @@ namespace TorveNia.Views
             }
         }
 
-        private void ParametersFilterTextBox_TextChanged(object sender, global::Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
+        private void ParametersFilterTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             ApplyParametersFilter();
         }
 
-        private static T? FindDescendant<T>(global::Microsoft.UI.Xaml.DependencyObject? root)
-            where T : global::Microsoft.UI.Xaml.DependencyObject
+        private static T? FindDescendant<T>(DependencyObject? root)
+            where T : DependencyObject
         {
             if (root is null)
             {
@@ -103,10 +109,10 @@ namespace TorveNia.Views
                 return typed;
             }
 
-            int childCount = global::Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
+            int childCount = VisualTreeHelper.GetChildrenCount(root);
             for (int i = 0; i < childCount; i++)
             {
-                T? found = FindDescendant<T>(global::Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i));
+                T? found = FindDescendant<T>(VisualTreeHelper.GetChild(root, i));
                 if (found is not null)
                 {
                     return found;
@@ -141,15 +147,15 @@ namespace TorveNia.Views
             }
         }
 
-        private static void OnViewModelChanged(global::Microsoft.UI.Xaml.DependencyObject d, global::Microsoft.UI.Xaml.DependencyPropertyChangedEventArgs e)
+        private static void OnViewModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is ParametersTab view)
             {
-                view.AttachViewModel(e.NewValue as global::TorveNia.ViewModels.MainViewModel);
+                view.AttachViewModel(e.NewValue as MainViewModel);
             }
         }
 
-        private void AttachViewModel(global::TorveNia.ViewModels.MainViewModel? viewModel)
+        private void AttachViewModel(MainViewModel? viewModel)
         {
             if (_subscribedViewModel is not null)
             {
@@ -164,9 +170,9 @@ namespace TorveNia.Views
             }
         }
 
-        private void ViewModel_PropertyChanged(object? sender, global::System.ComponentModel.PropertyChangedEventArgs e)
+        private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(global::TorveNia.ViewModels.MainViewModel.ParameterEntriesRevision))
+            if (e.PropertyName == nameof(MainViewModel.ParameterEntriesRevision))
             {
                 ApplyParametersFilter();
             }

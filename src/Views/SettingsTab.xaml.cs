@@ -1,57 +1,66 @@
 #nullable enable
 
+using System.ComponentModel;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using TorveNia.Services;
+using TorveNia.ViewModels;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+
 namespace TorveNia.Views
 {
-    public sealed partial class SettingsTab : global::Microsoft.UI.Xaml.Controls.UserControl
+    public sealed partial class SettingsTab : UserControl
     {
-        public static readonly global::Microsoft.UI.Xaml.DependencyProperty ViewModelProperty =
-            global::Microsoft.UI.Xaml.DependencyProperty.Register(
+        public static readonly DependencyProperty ViewModelProperty =
+            DependencyProperty.Register(
                 nameof(ViewModel),
-                typeof(global::TorveNia.ViewModels.MainViewModel),
-                typeof(global::TorveNia.Views.SettingsTab),
-                new global::Microsoft.UI.Xaml.PropertyMetadata(null, OnViewModelChanged));
+                typeof(MainViewModel),
+                typeof(SettingsTab),
+                new PropertyMetadata(null, OnViewModelChanged));
 
         private const string SettingsPickerSettingsId = "SettingsFilePicker";
 
-        public global::TorveNia.ViewModels.MainViewModel? ViewModel
+        public MainViewModel? ViewModel
         {
-            get => (global::TorveNia.ViewModels.MainViewModel?)GetValue(ViewModelProperty);
+            get => (MainViewModel?)GetValue(ViewModelProperty);
             set => SetValue(ViewModelProperty, value);
         }
 
-        public global::TorveNia.Services.UiTextCatalog Ui => global::TorveNia.Services.UiLanguageService.Instance.Texts;
+        public UiTextCatalog Ui => UiLanguageService.Instance.Texts;
 
         public SettingsTab()
         {
             InitializeComponent();
             Loaded += SettingsTab_Loaded;
-            global::TorveNia.Services.UiLanguageService.Instance.LanguageChanged += UiLanguageService_LanguageChanged;
+            UiLanguageService.Instance.LanguageChanged += UiLanguageService_LanguageChanged;
         }
 
-        private async void SettingsTab_Loaded(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private async void SettingsTab_Loaded(object sender, RoutedEventArgs e)
         {
             Bindings.Update();
             await RefreshApplicationVersionInfoAsync();
             await RefreshCatalogVersionInfoAsync();
         }
 
-        private void UiLanguageService_LanguageChanged(object? sender, System.EventArgs e)
+        private void UiLanguageService_LanguageChanged(object? sender, EventArgs e)
         {
             DispatcherQueue.TryEnqueue(Bindings.Update);
         }
 
         private static void OnViewModelChanged(
-            global::Microsoft.UI.Xaml.DependencyObject d,
-            global::Microsoft.UI.Xaml.DependencyPropertyChangedEventArgs e)
+            DependencyObject d,
+            DependencyPropertyChangedEventArgs e)
         {
-            var view = (global::TorveNia.Views.SettingsTab)d;
+            var view = (SettingsTab)d;
 
-            if (e.OldValue is System.ComponentModel.INotifyPropertyChanged oldViewModel)
+            if (e.OldValue is INotifyPropertyChanged oldViewModel)
             {
                 oldViewModel.PropertyChanged -= view.ViewModel_PropertyChanged;
             }
 
-            if (e.NewValue is System.ComponentModel.INotifyPropertyChanged newViewModel)
+            if (e.NewValue is INotifyPropertyChanged newViewModel)
             {
                 newViewModel.PropertyChanged += view.ViewModel_PropertyChanged;
             }
@@ -59,21 +68,21 @@ namespace TorveNia.Views
             view.SyncPasswordBoxes();
         }
 
-        public async System.Threading.Tasks.Task SaveSettingsAsync()
+        public async Task SaveSettingsAsync()
         {
             if (ViewModel is null || App.CurrentWindow is null)
             {
                 return;
             }
 
-            var picker = new global::Windows.Storage.Pickers.FileSavePicker();
+            var picker = new FileSavePicker();
             picker.SettingsIdentifier = SettingsPickerSettingsId;
-            picker.FileTypeChoices.Add("MelmetraManager settings", new System.Collections.Generic.List<string> { ".json" });
+            picker.FileTypeChoices.Add("MelmetraManager settings", new List<string> { ".json" });
             picker.SuggestedFileName = "MelmetraManager4.settings";
             picker.DefaultFileExtension = ".json";
-            WinRT.Interop.InitializeWithWindow.Initialize(
+            InitializeWithWindow.Initialize(
                 picker,
-                WinRT.Interop.WindowNative.GetWindowHandle(App.CurrentWindow));
+                WindowNative.GetWindowHandle(App.CurrentWindow));
 
             var file = await picker.PickSaveFileAsync();
             if (file is null)
@@ -86,19 +95,19 @@ namespace TorveNia.Views
             SyncPasswordBoxes();
         }
 
-        public async System.Threading.Tasks.Task LoadSettingsAsync()
+        public async Task LoadSettingsAsync()
         {
             if (ViewModel is null || App.CurrentWindow is null)
             {
                 return;
             }
 
-            var picker = new global::Windows.Storage.Pickers.FileOpenPicker();
+            var picker = new FileOpenPicker();
             picker.SettingsIdentifier = SettingsPickerSettingsId;
             picker.FileTypeFilter.Add(".json");
-            WinRT.Interop.InitializeWithWindow.Initialize(
+            InitializeWithWindow.Initialize(
                 picker,
-                WinRT.Interop.WindowNative.GetWindowHandle(App.CurrentWindow));
+                WindowNative.GetWindowHandle(App.CurrentWindow));
 
             var file = await picker.PickSingleFileAsync();
             if (file is null)
@@ -111,7 +120,7 @@ namespace TorveNia.Views
             SyncPasswordBoxes();
         }
 
-        private void ServerPasswordBox_PasswordChanged(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void ServerPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
         {
             if (ViewModel is not null && ViewModel.ServerPassword != ServerPasswordBox.Password)
             {
@@ -119,7 +128,7 @@ namespace TorveNia.Views
             }
         }
 
-        private void RepositoryPasswordBox_PasswordChanged(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void RepositoryPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
         {
             if (ViewModel is not null && ViewModel.RepositoryPassword != RepositoryPasswordBox.Password)
             {
@@ -127,10 +136,10 @@ namespace TorveNia.Views
             }
         }
 
-        private void ViewModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is nameof(global::TorveNia.ViewModels.MainViewModel.ServerPassword)
-                or nameof(global::TorveNia.ViewModels.MainViewModel.RepositoryPassword))
+            if (e.PropertyName is nameof(MainViewModel.ServerPassword)
+                or nameof(MainViewModel.RepositoryPassword))
             {
                 SyncPasswordBoxes();
             }
@@ -155,11 +164,11 @@ namespace TorveNia.Views
         }
 
         private void ConnectionTextBox_GettingFocus(
-            global::Microsoft.UI.Xaml.UIElement sender,
-            global::Microsoft.UI.Xaml.Input.GettingFocusEventArgs args)
+            UIElement sender,
+            GettingFocusEventArgs args)
         {
-            if (args.InputDevice != global::Microsoft.UI.Xaml.Input.FocusInputDeviceKind.Keyboard ||
-                sender is not global::Microsoft.UI.Xaml.Controls.TextBox textBox)
+            if (args.InputDevice != FocusInputDeviceKind.Keyboard ||
+                sender is not TextBox textBox)
             {
                 return;
             }
@@ -168,11 +177,11 @@ namespace TorveNia.Views
         }
 
         private void ConnectionPasswordBox_GettingFocus(
-            global::Microsoft.UI.Xaml.UIElement sender,
-            global::Microsoft.UI.Xaml.Input.GettingFocusEventArgs args)
+            UIElement sender,
+            GettingFocusEventArgs args)
         {
-            if (args.InputDevice != global::Microsoft.UI.Xaml.Input.FocusInputDeviceKind.Keyboard ||
-                sender is not global::Microsoft.UI.Xaml.Controls.PasswordBox passwordBox)
+            if (args.InputDevice != FocusInputDeviceKind.Keyboard ||
+                sender is not PasswordBox passwordBox)
             {
                 return;
             }
@@ -180,7 +189,7 @@ namespace TorveNia.Views
             DispatcherQueue.TryEnqueue(() => passwordBox.SelectAll());
         }
 
-        public async System.Threading.Tasks.Task RefreshCatalogVersionInfoAsync()
+        public async Task RefreshCatalogVersionInfoAsync()
         {
             if (ViewModel is null)
             {
@@ -190,7 +199,7 @@ namespace TorveNia.Views
             await ViewModel.RefreshCatalogVersionInfoAsync();
         }
 
-        public async System.Threading.Tasks.Task RefreshApplicationVersionInfoAsync()
+        public async Task RefreshApplicationVersionInfoAsync()
         {
             if (ViewModel is null)
             {
@@ -200,7 +209,7 @@ namespace TorveNia.Views
             await ViewModel.RefreshApplicationVersionInfoAsync();
         }
 
-        private async void ApplicationDownloadButton_Click(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private async void ApplicationDownloadButton_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel is null)
             {
@@ -210,7 +219,7 @@ namespace TorveNia.Views
             await ViewModel.OpenApplicationUpdateDownloadAsync();
         }
 
-        private async void CatalogUpdateButton_Click(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private async void CatalogUpdateButton_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel is null)
             {
@@ -220,7 +229,7 @@ namespace TorveNia.Views
             await ViewModel.InstallCatalogUpdateAsync();
         }
 
-        private async void CatalogClearInstalledButton_Click(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private async void CatalogClearInstalledButton_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel is null)
             {
