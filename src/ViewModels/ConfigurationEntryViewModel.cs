@@ -1,5 +1,6 @@
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using TorveNia.Models;
 using TorveNia.Services;
@@ -82,11 +83,11 @@ namespace TorveNia.ViewModels
 
         public Visibility ConfigurationWarningIconVisibility => _configurationWarning is null ? Visibility.Collapsed : Visibility.Visible;
 
-        public string ConfigurationWarningIconGlyph => _configurationWarning?.Severity == Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error
+        public string ConfigurationWarningIconGlyph => _configurationWarning?.Severity == InfoBarSeverity.Error
             ? "\uEA39"
             : "\uE7BA";
 
-        public Brush ConfigurationWarningIconForegroundBrush => _configurationWarning?.Severity == Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error
+        public Brush ConfigurationWarningIconForegroundBrush => _configurationWarning?.Severity == InfoBarSeverity.Error
             ? GetConfigurationErrorForegroundBrush()
             : GetConfigurationWarningForegroundBrush();
 

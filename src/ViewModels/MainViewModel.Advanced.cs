@@ -55,15 +55,15 @@ public sealed partial class MainViewModel : ObservableObject
 
         return modules.Select(module =>
         {
-            var status = AdvancedOperations.FirstOrDefault(operation => operation.Name == $"{module.Name} version");
+            var versionOperation = AdvancedOperations.FirstOrDefault(operation => operation.Name == $"{module.Name} version");
             return new AdvancedOperationDefinition
             {
                 Name = module.Name,
                 LogLabel = module.Name,
-                Pid = status?.Pid,
-                SupportsGet = status?.SupportsGet ?? false,
-                DisplayPrefix = status?.DisplayPrefix ?? string.Empty,
-                DisplayValueCount = status?.DisplayValueCount ?? 0,
+                Pid = versionOperation?.Pid,
+                SupportsGet = versionOperation?.SupportsGet ?? false,
+                DisplayPrefix = versionOperation?.DisplayPrefix ?? string.Empty,
+                DisplayValueCount = versionOperation?.DisplayValueCount ?? 0,
                 RepositoryFirmwareType = module.RepositoryFirmwareType,
                 FirmwarePid = module.FirmwarePid,
                 FirmwareFlag = module.FirmwareFlag

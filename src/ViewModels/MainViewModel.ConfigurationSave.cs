@@ -80,17 +80,17 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task<ConfigurationWarningViewModel?> BuildCurrentDataAccessWarningAsync(CancellationToken cancellationToken)
     {
-        var accessKeyEntry = ConfigurationEntries
+        var activeEntries = ConfigurationEntries
             .Where(static entry => !entry.IsMarkedForDeletion)
             .ToList();
 
-        if (accessKeyEntry.Count == 0)
+        if (activeEntries.Count == 0)
         {
             return null;
         }
 
-        var entry = accessKeyEntry.FirstOrDefault(static item => item.Pid == 185);
-        if (entry is null || string.IsNullOrWhiteSpace(entry.Value))
+        var accessKeyEntry = activeEntries.FirstOrDefault(static item => item.Pid == 185);
+        if (accessKeyEntry is null || string.IsNullOrWhiteSpace(accessKeyEntry.Value))
         {
             return null;
         }
@@ -105,7 +105,7 @@ public sealed partial class MainViewModel : ObservableObject
         // produces no warning.
         await Task.Delay(TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(true);
 
-        var accessKey = entry.Value.Trim();
+        var accessKey = accessKeyEntry.Value.Trim();
         // Trimmed credentials, IMEI and key form the cache key, so changing any of them triggers a
         // new server check. Only definite true or false results are cached.
         var cacheKey = string.Join("|", ServerUser.Trim(), ServerPassword.Trim(), imei.Trim(), accessKey);
@@ -147,14 +147,12 @@ public sealed partial class MainViewModel : ObservableObject
             return null;
         }
 
-        var warning = new ConfigurationWarningViewModel
+        return new ConfigurationWarningViewModel
         {
             Message = UiLanguageService.Instance.Texts.ConfigurationWarningInvalidAccessKeyValue,
             Severity = InfoBarSeverity.Error,
-            Targets = new[] { new ConfigurationWarningTarget(entry.Pid, entry.Length) },
+            Targets = new[] { new ConfigurationWarningTarget(accessKeyEntry.Pid, accessKeyEntry.Length) },
         };
-
-        return warning;
     }
 
     private async Task<bool> TryDownloadAvailableApplicationUpdateAsync(CancellationToken cancellationToken)
@@ -194,26 +192,23 @@ public sealed partial class MainViewModel : ObservableObject
         await _catalogUpdateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            CatalogPackageService.CatalogManifest installedManifest = null!;
             await RunOnUiThreadAsync(() =>
             {
                 IsCatalogUpdateRunning = true;
                 StatusText = UiLanguageService.Instance.Texts.CatalogUpdating;
                 // This URL is only logged. InstallRemoteCatalogAsync is given no URL here.
-                string baseUrl = CatalogUpdateService.BaseUrl.TrimEnd('/');
-                AppendDebug($"Starting catalog update from {baseUrl}");
+                AppendDebug($"Starting catalog update from {CatalogUpdateService.BaseUrl.TrimEnd('/')}");
             }).ConfigureAwait(false);
 
             var manifest = await CatalogUpdateService.InstallRemoteCatalogAsync(
                 line => AppendDebug(line),
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
-            installedManifest = manifest;
             await RunOnUiThreadAsync(() =>
             {
-                int architectureLogCount = CatalogPackageService.GetSupportedArchitectures(installedManifest, CatalogPackageService.PackageKindCfg).Length;
-                int v2LogCount = CatalogPackageService.GetSupportedArchitectures(installedManifest, CatalogPackageService.PackageKindV2).Length;
-                AppendDebug($"Installed catalog {installedManifest.Version} with {architectureLogCount} cfg architectures, {v2LogCount} v2 architectures and {installedManifest.Files.Count} files.");
+                int cfgArchitectureCount = CatalogPackageService.GetSupportedArchitectures(manifest, CatalogPackageService.PackageKindCfg).Length;
+                int v2ArchitectureCount = CatalogPackageService.GetSupportedArchitectures(manifest, CatalogPackageService.PackageKindV2).Length;
+                AppendDebug($"Installed catalog {manifest.Version} with {cfgArchitectureCount} cfg architectures, {v2ArchitectureCount} v2 architectures and {manifest.Files.Count} files.");
             }).ConfigureAwait(false);
             return true;
         }

@@ -265,13 +265,13 @@ public sealed partial class MainViewModel : ObservableObject
                 item => item.Value,
                 StringComparer.Ordinal);
 
-        var skippedNames = Array.Empty<string>();
+        var overwrittenNames = Array.Empty<string>();
         if (SelectedConfigurationImportMode == "Merge")
         {
             // In merge mode the names returned are those present on both sides with differing
             // values; the file values win for these, and the list is returned so the caller can
             // report them.
-            skippedNames = ConfigurationEntries
+            overwrittenNames = ConfigurationEntries
                 .Where(entry => !entry.IsMarkedForDeletion)
                 .Where(entry => importedValues.TryGetValue(entry.Name, out var importedValue) &&
                                 !string.Equals(entry.Value, importedValue, StringComparison.Ordinal))
@@ -326,7 +326,7 @@ public sealed partial class MainViewModel : ObservableObject
         ConfigurationMetadataDescription = metadataDescription;
         StatusText = UiLanguageService.Instance.Texts.ConfigurationImportedFrom(sourceName);
         AppendDebug($"Configuration imported from {sourceName}");
-        return skippedNames;
+        return overwrittenNames;
     }
 
     private XDocument BuildConfigurationXmlDocument()

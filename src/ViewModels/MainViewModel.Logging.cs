@@ -696,12 +696,12 @@ public sealed partial class MainViewModel : ObservableObject
             return warnings;
         }
 
-        var option18Entry = activeEntries.FirstOrDefault(entry => entry.Pid == 0x0012);
-        var includesOption185 = activeEntries.Any(entry => entry.Pid == 0x00B9);
+        var optionsEntry = activeEntries.FirstOrDefault(entry => entry.Pid == 0x0012);
+        var hasAccessKeyEntry = activeEntries.Any(entry => entry.Pid == 0x00B9);
         // Warns when pid 0x0012 contains option 37 but no active pid 0x00B9 entry is present.
-        if (option18Entry is not null &&
-            !includesOption185 &&
-            ContainsConfigurationOption(option18Entry.Value, 37))
+        if (optionsEntry is not null &&
+            !hasAccessKeyEntry &&
+            ContainsConfigurationOption(optionsEntry.Value, 37))
         {
             warnings.Add(new ConfigurationWarningViewModel
             {
@@ -709,7 +709,7 @@ public sealed partial class MainViewModel : ObservableObject
                 Severity = InfoBarSeverity.Warning,
                 Targets =
                 [
-                    new ConfigurationWarningTarget(option18Entry.Pid, option18Entry.Length)
+                    new ConfigurationWarningTarget(optionsEntry.Pid, optionsEntry.Length)
                 ]
             });
         }

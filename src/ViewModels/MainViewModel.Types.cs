@@ -25,7 +25,7 @@ public sealed partial class MainViewModel : ObservableObject
         bool UpdateAvailable,
         string? AvailableVersion);
 
-    #region Advanced operation UI state
+    #region Advanced operation catalog entries
 
     private sealed class AdvancedCatalogEntry
     {

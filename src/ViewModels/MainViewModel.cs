@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// lines are dropped from the queues first.
     /// </summary>
     private const int MaxDebugLogLines = 1000;
-    private TorveNia.Models.DeviceSummary? _selectedDevice;
+    private DeviceSummary? _selectedDevice;
     private ConfigurationEntryViewModel? _selectedConfiguration;
     private FirmwareEntryViewModel? _selectedFirmware;
     private ParameterEntryViewModel? _selectedParameter;
@@ -28,7 +28,7 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _debugEnabled;
     private bool _enableApplicationLogOnStartup;
     private bool _deviceDebugEnabled;
-    private TorveNia.Models.AdvancedOperationDefinition? _selectedAdvancedOperation;
+    private AdvancedOperationDefinition? _selectedAdvancedOperation;
     private string? _currentSettingsFilePath;
     private string? _lastSettingsDialogPath;
     private string? _lastConfigurationFilePath;
@@ -132,7 +132,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly SemaphoreSlim _applicationUpdateLock = new(1, 1);
     private readonly ConcurrentDictionary<string, bool> _dataAccessValidationCache = new(StringComparer.Ordinal);
 
-    public ObservableCollection<TorveNia.Models.DeviceTreeItem> DeviceTree { get; } = new();
+    public ObservableCollection<DeviceTreeItem> DeviceTree { get; } = new();
     public ObservableCollection<ConfigurationEntryViewModel> ConfigurationEntries { get; } = new();
     public ObservableCollection<ConfigurationWarningViewModel> ConfigurationWarnings { get; } = new();
     public ObservableCollection<FirmwareEntryViewModel> FirmwareEntries { get; } = new();
@@ -309,7 +309,7 @@ public sealed partial class MainViewModel : ObservableObject
         set => SetProperty(ref _selectedAppTheme, value);
     }
 
-    public TorveNia.Models.DeviceSummary? SelectedDevice
+    public DeviceSummary? SelectedDevice
     {
         get => _selectedDevice;
         private set

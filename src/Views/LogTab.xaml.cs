@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using TorveNia.Services;
 using TorveNia.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -17,7 +18,7 @@ namespace TorveNia.Views
         {
             InitializeComponent();
             Loaded += LogTab_Loaded;
-            TorveNia.Services.UiLanguageService.Instance.LanguageChanged += UiLanguageService_LanguageChanged;
+            UiLanguageService.Instance.LanguageChanged += UiLanguageService_LanguageChanged;
             // The default of false raises no change callback, so the initial visibility is set
             // here.
             UpdateCloseButtonVisibility();
@@ -50,7 +51,7 @@ namespace TorveNia.Views
             set => SetValue(ViewModelProperty, value);
         }
 
-        public TorveNia.Services.UiTextCatalog Ui => TorveNia.Services.UiLanguageService.Instance.Texts;
+        public UiTextCatalog Ui => UiLanguageService.Instance.Texts;
 
         public event RoutedEventHandler CloseRequested;
 
