@@ -58,8 +58,8 @@ public sealed class DeviceSummary
     /// </summary>
     public string DoubleClickHint =>
         ConnectionKind == ConnectionKind.RemoteServer
-            ? Services.UiLanguageService.Instance.Texts.DoubleClickHintRemote
-            : Services.UiLanguageService.Instance.Texts.DoubleClickHintLocal;
+            ? UiLanguageService.Instance.Texts.DoubleClickHintRemote
+            : UiLanguageService.Instance.Texts.DoubleClickHintLocal;
 }
 
 /// <summary>

@@ -66,7 +66,7 @@ internal static class CatalogUpdateService
     }
 
     public static async Task<CatalogPackageService.CatalogManifest?> FetchRemoteManifestAsync(
-        System.Action<string>? log = null,
+        Action<string>? log = null,
         string? baseUrl = null,
         CancellationToken cancellationToken = default)
     {
@@ -88,7 +88,7 @@ internal static class CatalogUpdateService
     }
 
     public static async Task<CatalogPackageService.CatalogManifest?> InstallRemoteCatalogAsync(
-        System.Action<string>? log = null,
+        Action<string>? log = null,
         string? baseUrl = null,
         CancellationToken cancellationToken = default)
     {
@@ -125,7 +125,7 @@ internal static class CatalogUpdateService
         }
     }
 
-    private static async Task DownloadFileAsync(Uri uri, string filePath, System.Action<string>? log, CancellationToken cancellationToken)
+    private static async Task DownloadFileAsync(Uri uri, string filePath, Action<string>? log, CancellationToken cancellationToken)
     {
         log?.Invoke($"Catalog download start: {uri}");
         // ResponseHeadersRead streams the body to disk instead of buffering the whole package in

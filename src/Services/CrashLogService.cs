@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Text;
 
 namespace TorveNia.Services;
 
@@ -39,7 +41,7 @@ internal static class CrashLogService
             // A non-Exception payload is logged by its ToString text, or "<null>" when the payload
             // is null.
             var exception = payload as Exception;
-            var content = new System.Text.StringBuilder();
+            var content = new StringBuilder();
             content.AppendLine($"TimestampUtc: {DateTime.UtcNow:O}");
             content.AppendLine($"Source: {source}");
             // The IsTerminating line appears only when the caller supplied a value.
@@ -49,7 +51,7 @@ internal static class CrashLogService
             }
 
             // Falls back to "unknown" when the assembly has no version.
-            string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
+            string version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
             content.AppendLine($"AppVersion: {version}");
             content.AppendLine();
 
@@ -73,7 +75,7 @@ internal static class CrashLogService
 
     private static string BuildCrashLogContent(string source, Exception exception, bool? isTerminating)
     {
-        var content = new System.Text.StringBuilder();
+        var content = new StringBuilder();
         content.AppendLine($"TimestampUtc: {DateTime.UtcNow:O}");
         content.AppendLine($"Source: {source}");
         if (isTerminating is not null)
@@ -81,14 +83,14 @@ internal static class CrashLogService
             content.AppendLine($"IsTerminating: {isTerminating}");
         }
 
-        string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
+        string version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
         content.AppendLine($"AppVersion: {version}");
         content.AppendLine();
         AppendException(content, exception, 0);
         return content.ToString();
     }
 
-    private static void AppendException(System.Text.StringBuilder builder, Exception exception, int level)
+    private static void AppendException(StringBuilder builder, Exception exception, int level)
     {
         builder.AppendLine(level == 0 ? "Exception:" : $"{new string('>', level)} InnerException:");
         builder.AppendLine($"Type: {exception.GetType().FullName}");
@@ -131,7 +133,7 @@ internal static class CrashLogService
             // the later overwrites the earlier.
             string fileName = $"crash_{DateTime.UtcNow:yyyyMMdd_HHmmss_fff}.log";
             string fullPath = Path.Combine(CrashDirectoryPath, fileName);
-            File.WriteAllText(fullPath, content, System.Text.Encoding.UTF8);
+            File.WriteAllText(fullPath, content, Encoding.UTF8);
         }
     }
 }

@@ -20,7 +20,7 @@ public sealed class MelmetraManagerService
     private Action<string>? _applicationLog;
     private Func<bool>? _isLevelTwoEnabled;
     private Action<string>? _deviceDebugLog;
-    private readonly SemaphoreSlim _serialDebugSessionLock = new(1, 1);
+    private readonly SemaphoreSlim _localDeviceLock = new(1, 1);
     private MelmetraSerialClient? _localDebugClient;
     private MelmetraUsbHidClient? _localUsbDebugClient;
     private string? _localDebugPortName;
@@ -95,7 +95,7 @@ public sealed class MelmetraManagerService
     {
         // Every session change and every serial or USB operation goes through this one lock, so a
         // debug client cannot be replaced while it is in use.
-        await _serialDebugSessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _localDeviceLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             // A null device or a remote device closes any running debug session rather than
@@ -141,20 +141,20 @@ public sealed class MelmetraManagerService
         }
         finally
         {
-            _serialDebugSessionLock.Release();
+            _localDeviceLock.Release();
         }
     }
 
     public async Task StopLocalDebugSessionAsync(CancellationToken cancellationToken = default)
     {
-        await _serialDebugSessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _localDeviceLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             await StopLocalDebugSessionCoreAsync().ConfigureAwait(false);
         }
         finally
         {
-            _serialDebugSessionLock.Release();
+            _localDeviceLock.Release();
         }
     }
 
@@ -671,7 +671,7 @@ public sealed class MelmetraManagerService
         IReadOnlyList<FirmwareRecord> firmware,
         int fallbackFamilyCode = 0)
     {
-        var versionNumber = TryExtractVersionNumber(firmware);
+        var versionNumber = ExtractVersionNumber(firmware);
         var inferredFamilyCode = GetFamilyCodeFromVersion(versionNumber);
         return inferredFamilyCode == 0 ? fallbackFamilyCode : inferredFamilyCode;
     }
@@ -1045,15 +1045,15 @@ public sealed class MelmetraManagerService
 
         // The displayed version is the PID 1 entry, and the family code falls back to the caller's
         // value when the version does not match a catalog family.
-        var managerVersion = firmware.FirstOrDefault(item => item.Pid == 1)?.Version ?? "Unknown";
-        var versionNumber = TryExtractVersionNumber(firmware);
+        var firmwareVersion = firmware.FirstOrDefault(item => item.Pid == 1)?.Version ?? "Unknown";
+        var versionNumber = ExtractVersionNumber(firmware);
         var updatedSummary = new DeviceSummary
         {
             DeviceId = device.DeviceId,
             Name = device.Name,
             Description = string.IsNullOrWhiteSpace(imei) ? "Local serial device" : $"Local device {imei}",
             Identifier = string.IsNullOrWhiteSpace(imei) ? "IMEI unavailable" : $"IMEI {imei}",
-            FirmwareVersion = managerVersion,
+            FirmwareVersion = firmwareVersion,
             Endpoint = device.Endpoint,
             LastSeen = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
             Notes = "Double click to read all configuration and parameters.",
@@ -1207,15 +1207,15 @@ public sealed class MelmetraManagerService
             },
             cancellationToken).ConfigureAwait(false);
 
-        var managerVersion = firmware.FirstOrDefault(item => item.Pid == 1)?.Version ?? "Unknown";
-        var versionNumber = TryExtractVersionNumber(firmware);
+        var firmwareVersion = firmware.FirstOrDefault(item => item.Pid == 1)?.Version ?? "Unknown";
+        var versionNumber = ExtractVersionNumber(firmware);
         var updatedSummary = new DeviceSummary
         {
             DeviceId = device.DeviceId,
             Name = device.Name,
             Description = "Local USB HID recovery device",
             Identifier = "USB HID recovery",
-            FirmwareVersion = managerVersion,
+            FirmwareVersion = firmwareVersion,
             Endpoint = device.Endpoint,
             LastSeen = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
             Notes = "Double click to read all configuration and parameters.",
@@ -1323,7 +1323,7 @@ public sealed class MelmetraManagerService
                 description = imei;
             }
 
-            var key = ParseUInt(parts[2]);
+            var databaseKey = ParseUInt(parts[2]);
             var ccid = parts[3];
             var versionNumber = ParseUInt(parts[4]);
             var rxData = ParseUInt(parts[5]);
@@ -1338,7 +1338,7 @@ public sealed class MelmetraManagerService
             var vehicleRegistrationNumber = parts.Length > 14 ? parts[14].Trim() : string.Empty;
             var vehicleProductionYear = parts.Length > 15 ? NormalizeOptionalNumericText(parts[15]) : string.Empty;
             var companyName = parts.Length > 16 ? parts[16].Trim() : string.Empty;
-            var notes = $"Database key {key}, CCID {ccid}, Rx {rxData}, Tx {txData}, timeout {timeout}";
+            var notes = $"Database key {databaseKey}, CCID {ccid}, Rx {rxData}, Tx {txData}, timeout {timeout}";
 
             result.Add(new DeviceSummary
             {
@@ -1353,7 +1353,7 @@ public sealed class MelmetraManagerService
                 ConnectionKind = ConnectionKind.RemoteServer,
                 FamilyCode = GetFamilyCodeFromVersion(versionNumber),
                 VersionNumber = versionNumber,
-                DatabaseKey = key,
+                DatabaseKey = databaseKey,
                 Ccid = ccid,
                 SerialNumber = serialNumber,
                 CompanyName = companyName,
@@ -1490,7 +1490,7 @@ public sealed class MelmetraManagerService
     /// Only the PID 1 version counts, and it must be exactly three dot-separated parts; "6.10.154"
     /// becomes 6010154, and anything else gives 0.
     /// </summary>
-    private static uint TryExtractVersionNumber(IEnumerable<FirmwareRecord> firmware)
+    private static uint ExtractVersionNumber(IEnumerable<FirmwareRecord> firmware)
     {
         var versionText = firmware.FirstOrDefault(item => item.Pid == 1)?.Version;
         if (string.IsNullOrWhiteSpace(versionText))
@@ -1548,17 +1548,17 @@ public sealed class MelmetraManagerService
         var version = device.VersionNumber;
         // The version is split as family, minor and build; 6010154 gives prefix 6010, build 154
         // and family 6.
-        var prefix1k = version / 1000;
-        var remainder = version % 1000;
+        var prefix = version / 1000;
+        var build = version % 1000;
         var family = version / 1000000;
 
-        return (prefix1k == 4008 && remainder >= 116) ||
-               ((prefix1k == 6010 || prefix1k == 6011 || prefix1k == 6012 || prefix1k == 6013) && remainder >= 154) ||
-               ((prefix1k == 6020 || prefix1k == 6021 || prefix1k == 6022 || prefix1k == 6023) && remainder >= 144) ||
-               ((prefix1k == 5001 || prefix1k == 5002) && remainder >= 40) ||
-               ((prefix1k == 5003 || prefix1k == 5004) && remainder >= 38) ||
-               prefix1k == 5010 ||
-               prefix1k == 5012 ||
+        return (prefix == 4008 && build >= 116) ||
+               ((prefix == 6010 || prefix == 6011 || prefix == 6012 || prefix == 6013) && build >= 154) ||
+               ((prefix == 6020 || prefix == 6021 || prefix == 6022 || prefix == 6023) && build >= 144) ||
+               ((prefix == 5001 || prefix == 5002) && build >= 40) ||
+               ((prefix == 5003 || prefix == 5004) && build >= 38) ||
+               prefix == 5010 ||
+               prefix == 5012 ||
                family is 7 or 8 or 9 or 10 or 11 or 12 or 13;
     }
 
@@ -1822,7 +1822,7 @@ public sealed class MelmetraManagerService
             byte checksum = 0;
             foreach (var value in record)
             {
-                checksum = unchecked((byte)(checksum + value));
+                checksum = (byte)(checksum + value);
             }
 
             // The bytes of a valid record, checksum included, add up to 0 modulo 256.
@@ -1923,8 +1923,8 @@ public sealed class MelmetraManagerService
 
             for (var index = 0; index < block.Length; index++)
             {
-                crc1 = unchecked((ushort)(crc1 + block[index]));
-                crc2 = unchecked((ushort)(crc1 + crc2));
+                crc1 = (ushort)(crc1 + block[index]);
+                crc2 = (ushort)(crc1 + crc2);
             }
 
             batch.Add($"item: {recordIndex},256,{Convert.ToHexString(block)}");
@@ -2126,7 +2126,7 @@ public sealed class MelmetraManagerService
         // An open debug client on the same port holds the serial port, whatever its baud rate, so
         // it is closed for the duration of the action and reopened afterwards.
         var restartDebugSession = false;
-        await _serialDebugSessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _localDeviceLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             restartDebugSession = _localDebugClient is not null &&
@@ -2138,7 +2138,7 @@ public sealed class MelmetraManagerService
         }
         finally
         {
-            _serialDebugSessionLock.Release();
+            _localDeviceLock.Release();
         }
 
         // The lock is released before the action runs, so a long transfer does not block
@@ -2163,7 +2163,7 @@ public sealed class MelmetraManagerService
         Func<MelmetraUsbHidClient, Task> action,
         CancellationToken cancellationToken)
     {
-        await _serialDebugSessionLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _localDeviceLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             // An open USB debug client is reused, and the action runs while the lock is held so
@@ -2176,7 +2176,7 @@ public sealed class MelmetraManagerService
         }
         finally
         {
-            _serialDebugSessionLock.Release();
+            _localDeviceLock.Release();
         }
 
         // Without a debug session, a temporary connection is opened with no debug log and disposed

@@ -202,15 +202,14 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
             progress?.Report(((index + 1) * 100.0) / (records + 1));
         }
 
-        // Family codes 10 and 12 select the twelve-byte reset variant of the final checksum
-        // request.
-        var isTwelveByteResetFamily = familyCode is 10 or 12;
+        // Family codes 10 and 12 select the Melmetra10 layout of the final checksum request.
+        var useMelmetra10Layout = familyCode is 10 or 12;
 
         // A caller-supplied CRC32 replaces the two running sums as the final verification step;
         // the sums are still computed but not sent.
         if (dallasCrc32 is { } crc32)
         {
-            var dallasRequest = MelmetraProtocolCodec.BuildWriteDallas(NextMessageId(), (ushort)records, crc32, isTwelveByteResetFamily);
+            var dallasRequest = MelmetraProtocolCodec.BuildWriteDallas(NextMessageId(), (ushort)records, crc32, useMelmetra10Layout);
             var dallasResponse = await SendAndWaitAsync(
                 dallasRequest,
                 static parsed => parsed.Kind is MelmetraFrameKind.Ack or MelmetraFrameKind.Nak,
@@ -224,7 +223,7 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
         }
         else
         {
-            var checksumRequest = MelmetraProtocolCodec.BuildWriteFirmwareChecksum(NextMessageId(), (ushort)records, crc1, crc2, isTwelveByteResetFamily);
+            var checksumRequest = MelmetraProtocolCodec.BuildWriteFirmwareChecksum(NextMessageId(), (ushort)records, crc1, crc2, useMelmetra10Layout);
             var checksumResponse = await SendAndWaitAsync(
                 checksumRequest,
                 static parsed => parsed.Kind is MelmetraFrameKind.Ack or MelmetraFrameKind.Nak,
@@ -360,11 +359,9 @@ public sealed class MelmetraSerialClient : IAsyncDisposable
 
     private byte NextMessageId()
     {
-        var value = _messageId;
         // Wraps from 255 to 0 because byte arithmetic overflows silently. This is only called by
         // request methods, which send one request at a time under the request lock.
-        _messageId++;
-        return value;
+        return _messageId++;
     }
 
     private async Task<MelmetraFrame> SendAndWaitAsync(
