@@ -683,7 +683,7 @@ namespace TorveNia
         private static async Task<string> GetLocalDeviceSignatureAsync()
         {
             var portSignature = string.Join('|', MelmetraSerialClient.GetPortNames());
-            var usbAvailable = await MelmetraUsbHidClient.IsDeviceAvailableAsync(System.Threading.CancellationToken.None);
+            var usbAvailable = await MelmetraUsbHidClient.IsDeviceAvailableAsync(CancellationToken.None);
             // The signature combines the serial port names with the presence of a USB device. The
             // result changes whenever a port or the USB device appears or disappears.
             return $"{portSignature}||USB:{(usbAvailable ? "1" : "0")}";

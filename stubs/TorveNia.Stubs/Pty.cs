@@ -47,7 +47,7 @@ internal sealed class Pty : IDisposable
             return 0;
         }
 
-        var read = (int)ReadFd(_master, buffer, (nint)buffer.Length);
+        var read = (int)ReadFd(_master, buffer, buffer.Length);
         return Math.Max(0, read);
     }
 
@@ -56,7 +56,7 @@ internal sealed class Pty : IDisposable
         var offset = 0;
         while (offset < data.Length)
         {
-            var written = (int)WriteFd(_master, data[offset..], (nint)(data.Length - offset));
+            var written = (int)WriteFd(_master, data[offset..], data.Length - offset);
             if (written <= 0)
             {
                 throw new IOException($"Write to the pseudo-terminal failed (errno {Marshal.GetLastPInvokeError()}).");
